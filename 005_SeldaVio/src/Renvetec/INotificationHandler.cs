@@ -1,0 +1,12 @@
+using Renvetec.Gena.Notification;
+
+namespace SeldaVio.Renvetec
+{
+    public interface INotificationHandler
+    {
+        /// <summary>
+        /// Called once for each notification received.
+        /// </summary>
+        void ProcessNotification(Notification notify);
+    }
+}

@@ -1,0 +1,13 @@
+namespace QuaviZa.Diagnostics
+{
+    /// <summary>
+    /// None comes first, so it is the default value of an unset result.
+    /// </summary>
+    public enum DiagnosticOverallResult
+    {
+        None,
+        Pass,
+        Fail,
+        Indeterminate
+    }
+}
