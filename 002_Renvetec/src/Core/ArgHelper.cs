@@ -125,7 +125,7 @@ namespace Renvetec.Core {
         /// <param name="arg">Argument to check.</param>
         /// <param name="argName">Argument name.</param>
         [DebuggerHidden]
-        public static void AssertNotNull<T>(T arg, string argName) where T : class
+        public static void AssertNotNull<T>(this T arg, string argName) where T : class
         {
             if (null == (object)arg)
                 Throw(new ArgumentNullException(argName));
@@ -232,7 +232,7 @@ namespace Renvetec.Core {
         /// <param name="argName">Argument name.</param>
         /// <param name="value">Expected less value.</param>
         [DebuggerHidden]
-        public static void AssertGreaterThan<T>(T arg, string argName, T value)
+        public static void AssertGreaterThan<T>(this T arg, string argName, T value)
             where T : struct, IComparable
         {
             if (false == (arg.CompareTo(value) > 0))
@@ -268,7 +268,7 @@ namespace Renvetec.Core {
         /// <param name="argName">Argument name.</param>
         /// <param name="value">Expected less value.</param>
         [DebuggerHidden]
-        public static void AssertLessThan<T>(T arg, string argName, T value)
+        public static void AssertLessThan<T>(this T arg, string argName, T value)
             where T : struct, IComparable
         {
             if (false == (arg.CompareTo(value) < 0))

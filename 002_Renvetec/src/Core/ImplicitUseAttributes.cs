@@ -43,3 +43,14 @@ namespace Renvetec.Core
         Assign = 2,
     }
 }
+
+namespace Renvetec.Core
+{
+    /// <summary>
+    /// Marks a class that is created without a visible call, e.g. by the IoC container.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class UsedImplicitlyAttribute : Attribute
+    {
+    }
+}

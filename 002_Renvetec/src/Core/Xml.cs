@@ -347,12 +347,12 @@ namespace Renvetec.Core {
         /// <summary>
         /// Nothing happens when the path matches no node.
         /// </summary>
-        public static void SetNodeInnerText(XmlDocument doc, string path, string value){
+        public static void SetNodeInnerText(this XmlDocument doc, string path, string value){
             XmlNode node = doc.SelectSingleNode(path);
             if(node != null) node.InnerText = value;
         }
         
-        public static string GetNodeInnerText(XmlDocument doc, string path){
+        public static string GetNodeInnerText(this XmlDocument doc, string path){
             XmlNode node = doc.SelectSingleNode(path);
             if(node != null) return node.InnerText;
             return string.Empty;
@@ -362,7 +362,7 @@ namespace Renvetec.Core {
         /// Returns false when the stream ends before the element; the reader is then left at end of
         /// input.
         /// </summary>
-        public static bool ReadToElement(XmlReader reader, string element){
+        public static bool ReadToElement(this XmlReader reader, string element){
             while(reader.LocalName != element) {
                 if(!reader.Read()) break;
             }
@@ -410,7 +410,7 @@ namespace Renvetec.Core {
             internal static object Lock = new object();
         }
         
-        public static string XmlEncode(string value)
+        public static string XmlEncode(this string value)
         {
 
             lock (XmlEncoder.Lock)

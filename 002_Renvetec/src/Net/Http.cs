@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Web;
 using Renvetec.Core;
 
 namespace Renvetec.Net {

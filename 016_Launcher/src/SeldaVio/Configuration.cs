@@ -42,9 +42,7 @@ namespace SeldaVio
         /// </summary>
         public static IEnumerable<UtilitiesInstall> FindAllUtilities(bool includeSharedInstall = true)
         {
-            // The pattern is unanchored, so a name like "v1.2.3" matches, and then new
-            // Version("v1.2.3") throws during enumeration.
-            var versionRegex = new Regex(@"\d+\.\d+\.\d+(\.\d+)?");
+            var versionRegex = new Regex(@"^\d+\.\d+\.\d+(\.\d+)?$");
             IEnumerable<DirectoryInfo> versionDirs = new DirectoryInfo[] { };
 
             if (Directory.Exists(UtilitiesApplication))
