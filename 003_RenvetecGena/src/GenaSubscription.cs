@@ -94,7 +94,7 @@ namespace Renvetec.Gena
                 AddHeader(request, "CALLBACK", Callback.GetCallback(AddressFamily));
                 AddHeader(request, "SCOPE", Scope, true);
                 // The Timeout getter sends the current RenewInterval, e.g. "Second-1800", or
-                // "Infinite" for the MaxValue default.
+                // "Second-infinite" for the MaxValue default.
                 AddHeader(request, "TIMEOUT", Timeout, true);
 
                 // A WebException with an error response still yields that response here, so
@@ -527,8 +527,8 @@ namespace Renvetec.Gena
         {
             get
             {
-                // MaxValue round-trips as "Infinite", matching the setter's sentinel.
-                if (RenewInterval == TimeSpan.MaxValue) return "Infinite";
+                // MaxValue is sent as UPnP's "Second-infinite"; the setter reads it back as MaxValue.
+                if (RenewInterval == TimeSpan.MaxValue) return "Second-infinite";
                 // Fractional seconds are truncated, e.g. 90.7 s becomes "Second-90".
                 return string.Format("Second-{0}", (int)RenewInterval.TotalSeconds);
             }

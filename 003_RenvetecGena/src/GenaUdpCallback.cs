@@ -218,16 +218,22 @@ namespace Renvetec.Gena
         {
             get
             {
+                // A port wildcard is not allowed in the callback uri either; the listener is
+                // bound on creation, so it knows the port the system chose for 0.
+                int port = LocalIPEndPoint.Port;
+                if (Listener != null && port == 0)
+                    port = Listener.LocalEp.Port;
+
                 // IPAny wild card only allowed in callback uri,
                 // use all available addresses
                 if (LocalIPEndPoint.Address != IPAddress.Any)
-                    return new IPEndPoint[] { LocalIPEndPoint };
+                    return new IPEndPoint[] { new IPEndPoint(LocalIPEndPoint.Address, port) };
 
                 IPAddress[] addrList = _networkInfo.AddressList;
 
                 var endPoints = new IPEndPoint[addrList.Length];
                 for (int i = 0; i < addrList.Length; i++)
-                    endPoints[i] = new IPEndPoint(addrList[i], LocalIPEndPoint.Port);
+                    endPoints[i] = new IPEndPoint(addrList[i], port);
 
                 return endPoints;
             }

@@ -341,7 +341,7 @@ namespace Renvetec.UPnP {
                 // Closes the socket even when parsing or loading a description throws.
                 search.StopSearch();
             }
-            return devices.Cast<IDevice>().ToArray();
+            return (IDevice[])devices.ToArray(typeof(IDevice));
         }
         private static bool EndPointMatchesIP(IPAddress ip, EndPoint remoteEndPoint) {
             return remoteEndPoint is IPEndPoint && Equals(((IPEndPoint)remoteEndPoint).Address, ip);

@@ -842,7 +842,7 @@ namespace Renvetec.UPnP
                 root = _upnpFactory.NewRoot();
                 root.RootDevice = _upnpFactory.NewDevice();
                 root.DeviceDescriptionUrl = deviceDescriptionUrl; ;
-                root.IsOnline = e.IsAvailable;
+                root.IsOnline = false;
                 root.RootDevice.UDN = e.UDN;
                 root.RootDevice.DeviceType = !string.IsNullOrEmpty(e.Type) ? e.Type : "urn:schemas-upnp-org:device:Basic:1";
                 root.RootDevice.FriendlyName = "Unreachable Device - " + e.UDN;

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using Renvetec.Net;
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 
 #endregion
 
