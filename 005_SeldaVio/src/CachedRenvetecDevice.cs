@@ -12,19 +12,31 @@ namespace SeldaVio
         /// </summary>
         private static readonly TaskQueue Queue = new TaskQueue(10);
 
-        public CachedRenvetecDevice(IDevice device)
-            : base(device)
+        private readonly DeviceList _list;
+
+        /// <summary>
+        /// A device read back from the device cache; Load fetches its live description.
+        /// </summary>
+        public CachedRenvetecDevice(DeviceList list)
+            : base(null)
         {
-            // The description is loaded after construction. A device whose description cannot be
-            // loaded is dropped from DeviceList.
+            _list = list;
+        }
+
+        /// <summary>
+        /// The description is loaded in the background. A device whose description cannot be
+        /// loaded is dropped from the list.
+        /// </summary>
+        public void Load()
+        {
             Queue.StartNew(() =>
             {
-                var dev = global::Renvetec.UPnP.Device.LoadDescription(DescriptionURL);
+                var dev = RenvetecCommon.LoadDescription(DescriptionURL);
                 if (dev != null)
                 {
                     Device = dev;
                 }
-                else DeviceList.Instance.RemoveDevice(this);
+                else _list.RemoveDevice(this);
             });
         }
     }

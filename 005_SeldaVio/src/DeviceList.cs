@@ -1,5 +1,6 @@
 using Renvetec.Core;
 using Renvetec.Gena;
+using Renvetec.Net;
 using Renvetec.Threading;
 using Renvetec.UPnP;
 using SeldaVio.Renvetec;
@@ -7,15 +8,25 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reactive.Linq;
+using System.Text;
 using System.Threading;
 
 namespace SeldaVio
 {
-    public class DeviceList : IDisposable, ISystemManagerEvents, INotificationHandler, IDeviceList, IEnumerable<RenvetecDevice>
+    public class DeviceList : IDisposable, ISystemManagerEvents, INotificationHandler, IDeviceListBloated, ISystemManagerDeviceList, IDeviceCache, IEnumerable<RenvetecDevice>
     {
-        private DeviceList()
+        /// <summary>
+        /// The singleton works over the program's shared control point, factory and network.
+        /// </summary>
+        private DeviceList() : this(RenvetecCommon.ControlPoint, RenvetecCommon.Factory, RenvetecCommon.NetworkInfo)
+        {
+        }
+
+        public DeviceList(ISmartControlPoint scp, IUpnpFactory factory, INetworkInfo networkInfo)
         {
             Stopwatch watch = new Stopwatch();
 
@@ -23,29 +34,36 @@ namespace SeldaVio
             _fileLock = new object();
             _devices = new Hashtable();
             _devicesSync = Hashtable.Synchronized(_devices);
+            _factory = factory;
+            _events = new EventSubscriber(networkInfo);
 
-            //these subscriptions have to be running on a separate thread or else we can get a deadlock between the SSDP threads
-            //and the DeviceList's synchronization lock
+            _scp = scp;
+            _scp.DeviceAdded += OnDeviceAdded;
+            // Online and Updated also go through OnDeviceAdded, because AddDeviceInternal
+            // merges into an existing entry and works out which events to raise.
+            _scp.DeviceOnline += OnDeviceAdded;
+            _scp.DeviceUpdated += OnDeviceAdded;
+            _scp.DeviceOffline += OnDeviceRemoved;
+            _scp.SearchStarted += OnSearchStarted;
+            _scp.SearchComplete += OnSearchComplete;
+            _scp.SearchStopped += OnSearchComplete;
+
+            // The listener starts on a pool thread so that its socket setup does not hold up the
+            // caller; a port that cannot be bound is logged.
             ThreadPool.QueueUserWorkItem(delegate
             {
-                _scp = SmartControlPoint.Instance;
-                _scp.DeviceAdded += OnDeviceAdded;
-                // Online and Updated also go through OnDeviceAdded, because AddDeviceInternal
-                // merges into an existing entry and works out which events to raise.
-                _scp.DeviceOnline += OnDeviceAdded;
-                _scp.DeviceUpdated += OnDeviceAdded;
-                _scp.DeviceOffline += OnDeviceRemoved;
-                _scp.SearchStarted += OnSearchStarted;
-                _scp.SearchComplete += OnSearchComplete;
-                _scp.SearchStopped += OnSearchComplete;
-            });
-            ThreadPool.QueueUserWorkItem(delegate
-            {
-                _smListener = new SSDP(1, 2);
-                _smListener.MaxJobsQueued = 1000;
-                _smListener.SSDPResponse += SmListener_SSDPResponse;
-                // Listens on 2901, the same second port StartSearch passes to the control point.
-                _smListener.StartListening(2901);
+                try
+                {
+                    _smListener = new SSDP(networkInfo, 1, 2);
+                    _smListener.MaxJobsQueued = 1000;
+                    _smListener.SSDPResponse += SmListener_SSDPResponse;
+                    // Listens on 2901, the same second port StartSearch passes to the control point.
+                    _smListener.StartListening(2901);
+                }
+                catch (System.Net.Sockets.SocketException e)
+                {
+                    ErrorLog.WriteEntry("Failed to listen for SSDP announcements.", e);
+                }
             });
 
             SmAttributes.Instance.SmAttributesObtained += OnSmAttributesObtained;
@@ -61,12 +79,15 @@ namespace SeldaVio
         /// </summary>
         public void Dispose()
         {
+            if (Enabled)
+                SaveCache();
             if (_smListener != null)
             {
                 _smListener.Dispose();
                 _smListener = null;
             }
             StopSmSearch();
+            _events.Dispose();
             SmAttributes.Instance.StopGetSmAttributes();
             GC.SuppressFinalize(this);
         }
@@ -115,7 +136,7 @@ namespace SeldaVio
                 _devices[udn] = device;
                 device.UDN = udn;
                 if (device.Device != null)
-                    SmartControlPoint.Instance.UpdateUdn(device.Device, udn);
+                    _scp.UpdateUdn(device.Device, udn);
             }
         }
         
@@ -132,7 +153,7 @@ namespace SeldaVio
 
                 _devices.Clear();
             }
-            SmartControlPoint.Instance.ClearDevices();
+            _scp.ClearDevices();
             OnCleared();
         }
 
@@ -146,7 +167,7 @@ namespace SeldaVio
         /// </summary>
         public void AddDevice(IDevice device)
         {
-            if (!SmartControlPoint.Instance.AddDevice(device))
+            if (!_scp.AddDevice(device))
                 AddDeviceInternal(device);
         }
 
@@ -268,11 +289,11 @@ namespace SeldaVio
         {
             using (ChangeLock lck = device.GetLock())
             {
-                IDevice upnpDevice = SmartControlPoint.Instance.FindDevice(device.UDN);
+                IDevice upnpDevice = _scp.GetChildDevice(device.UDN);
 
                 if (upnpDevice == null && !string.IsNullOrEmpty(device.DescriptionURL))
                 {
-                    upnpDevice = Device.LoadDescription(device.DescriptionURL);
+                    upnpDevice = LoadDescription(device.DescriptionURL);
                 }
 
                 if (upnpDevice != null)
@@ -303,15 +324,27 @@ namespace SeldaVio
         }
 
         /// <summary>
+        /// Null when the description cannot be loaded.
+        /// </summary>
+        private IDevice LoadDescription(string url)
+        {
+            Uri uri;
+            if (string.IsNullOrEmpty(url) || !Uri.TryCreate(url, UriKind.Absolute, out uri))
+                return null;
+            var root = _factory.FromDescription(uri, Common.UpnpTimeout, _scp.LoadServiceInfo);
+            return root == null ? null : root.RootDevice;
+        }
+
+        /// <summary>
         /// Re-adds the control point's device so it is merged again. An unknown UDN does nothing.
         /// </summary>
         private static void RefreshDeviceByUdn(object data)
         {
             var udn = data as string;
             ArgHelper.AssertNotNullOrEmpty(udn, "data");
-            var upnpDevice = SmartControlPoint.Instance.FindDevice(udn);
+            var upnpDevice = Instance._scp.GetChildDevice(udn);
             if (upnpDevice != null)
-                SmartControlPoint.Instance.AddDevice(upnpDevice);
+                Instance._scp.AddDevice(upnpDevice);
         }
 
         /// <summary>
@@ -346,7 +379,7 @@ namespace SeldaVio
         {
             var isNew = false;
             var wasOnline = false;
-            device = device.RootDevice;
+            device = device.Root.RootDevice;
             var renvetecDevice = AddDeviceInternal(device, out isNew);
             if (renvetecDevice == null)
                 return;
@@ -354,8 +387,8 @@ namespace SeldaVio
             wasOnline = renvetecDevice.IsOnline;
             renvetecDevice.Device = device;
             
-            if (renvetecDevice.IsOnline != device.IsOnline)
-                renvetecDevice.IsOnline = device.IsOnline;
+            if (renvetecDevice.IsOnline != device.Root.IsOnline)
+                renvetecDevice.IsOnline = device.Root.IsOnline;
 
             TriggerDeviceEvents(renvetecDevice, isNew, wasOnline);
         }
@@ -472,7 +505,7 @@ namespace SeldaVio
         /// A device with a UPnP device defers to the control point. Without one, the Online or
         /// Offline events are raised here.
         /// </summary>
-        private void DeviceOnlineStateChanged(object sender, EventArgs e)
+        private void DeviceOnlineStateChanged(object sender, System.EventArgs e)
         {
             RenvetecDevice device = sender as RenvetecDevice;
 
@@ -503,7 +536,9 @@ namespace SeldaVio
         private readonly Hashtable _devices;
         private readonly Hashtable _devicesSync;
         private readonly object _fileLock;
-        private SmartControlPoint _scp;
+        private readonly ISmartControlPoint _scp;
+        private readonly IUpnpFactory _factory;
+        private readonly EventSubscriber _events;
         private string _searchType;
         private SSDP _smListener;
         private Job _smSearchThread;
@@ -512,12 +547,12 @@ namespace SeldaVio
         
         public void StartSearch()
         {
-            SmartControlPoint.Instance.Search(1900, 2901);
+            _scp.Search(new[] { 1900, 2901 });
         }
 
         public void StopSearch()
         {
-            SmartControlPoint.Instance.StopSearch(true);
+            _scp.StopSearch(true);
         }
 
         public void StopSmSearch()
@@ -565,7 +600,7 @@ namespace SeldaVio
             if (device == null)
                 return false;
 
-            bool isOnline = device.IsOnline;
+            bool isOnline = device.Root.IsOnline;
             bool checkStatus = false;
 
             for (int i = 0; i < 3; i++)
@@ -580,9 +615,9 @@ namespace SeldaVio
             if (isOnline != checkStatus)
             {
                 if (checkStatus)
-                    SmartControlPoint.Instance.MakeOnline(device);
+                    RenvetecCommon.ControlPoint.MakeOnline(device);
                 else
-                    SmartControlPoint.Instance.MakeOffline(device);
+                    RenvetecCommon.ControlPoint.MakeOffline(device);
             }
             return checkStatus;
         }
@@ -625,7 +660,7 @@ namespace SeldaVio
                         if (parent == null)
                             continue;
 
-                        var renvetecDevice = GetDevice(parent.RootDevice.UDN);
+                        var renvetecDevice = GetDevice(parent.Root.RootDevice.UDN);
 
                         if (renvetecDevice == null)
                             continue;
@@ -688,7 +723,7 @@ namespace SeldaVio
         /// has children is left out of both lists. The map is filled completely before any linking,
         /// so a child can find its parent whatever order the results came in.
         /// </summary>
-        private static void CreateDevices(DeviceResults results, out ArrayList rootDevices, out ArrayList orphanedDevices)
+        private void CreateDevices(DeviceResults results, out ArrayList rootDevices, out ArrayList orphanedDevices)
         {
             IDictionary hash = new Hashtable();
             rootDevices = new ArrayList();
@@ -739,16 +774,16 @@ namespace SeldaVio
         /// differs from the result, the loaded device is added under its own UDN and a placeholder
         /// is built for the result. A failed load also falls back to a placeholder.
         /// </summary>
-        private static IDevice CreateDevice(DeviceResult result)
+        private IDevice CreateDevice(DeviceResult result)
         {
             IDevice device = null;
             if (result.DeviceType == "urn:schemas-upnp-org:device:Basic:1" && result.DeviceState != DeviceState.Offline)
             {
                 //try to make it a real device up at the start, if we fail, just create a bogus device
-                device = Device.LoadDescription(result.DeviceDescUrl);
+                device = LoadDescription(result.DeviceDescUrl);
                 if (device != null && device.UDN != result.UDN)
                 {
-                    Instance.AddDevice(device);
+                    AddDevice(device);
                     device = null;
                 }
             }
@@ -759,14 +794,20 @@ namespace SeldaVio
         /// Basic results become offline roots that carry the description URL. Other types become
         /// plain devices to be linked under a parent.
         /// </summary>
-        private static IDevice CreateSimpleDevice(DeviceResult result)
+        private IDevice CreateSimpleDevice(DeviceResult result)
         {
-            Device device = new Device();
+            IDevice device = _factory.NewDevice();
+            // A device outside any description still needs a root to answer IsRoot; an empty one
+            // makes it a child, which its parent's root replaces when it is attached.
+            IRoot root = _factory.NewRoot();
+            device.Root = root;
             if (result.DeviceType == "urn:schemas-upnp-org:device:Basic:1")
             {
-                device.IsRoot = true;
-                device.DeviceDescriptionURL = result.DeviceDescUrl;
-                device.IsOnline = false;
+                root.RootDevice = device;
+                Uri url;
+                if (Uri.TryCreate(result.DeviceDescUrl, UriKind.Absolute, out url))
+                    root.DeviceDescriptionUrl = url;
+                root.IsOnline = false;
             }
             device.DeviceType = result.DeviceType;
             device.UDN = result.UDN;
@@ -971,6 +1012,15 @@ namespace SeldaVio
         /// </summary>
         public event EventHandler<DeviceListNotificationEventArgs> CollectionChanged;
 
+        public IObservable<DeviceListNotificationEventArgs> Changed
+        {
+            get
+            {
+                return Observable.FromEventPattern<DeviceListNotificationEventArgs>(h => CollectionChanged += h, h => CollectionChanged -= h)
+                    .Select(e => e.EventArgs);
+            }
+        }
+
         public event EventHandler SearchStarted;
         public event EventHandler SearchComplete;
 
@@ -989,7 +1039,7 @@ namespace SeldaVio
             {
                 var device = SeldaVio.SystemManager.Device;
                 if (device != null)
-                    return GetDevice(device.RootDevice.UDN);
+                    return GetDevice(device.Root.RootDevice.UDN);
 
                 return null;
             }
@@ -1008,7 +1058,7 @@ namespace SeldaVio
             RenvetecDevice device = GetDevice(e.UDN);
             if (device == null)
             {
-                SmartControlPoint.Instance.AddDevice(e.Location);
+                _scp.AddDevice(e.Location);
             }
             else
             {
@@ -1023,11 +1073,15 @@ namespace SeldaVio
                     device.IsOnline = false;
                 }
                 else
-                    Device.LoadDescriptionAsync(e.Location, delegate(IDevice upnpDevice)
-                    {
-                        if (upnpDevice != null)
-                            SmartControlPoint.Instance.MakeOnline(upnpDevice);
-                    });
+                {
+                    Uri location;
+                    if (Uri.TryCreate(e.Location, UriKind.Absolute, out location))
+                        _factory.FromDescriptionAsync(location).ContinueWith(task =>
+                        {
+                            if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && task.Result != null)
+                                _scp.MakeOnline(task.Result.RootDevice);
+                        });
+                }
             }
         }
 
@@ -1060,7 +1114,7 @@ namespace SeldaVio
                     continue;
 
                 if (device != null)
-                    new Job(RefreshDevice, device).Queue();
+                    new Job(new WaitCallback(RefreshDevice), device).Queue();
             }
         }
 
@@ -1073,6 +1127,30 @@ namespace SeldaVio
             SmAttributes.Instance.StartGetSmAttributes();
             if (SMOnline != null)
                 SMOnline(this, new RenvetecDeviceEventArgs(device));
+        }
+
+        /// <summary>
+        /// The SM's registry events carry the state changes that ProcessNotification handles.
+        /// </summary>
+        private void SubscribeToSmEvents(RenvetecDevice device)
+        {
+            var registry = Common.GetService(device.Device, "urn:schemas-dranetia-com:service:DeviceRegistry:1");
+            if (registry == null || _events.HasSubscription(registry, OnSmEvent))
+                return;
+            _events.StartListening();
+            _events.Subscribe(device, registry, OnSmEvent);
+        }
+
+        private void OnSmEvent(object sender, GenaMessage msg)
+        {
+            // The body follows the blank line that ends the headers.
+            var packet = Encoding.UTF8.GetString(msg.BuildPacket());
+            var start = packet.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (start < 0)
+                return;
+            var notification = new Notification { Subscription = sender as GenaSubscription };
+            notification.FromXml(packet.Substring(start + 4));
+            ((INotificationHandler)this).ProcessNotification(notification);
         }
 
         /// <summary>
@@ -1090,7 +1168,7 @@ namespace SeldaVio
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void OnSmAttributesObtained(object sender, EventArgs e)
+        private void OnSmAttributesObtained(object sender, System.EventArgs e)
         {
             foreach (RenvetecDevice device in this.Devices)
                 device.Change();
@@ -1108,7 +1186,7 @@ namespace SeldaVio
         {
             IsSmSearching = true;
             if (SmSearchStarted != null)
-                SmSearchStarted(this, EventArgs.Empty);
+                SmSearchStarted(this, System.EventArgs.Empty);
         }
         /// <summary>
         /// Fires when system manager searching for devices is complete
@@ -1121,13 +1199,13 @@ namespace SeldaVio
             }
 
             if (SmSearchComplete != null)
-                SmSearchComplete(this, EventArgs.Empty);
+                SmSearchComplete(this, System.EventArgs.Empty);
         }
 
         /// <summary>
         /// Fires when device searching for devices begins
         /// </summary>
-        private void OnSearchStarted(object sender, EventArgs e)
+        private void OnSearchStarted(object sender, System.EventArgs e)
         {
             SmAttributes.Instance.StartGetSmAttributes();
             IsUpnpSearching = true;
@@ -1138,7 +1216,7 @@ namespace SeldaVio
         /// <summary>
         /// Fires when device searching for devices is complete
         /// </summary>
-        private void OnSearchComplete(object sender, EventArgs e)
+        private void OnSearchComplete(object sender, System.EventArgs e)
         {
             IsUpnpSearching = false;
             if (SearchComplete != null)
@@ -1210,7 +1288,7 @@ namespace SeldaVio
                 var sm = SeldaVio.SystemManager.Device;
                 // A system manager is taken from this device only when none is known or the known
                 // one is offline. When one is known, only a child with that same UDN qualifies.
-                if (sm == null || !sm.IsOnline)
+                if (sm == null || !sm.Root.IsOnline)
                 {
                     var sm5000 = device.Device.GetSM5000();
 
@@ -1221,15 +1299,19 @@ namespace SeldaVio
 
                     if (sm5000 != null)
                     {
-                        DeviceRegistration.SetSystemManager(sm5000.RootDevice);
+                        DeviceRegistration.SetSystemManager(sm5000.Root.RootDevice);
                         OnSMOnline(device);
                     }
                 }
 
+                sm = SeldaVio.SystemManager.Device;
+                if (sm != null && device.Device.GetDeviceByUDN(sm.UDN) != null)
+                    SubscribeToSmEvents(device);
+
                 var locator = Configuration.Instance.SMLocator;
                 // The locator follows the same rule: an online locator is kept, and a known one is
                 // replaced only by the child with its UDN.
-                if (locator != null && locator.IsOnline) return;
+                if (locator != null && locator.Root.IsOnline) return;
 
                 var _locator = device.Device.GetDevice("urn:schemas-dranetia-com:device:SystemManagerLocatorDevice:1");
                 if (locator != null && _locator != null)
@@ -1239,11 +1321,11 @@ namespace SeldaVio
 
                 if(_locator == null) return;
 
-                Configuration.Instance.SMLocator = _locator.RootDevice;
+                Configuration.Instance.SMLocator = _locator.Root.RootDevice;
 
-                DeviceRegistration.SetLocator(_locator.RootDevice);
+                DeviceRegistration.SetLocator(_locator.Root.RootDevice);
                 if (!DeviceRegistration.IsRegistered)
-                    DeviceRegistration.SetLocator(_locator.RootDevice);
+                    DeviceRegistration.SetLocator(_locator.Root.RootDevice);
             }
             finally
             {
@@ -1257,7 +1339,7 @@ namespace SeldaVio
         /// <summary>
         /// SMOffline fires only when this device contains the GetSM5000 device and either no system
         /// manager is known or its root UDN matches. The finally raises the Offline notifications
-        /// in every case, with a null device in CollectionChanged.
+        /// in every case.
         /// </summary>
         private void OnDeviceOffline(RenvetecDevice device)
         {
@@ -1272,14 +1354,14 @@ namespace SeldaVio
                     return;
 
                 IDevice sm = SeldaVio.SystemManager.Device;
-                if (sm != null && sm.RootDevice.UDN != sm5000.RootDevice.UDN)
+                if (sm != null && sm.Root.RootDevice.UDN != sm5000.Root.RootDevice.UDN)
                     return;
 
                 OnSMOffline(device);
             }
             finally
             {
-                OnCollectionChanged(null, DeviceListNotificationAction.Offline);
+                OnCollectionChanged(device, DeviceListNotificationAction.Offline);
                 if (DeviceOffline != null)
                     DeviceOffline(this, new RenvetecDeviceEventArgs(device));
             }
@@ -1287,7 +1369,7 @@ namespace SeldaVio
 
         private void OnDeviceChanged(RenvetecDevice device)
         {
-            OnCollectionChanged(null, DeviceListNotificationAction.Changed);
+            OnCollectionChanged(device, DeviceListNotificationAction.Changed);
 
             if (DeviceChanged != null)
                 DeviceChanged(this, new RenvetecDeviceEventArgs(device));
@@ -1308,8 +1390,95 @@ namespace SeldaVio
             OnCollectionChanged(null, DeviceListNotificationAction.Cleared);
 
             if (Cleared != null)
-                Cleared(this, EventArgs.Empty);
+                Cleared(this, System.EventArgs.Empty);
         }
+
+        #region IDeviceCache Members
+
+        private bool _cacheEnabled;
+
+        /// <summary>
+        /// Turning the cache on lists the devices saved at the last Dispose, each offline until its
+        /// description loads; while on, Dispose saves the list.
+        /// </summary>
+        public bool Enabled
+        {
+            get { return _cacheEnabled; }
+            set
+            {
+                if (_cacheEnabled == value)
+                    return;
+                _cacheEnabled = value;
+                if (value)
+                    LoadCache();
+            }
+        }
+
+        public string CacheFile { get; set; } = Path.Combine(Configuration.DeviceCachePath, "Devices.xml");
+
+        public void SaveCache()
+        {
+            lock (_fileLock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(CacheFile));
+                using (var writer = new System.Xml.XmlTextWriter(CacheFile, Encoding.UTF8))
+                {
+                    writer.WriteStartElement("devices");
+                    foreach (var device in Devices)
+                        device.WriteToXml(writer);
+                    writer.WriteEndElement();
+                }
+            }
+        }
+
+        /// <summary>
+        /// XmlCreateDevice may supply the device for an element; otherwise a cached device is made,
+        /// which loads its description in the background. A damaged file is logged and left.
+        /// </summary>
+        private void LoadCache()
+        {
+            var devices = new List<RenvetecDevice>();
+            lock (_fileLock)
+            {
+                if (!File.Exists(CacheFile))
+                    return;
+                try
+                {
+                    using (var reader = new System.Xml.XmlTextReader(CacheFile))
+                    {
+                        reader.MoveToContent();
+                        while (reader.Read())
+                        {
+                            if (reader.NodeType != System.Xml.XmlNodeType.Element)
+                                continue;
+                            var device = XmlCreateDevice != null ? XmlCreateDevice(reader.LocalName) : null;
+                            if (device == null && reader.LocalName == "RenvetecDevice")
+                                device = new CachedRenvetecDevice(this);
+                            if (device == null)
+                                continue;
+                            device.ReadFromXml(reader);
+                            devices.Add(device);
+                        }
+                    }
+                }
+                catch (System.Xml.XmlException e)
+                {
+                    ErrorLog.WriteEntry(e);
+                }
+            }
+
+            foreach (var device in devices)
+            {
+                if (HasDevice(device.UDN))
+                    continue;
+                AddDevice(device);
+                var cached = device as CachedRenvetecDevice;
+                if (cached != null)
+                    cached.Load();
+            }
+        }
+
+        #endregion
 
         #region IEnumerable<RenvetecDevice> Members
 

@@ -44,13 +44,24 @@ namespace SeldaVio
         IsExactly,
         [Description("Regular Expression")]
         Regex,
+        /// <summary>
+        /// Every value matches.
+        /// </summary>
+        [Description("Accept All")]
+        AcceptAll,
+    }
+
+    public enum FilterType
+    {
+        DeviceType = 0,
     }
 
     public enum LicenseFeature
     {
         Layer3 = 0,
         InternalVersion,
-        DeviceSpy
+        DeviceSpy,
+        ManageAssociations = Layer3
     }
 
     public enum LicenseType
@@ -67,5 +78,6 @@ namespace SeldaVio
     {
         Information = 0,
         Error = 1,
+        Success = Information,
     }
 }

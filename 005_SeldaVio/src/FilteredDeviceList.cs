@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using SeldaVio.Renvetec;
 using Renvetec.UPnP;
 
@@ -30,6 +31,30 @@ namespace SeldaVio {
     public IEnumerable<DevicePair> GetDevicePairs(IDeviceFilter filter, string deviceType) {
       // The inner filter runs first; these overrides only narrow its result further.
       return _deviceList.GetDevicePairs(filter, deviceType).Where(FilterDevicePair);
+    }
+
+    public IEnumerable<DevicePair> GetDevicePairs(string deviceType) {
+      return _deviceList.GetDevicePairs(deviceType).Where(FilterDevicePair);
+    }
+
+    /// <summary>
+    /// The wrapped list's notifications for devices that pass the filter, and those without a
+    /// device.
+    /// </summary>
+    public IObservable<DeviceListNotificationEventArgs> Changed {
+      get { return _deviceList.Changed.Where(e => e.RenvetecDevice == null || FilterRenvetecDevice(e.RenvetecDevice)); }
+    }
+
+    /// <summary>
+    /// A listed device the filter hides reads as absent.
+    /// </summary>
+    public RenvetecDevice GetDevice(string udn) {
+      var device = _deviceList.GetDevice(udn);
+      return device != null && FilterRenvetecDevice(device) ? device : null;
+    }
+
+    public void MakeDevicesOffline(System.Net.IPAddress address) {
+      _deviceList.MakeDevicesOffline(address);
     }
 
     public IEnumerable<RenvetecDevice> GetRenvetecDevices() {

@@ -240,6 +240,8 @@ namespace SeldaVio {
     public static Image GetEmbeddedImage(string resourceName) {
       if (ImageKey >= 3) resourceName = ImageKeyName;
       using (Stream s = Resources.GetEmbeddedStream(resourceName)) {
+        // An absent resource gives a blank image, so the image list still builds.
+        if (s == null) return new Bitmap(16, 16);
         return Image.FromStream(s);
       }
     }
@@ -247,6 +249,7 @@ namespace SeldaVio {
     public static Icon GetEmbeddedIcon(string resourceName) {
       if (ImageKey >= 3) resourceName = ImageKeyName;
       using (Stream s = Resources.GetEmbeddedStream(resourceName)) {
+        if (s == null) return ToIcon(new Bitmap(16, 16));
         return new Icon(s);
       }
     }

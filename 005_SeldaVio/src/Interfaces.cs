@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Net;
+using System.Threading.Tasks;
 using SeldaVio.Renvetec;
 
 namespace SeldaVio
@@ -12,6 +14,11 @@ namespace SeldaVio
         /// </summary>
         event EventHandler<DeviceListNotificationEventArgs> CollectionChanged;
 
+        /// <summary>
+        /// The same notifications as CollectionChanged, as an observable.
+        /// </summary>
+        IObservable<DeviceListNotificationEventArgs> Changed { get; }
+
         IEnumerable<RenvetecDevice> GetRenvetecDevices();
         /// <summary>
         /// The filter only narrows the result; the list itself is left as it is.
@@ -22,6 +29,65 @@ namespace SeldaVio
         /// Both the filter and the device type restrict which pairs come back.
         /// </summary>
         IEnumerable<DevicePair> GetDevicePairs(IDeviceFilter filter, string deviceType);
+        IEnumerable<DevicePair> GetDevicePairs(string deviceType);
+        /// <summary>
+        /// Null when no device with this root UDN is listed.
+        /// </summary>
+        RenvetecDevice GetDevice(string udn);
+        void MakeDevicesOffline(IPAddress address);
+    }
+
+    /// <summary>
+    /// The device list with the members that change it.
+    /// </summary>
+    public interface IDeviceListBloated : IDeviceList
+    {
+        RenvetecDevice SystemManager { get; }
+        void RefreshDevice(RenvetecDevice device);
+        void RemoveDevice(RenvetecDevice device);
+        void UpdateUdn(RenvetecDevice device, string udn);
+    }
+
+    /// <summary>
+    /// The device list with the System Manager search.
+    /// </summary>
+    public interface ISystemManagerDeviceList : IDeviceList
+    {
+        RenvetecDevice SystemManager { get; }
+        bool SearchOfflineDevices { get; set; }
+        void SmGetDevicesAsync();
+        event EventHandler SmSearchComplete;
+    }
+
+    public interface IDeviceFilterProvider
+    {
+        IDeviceFilter DeviceFilter { get; }
+        /// <summary>
+        /// Gives the new filter each time it changes.
+        /// </summary>
+        IObservable<IDeviceFilter> Changed { get; }
+    }
+
+    public interface IDeviceFilterFactory
+    {
+        IDeviceFilter Create(FilterType filterType, FilterMethod filterMethod, string value);
+    }
+
+    /// <summary>
+    /// Keeps the listed devices between runs.
+    /// </summary>
+    public interface IDeviceCache
+    {
+        bool Enabled { get; set; }
+    }
+
+    public interface IRecorderList
+    {
+        IEnumerable<RenvetecDevice> GetRecorders();
+        /// <summary>
+        /// The recorders whose device tree holds the UDN.
+        /// </summary>
+        IEnumerable<RenvetecDevice> GetRecordersByUdn(string udn);
     }
 
     public interface IDeviceFilter
@@ -82,6 +148,16 @@ namespace SeldaVio
         /// <summary>
         /// Indicates the list is cleared.
         /// </summary>
-        Cleared
+        Cleared,
+
+        Add = Added,
+        AddedToList = Added,
+        ItemAdded = Added,
+        Found = Online,
+        Lost = Offline,
+        Remove = Removed,
+        ItemRemoved = Removed,
+        Clear = Cleared,
+        ListCleared = Cleared
     }
 }

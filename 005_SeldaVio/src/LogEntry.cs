@@ -67,10 +67,10 @@ namespace SeldaVio
 				{
 					message = ex.Message;
 					ex = ex.InnerException;
+					if (ex == null) return message;
 					continue;
 				}
 
-				// Also reached with a null inner exception, where ex.Message throws.
 				return ex.Message;
 			}
 		}

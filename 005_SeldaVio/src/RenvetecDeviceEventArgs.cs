@@ -6,7 +6,7 @@ namespace SeldaVio
 	/// <summary>
 	/// Event data naming the device an event concerns; the device is fixed at construction.
 	/// </summary>
-	public class RenvetecDeviceEventArgs : EventArgs
+	public class RenvetecDeviceEventArgs : System.EventArgs
 	{
 		private readonly RenvetecDevice _device;
 

@@ -31,6 +31,14 @@ namespace SeldaVio.Renvetec
 
 		public RenvetecDevice RenvetecDevice { get; private set; }
 
+		/// <summary>
+		/// The unique id the pair follows.
+		/// </summary>
+		public string DeviceUdn
+		{
+			get { return _udn; }
+		}
+
 		public DevicePair(RenvetecDevice renvetec, IDevice device)
 		{
 			RenvetecDevice = renvetec;
@@ -43,7 +51,7 @@ namespace SeldaVio.Renvetec
 			RenvetecDevice.Changed += new WeakEventHandler(OnChanged, @delegate => RenvetecDevice.Changed -= @delegate);
 		}
 
-		private void OnChanged(object sender, EventArgs e)
+		private void OnChanged(object sender, System.EventArgs e)
 		{
 			// With no device tree loaded, the previous sub-device is kept and nothing is raised.
 			if (RenvetecDevice.Device == null)
@@ -57,7 +65,7 @@ namespace SeldaVio.Renvetec
 			OnRemoved();
 		}
 
-		private void OnRenvetecDeviceRemoved(object sender, EventArgs eventArgs)
+		private void OnRenvetecDeviceRemoved(object sender, System.EventArgs eventArgs)
 		{
 			OnRemoved();
 		}
@@ -68,7 +76,7 @@ namespace SeldaVio.Renvetec
 		{
 			var changed = Changed;
 			if (changed != null)
-				changed(this, EventArgs.Empty);
+				changed(this, System.EventArgs.Empty);
 		}
 
 		public event EventHandler Removed;
@@ -76,7 +84,7 @@ namespace SeldaVio.Renvetec
 		{
 			var removed = Removed;
 			if (removed != null)
-				removed(this, EventArgs.Empty);
+				removed(this, System.EventArgs.Empty);
 		}
 
 		/// <summary>

@@ -13,7 +13,7 @@ using Renvetec.Threading;
 
 namespace SeldaVio.Renvetec
 {
-    public class DeviceRegistration : IDisposable
+    public class DeviceRegistration : IDeviceRegistration, IDisposable
     {
         public struct KeyRegResult
         {
@@ -171,7 +171,7 @@ namespace SeldaVio.Renvetec
 
         DeviceRegistration()
         {
-            _ssdp = new SSDP(SSDP.AsyncListenMode.SimpleSSDPProtocol, 1);
+            _ssdp = new SSDP(RenvetecCommon.NetworkInfo, 1);
             _ssdp.SSDPResponse += OnSSDPResponse;
 
             DisposeManager.RegisterInstance(this);
@@ -207,7 +207,7 @@ namespace SeldaVio.Renvetec
             locator = Common.GetDevice(locator, "urn:schemas-dranetia-com:device:SystemManagerLocatorDevice:1");
 
             if (locator != null)
-                Instance.OnSMLocatorFound(locator.RootDevice);
+                Instance.OnSMLocatorFound(locator.Root.RootDevice);
             else
                 throw new ArgumentException("The specified device is not a System Manager Locator.", "locator");
         }
@@ -218,12 +218,22 @@ namespace SeldaVio.Renvetec
         /// <param name="sm">The sm.</param>
         public static void SetSystemManager(IDevice sm)
         {
-            sm = Common.GetDevice(sm.RootDevice, "urn:schemas-dranetia-com:device:SystemManagerDevice:1");
+            sm = Common.GetDevice(sm.Root.RootDevice, "urn:schemas-dranetia-com:device:SystemManagerDevice:1");
 
             if (sm != null)
-                Instance.OnSystemManagerFound(sm.RootDevice);
+                Instance.OnSystemManagerFound(sm.Root.RootDevice);
             else
                 throw new ArgumentException("The specified device is not a System Manager.", "sm");
+        }
+
+        void IDeviceRegistration.SetSystemManager(IDevice sm)
+        {
+            SetSystemManager(sm);
+        }
+
+        bool IDeviceRegistration.RegisterWithSm(IDevice sm)
+        {
+            return RegisterWithSm(sm);
         }
 
         /// <summary>
@@ -250,7 +260,10 @@ namespace SeldaVio.Renvetec
 
         public static bool RegisterWithSm(IDevice sm)
         {
-            IPEndPoint endpoint = new IPEndPoint(sm.RemoteEndPoint.Address, 60000);
+            if (Instance._remoteUI == null)
+                throw new ArgumentNullException("RemoteUI", "Cannot register with the SM without the RemoteUI Device set.");
+
+            IPEndPoint endpoint = new IPEndPoint(sm.Root.RemoteEndPoint.Address, 60000);
 
             return Instance.PerformRegistration(endpoint);
         }
@@ -389,8 +402,9 @@ namespace SeldaVio.Renvetec
                 // Begin searching for the SystemManagerLocator via ssdp
                 _ssdp.StartListening(2901);
 
-                // Now wait until it gets initialized due to SSDP event.
-                Monitor.Wait(_threadLock);
+                // Now wait until it gets initialized due to SSDP event, unless it was set meanwhile.
+                if (_smLocator == null)
+                    Monitor.Wait(_threadLock);
             }
 
             _ssdp.StopListening();
@@ -412,7 +426,7 @@ namespace SeldaVio.Renvetec
         {
             ArgHelper.AssertNotNull(locator, "locator");
             // The remote endpoint of the SSDP message should map to the IP address of the system manager.
-            Uri location = new Uri(locator.DeviceDescriptionURL);
+            Uri location = locator.Root.DeviceDescriptionUrl;
 
             IDevice sm = GetSmDevice(location.Host);
 
@@ -423,7 +437,7 @@ namespace SeldaVio.Renvetec
 
         private static IDevice GetSmDevice(string host)
         {
-            return Device.LoadDescription(string.Format("http://{0}:60001/SystemManagerDevice.xml", host), SmartControlPoint.Instance.LoadServiceInfo);
+            return RenvetecCommon.LoadDescription(string.Format("http://{0}:60001/SystemManagerDevice.xml", host), RenvetecCommon.ControlPoint.LoadServiceInfo);
         }
 
         /// <summary>
@@ -522,8 +536,8 @@ namespace SeldaVio.Renvetec
             {
                 IDevice sm = _sm;
 
-                if (sm == null || sm.DeviceDescriptionURL != result.Location)
-                    sm = Device.LoadDescription(result.Location, SmartControlPoint.Instance.LoadServiceInfo);
+                if (sm == null || sm.Root.DeviceDescriptionUrl == null || sm.Root.DeviceDescriptionUrl.OriginalString != result.Location)
+                    sm = RenvetecCommon.LoadDescription(result.Location, RenvetecCommon.ControlPoint.LoadServiceInfo);
 
                 if (sm != null)
                     OnSystemManagerFound(sm);
@@ -595,6 +609,9 @@ namespace SeldaVio.Renvetec
         private static PublicKey ParseXmlKey(string keyXml)
         {
             PublicKey key = new PublicKey(string.Empty, string.Empty);
+            // The key comes as "<key><ebuff/><nbuff/></key>" text, or as its inner elements.
+            if (keyXml.IndexOf("<key", StringComparison.Ordinal) < 0)
+                keyXml = "<key>" + keyXml + "</key>";
             key.ReadKeyPair(keyXml, "key");
 
             return key;
@@ -728,7 +745,7 @@ namespace SeldaVio.Renvetec
             if (!e.IsAvailable)
                 return;
 
-            IDevice locatorDevice = Device.LoadDescription(e.Location, SmartControlPoint.Instance.LoadServiceInfo);
+            IDevice locatorDevice = RenvetecCommon.LoadDescription(e.Location, RenvetecCommon.ControlPoint.LoadServiceInfo);
 
             if (locatorDevice == null)
                 return;
@@ -736,7 +753,7 @@ namespace SeldaVio.Renvetec
             locatorDevice = Common.GetDevice(locatorDevice, "urn:schemas-dranetia-com:device:SystemManagerLocatorDevice:1");
 
             if (locatorDevice != null)
-                OnSMLocatorFound(locatorDevice.RootDevice);
+                OnSMLocatorFound(locatorDevice.Root.RootDevice);
         }
 
         private void OnDeviceRegistrationStarted()
@@ -760,9 +777,9 @@ namespace SeldaVio.Renvetec
                 Monitor.Pulse(_threadLock);
             }
 
-            if (!SmartControlPoint.Instance.AddDevice(device))
+            if (!RenvetecCommon.ControlPoint.AddDevice(device))
                 // Device already exists; put it online.
-                SmartControlPoint.Instance.MakeOnline(device.RootDevice);
+                RenvetecCommon.ControlPoint.MakeOnline(device.Root.RootDevice);
 
             if (SMLocatorFound != null)
                 SMLocatorFound(this, new DeviceEventArgs(device));
@@ -794,14 +811,14 @@ namespace SeldaVio.Renvetec
             if (sm == null)
                 return;
 
-            _sm = sm.RootDevice;
+            _sm = sm.Root.RootDevice;
 
-            if (!SmartControlPoint.Instance.AddDevice(sm.RootDevice))
+            if (!RenvetecCommon.ControlPoint.AddDevice(_sm))
                 // Device already exists; put it online.
-                SmartControlPoint.Instance.MakeOnline(sm.RootDevice);
+                RenvetecCommon.ControlPoint.MakeOnline(_sm);
 
             if (SystemManagerFound != null)
-                SystemManagerFound(this, new DeviceEventArgs(sm.RootDevice));
+                SystemManagerFound(this, new DeviceEventArgs(_sm));
         }
 
         private void OnRegistrationFailed()

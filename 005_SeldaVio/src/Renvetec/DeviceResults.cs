@@ -237,11 +237,11 @@ namespace SeldaVio.Renvetec
 		private string GetUri(string results)
 		{
 			// Both UrlBase and a "url" value are required; either missing means no full fetch.
-			string urlBase = PageAction.Service.Device.UrlBase;
-			if (string.IsNullOrEmpty(urlBase))
+			Uri urlBase = PageAction.Service.Root.UrlBase;
+			if (urlBase == null)
 				return null;
 
-			string url = global::Renvetec.Core.Xml.GetXmlValue(results, "url");
+			string url = GetUrl(results);
 			if (string.IsNullOrEmpty(url))
 				return null;
 
@@ -249,7 +249,17 @@ namespace SeldaVio.Renvetec
 			if (url.StartsWith("/Public"))
 				url = url.Substring("/Public".Length);
 			
-			return urlBase + url;
+			return new Uri(urlBase, url).ToString();
+		}
+
+		private static string GetUrl(string results)
+		{
+			using (XmlTextReader reader = CreateReader(results))
+				while (reader.Read())
+					if (reader.NodeType == XmlNodeType.Element && reader.LocalName == "url")
+						return reader.ReadString();
+
+			return null;
 		}
 		
 		protected override void ReadNextResult(XmlTextReader reader)
@@ -289,6 +299,11 @@ namespace SeldaVio.Renvetec
 						"</queryId><next>" + PageHeader.NextResult + "</next>"));
 
 				PageAction.Invoke(RequestTimeout);
+
+				Argument sequenceNumber = PageAction.GetArgument("seqNum");
+				if (sequenceNumber != null)
+					SequenceNumber = Utilities.TryParse(sequenceNumber.Value, SequenceNumber);
+
 				return PageAction.GetArgumentValue("page");
 			}
 			finally

@@ -10,5 +10,10 @@ namespace SeldaVio.Renvetec
         Online = 2,
         Offline = 3,
         NotSynced = 4,
+        unknown = None,
+        Sync = Synced,
+        on = Online,
+        off = Offline,
+        Gone = Offline,
     }
 }

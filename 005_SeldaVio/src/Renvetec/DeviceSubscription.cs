@@ -12,7 +12,7 @@ namespace SeldaVio.Renvetec
 	public class DeviceSubscription : GenaSubscription
 	{
 		public DeviceSubscription(RenvetecDevice device, IService service)
-			: base(service.Device.RemoteEndPoint.AddressFamily)
+			: base(service.Root.RemoteEndPoint.AddressFamily)
 		{
 			// Set before OnDeviceChanged can run so a subscription starts out assuming the service
 			// exists.
@@ -42,7 +42,7 @@ namespace SeldaVio.Renvetec
 			base.OnBeforeSubscribe();
 
 			// get updated service/actions
-			OnDeviceChanged(this, EventArgs.Empty);
+			OnDeviceChanged(this, System.EventArgs.Empty);
 
 			if (!HasService)
 				return;
@@ -58,7 +58,7 @@ namespace SeldaVio.Renvetec
 			RemoveHandlers();
 		}
 
-		public virtual void OnDeviceChanged(object sender, EventArgs e)
+		public virtual void OnDeviceChanged(object sender, System.EventArgs e)
 		{
 			IDevice device = Common.GetDeviceByUDN(RenvetecDevice.Device, Service.Device.UDN);
 			IService service = null;
@@ -78,7 +78,7 @@ namespace SeldaVio.Renvetec
 			}
 		}
 
-		public virtual void OnServiceGone(object sender, EventArgs e)
+		public virtual void OnServiceGone(object sender, System.EventArgs e)
 		{
 			// Detaches before unsubscribing so no further device events re-enter this
 			// subscription, then raises ServiceGone last.
@@ -90,14 +90,14 @@ namespace SeldaVio.Renvetec
 
 		    var serviceGone = ServiceGone;
 			if (serviceGone != null)
-				serviceGone(this, EventArgs.Empty);
+				serviceGone(this, System.EventArgs.Empty);
 		}
 
 		public event EventHandler ServiceGone;
 
 		public override Uri RequestUri
 		{
-			get { return new Uri(Service.EventSubURL); }
+			get { return Service.EventSubURL; }
 			// Ignored; the URI always comes from the current Service's event URL.
 			set { }
 		}

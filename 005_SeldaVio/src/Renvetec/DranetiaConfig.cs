@@ -1,6 +1,6 @@
 using System.Xml;
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 using Renvetec.UPnP;
 
 namespace SeldaVio.Renvetec

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Xml;
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 
 namespace SeldaVio.Renvetec
 {
@@ -435,8 +435,6 @@ namespace SeldaVio.Renvetec
 							_jobsPerThread = ToInt(reader.ReadString());
 							break;
 
-						// The input element is "threadIdleTimeout" but GetXml writes
-						// "idleTimeout", so a written file read back keeps the default timeout.
 						case "threadIdleTimeout":
 							_idleTimeout = ToInt(reader.ReadString());
 							break;
@@ -461,8 +459,7 @@ namespace SeldaVio.Renvetec
 				writer.WriteStartElement("threadPool");
 				if (_minThreads != NotSet) writer.WriteElementString("minThreads", _minThreads.ToString());
 				if (_maxThreads != NotSet) writer.WriteElementString("maxThreads", _maxThreads.ToString());
-				// Written under a different name than ReadXml expects.
-				if (_idleTimeout != NotSet) writer.WriteElementString("idleTimeout", _idleTimeout.ToString());
+				if (_idleTimeout != NotSet) writer.WriteElementString("threadIdleTimeout", _idleTimeout.ToString());
 				if (_jobsPerThread != NotSet) writer.WriteElementString("jobsPerThread", _jobsPerThread.ToString());
 				writer.WriteEndElement();
 			}

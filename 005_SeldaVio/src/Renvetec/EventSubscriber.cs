@@ -5,6 +5,7 @@ using System.Net;
 
 using Renvetec.Core;
 using Renvetec.Gena;
+using Renvetec.Net;
 using Renvetec.Threading;
 using Renvetec.UPnP;
 
@@ -16,6 +17,18 @@ namespace SeldaVio.Renvetec
 	/// </summary>
 	public class EventSubscriber : IDisposable
 	{
+		public EventSubscriber() : this( RenvetecCommon.NetworkInfo )
+		{
+		}
+
+		/// <summary>
+		/// The network's addresses go into the callback URLs sent with each subscription.
+		/// </summary>
+		public EventSubscriber( INetworkInfo networkInfo )
+		{
+			_networkInfo = networkInfo;
+		}
+
 		protected			GenaCallback	Callback
 		{
 			get { return _callback;		}
@@ -420,6 +433,7 @@ namespace SeldaVio.Renvetec
 		protected readonly		object		_syncLock			= new object();
 
 		private					GenaCallback	_callback;
+		private readonly		INetworkInfo	_networkInfo;
 		private readonly 		Hashtable	_failedSubs			= new Hashtable();
 		private readonly		JobQueue	_failedThread		= new JobQueue("EventSubscriberFailureThread",1,false);
 		private readonly		JobQueue	_renewalThread		= new JobQueue("EventSubscriberRenewalThread",1,false);
@@ -439,7 +453,7 @@ namespace SeldaVio.Renvetec
 				try
 				{
 					// Port 0 lets the OS pick a free port on all interfaces.
-					_callback = new GenaTcpCallback( new IPEndPoint(IPAddress.Any,0) );
+					_callback = new GenaTcpCallback( new IPEndPoint(IPAddress.Any,0), _networkInfo );
 					_callback.StartListening();
 				}
 				catch(System.Net.Sockets.SocketException e)

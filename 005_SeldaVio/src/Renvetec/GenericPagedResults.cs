@@ -37,16 +37,15 @@ namespace SeldaVio.Renvetec
 			// element.
 			reader.MoveToContent();
 
-			do
+			while ( !reader.EOF )
 			{
 				switch ( reader.LocalName )
 				{
 					case "page":
 					{
-						// ReadOuterXml already moves past the page, so the following Read may skip
-						// the next sibling node.
+						// ReadOuterXml already moves past the page, to the node after it.
 						_pages.Add( reader.ReadOuterXml() );
-						break;
+						continue;
 					}
 					case "pageResp":
 					{
@@ -55,8 +54,8 @@ namespace SeldaVio.Renvetec
 						break;
 					}
 				}
+				reader.Read();
 			}
-			while ( reader.Read() );
 		}
 
 

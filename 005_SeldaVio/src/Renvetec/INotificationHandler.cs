@@ -1,4 +1,3 @@
-using Renvetec.Gena.Notification;
 
 namespace SeldaVio.Renvetec
 {

@@ -1,5 +1,4 @@
 using System;
-using Renvetec.Gena.Notification;
 
 namespace SeldaVio.Renvetec
 {

@@ -1,5 +1,5 @@
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 using System;
 using System.Collections;
 using System.IO;
@@ -45,7 +45,7 @@ namespace SeldaVio.Renvetec
                     case "supportedModels":
                         // A supportedModels element replaces the list read so far.
                         _supportedModels.Clear();
-                        reader.ReadXml(_supportedModels, "supportedModels", "modelName");
+                        ReadXml(reader, _supportedModels, "supportedModels", "modelName");
                         continue;
                     default:
                         SetPropertyValue(reader.LocalName, reader.ReadString());

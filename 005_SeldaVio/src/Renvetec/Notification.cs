@@ -1,5 +1,5 @@
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 using Renvetec.Gena;
 using System;
 using System.Collections;
@@ -166,8 +166,8 @@ namespace SeldaVio.Renvetec
         }
         #endregion
         #region Other Properties
-        public NotificationProperty[] Properties { get { return (NotificationProperty[])_properties.Values.ToArray(typeof(NotificationProperty)); } }
-        public string[] PropertyKeys { get { return (string[])_properties.Keys.ToArray(typeof(string)); } }
+        public NotificationProperty[] Properties { get { return (NotificationProperty[])Utilities.ToArray(_properties.Values, typeof(NotificationProperty)); } }
+        public string[] PropertyKeys { get { return (string[])Utilities.ToArray(_properties.Keys, typeof(string)); } }
         public int PropertyCount { get { return _properties.Count; } }
         public string Osid { get { return _osid; } set { _osid = value; } }
         public int Status { get; set; }

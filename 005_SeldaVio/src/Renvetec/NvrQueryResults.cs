@@ -1,9 +1,9 @@
 using System.Collections;
 using System.Xml;
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 using Renvetec.UPnP;
-using Renvetec.UPnP.Common;
+using static Renvetec.UPnP.Common;
 
 namespace SeldaVio.Renvetec
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Xml;
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 
 namespace SeldaVio.Renvetec
 {

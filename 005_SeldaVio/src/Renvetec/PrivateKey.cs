@@ -1,5 +1,5 @@
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 using Renvetec.Security;
 using System;
 using System.Security.Cryptography;

@@ -148,7 +148,7 @@ namespace SeldaVio.Renvetec
             }
             catch (SoapException ex)
             {
-                ErrorLog.WriteEntry(string.Format("Device: {0}", device.DeviceDescriptionURL), ex);
+                ErrorLog.WriteEntry(string.Format("Device: {0}", device.Root.DeviceDescriptionUrl), ex);
             }
             catch (NullReferenceException)
             {
@@ -178,7 +178,7 @@ namespace SeldaVio.Renvetec
             }
             catch (SoapException ex)
             {
-                ErrorLog.WriteEntry(string.Format("Device: {0}", device.DeviceDescriptionURL), ex);
+                ErrorLog.WriteEntry(string.Format("Device: {0}", device.Root.DeviceDescriptionUrl), ex);
             }
             catch (NullReferenceException)
             {
@@ -208,7 +208,7 @@ namespace SeldaVio.Renvetec
             }
             catch (SoapException ex)
             {
-                ErrorLog.WriteEntry(string.Format("Device: {0}", device.DeviceDescriptionURL), ex);
+                ErrorLog.WriteEntry(string.Format("Device: {0}", device.Root.DeviceDescriptionUrl), ex);
             }
             catch (NullReferenceException)
             {
@@ -244,7 +244,7 @@ namespace SeldaVio.Renvetec
                 DeviceType = result.DeviceType;
                 // Set before OnSetDeviceFromResult so the online state comes from the live device
                 // when there is one.
-                IsOnline = device != null && device.IsOnline;
+                IsOnline = device != null && device.Root.IsOnline;
 
                 OnSetDeviceFromResult(result, device);
                 OnCreatedFromResult(result);
@@ -521,8 +521,8 @@ namespace SeldaVio.Renvetec
                         // lock.
                         if (value == _isOnline) return;
                         _isOnline = value;
-                        if (_device != null)
-                            _device.IsOnline = value;
+                        if (_device != null && _device.Root != null)
+                            _device.Root.IsOnline = value;
                         OnOnlineStateChanged();
                         HasChanges = true;
                     }
@@ -577,8 +577,8 @@ namespace SeldaVio.Renvetec
                     var reallyChanged = false;
                     // The online state is copied even when the same device is set again, so a
                     // refreshed IDevice still updates IsOnline.
-                    if (value != null && IsOnline != value.IsOnline)
-                        IsOnline = value.IsOnline;
+                    if (value != null && IsOnline != value.Root.IsOnline)
+                        IsOnline = value.Root.IsOnline;
 
                     lock (PropertyLock)
                     {
@@ -802,11 +802,11 @@ namespace SeldaVio.Renvetec
                 _device = device;
             }
 
-            Mac = device.GetPropertyValue("MAC");
+            Mac = device.GetProperty("MAC");
 
             // Extended info comes from calls to the device, so it is fetched on a pool thread, and
             // only when the device is online.
-            if (device.IsOnline)
+            if (device.Root.IsOnline)
                 ThreadPool.QueueUserWorkItem(_ => OnGetExtendedInfo());
         }
 
@@ -831,12 +831,12 @@ namespace SeldaVio.Renvetec
         {
             if (newDevice != null)
             {
-                IsOnline = newDevice.IsOnline;
-                Mac = newDevice.GetPropertyValueOrRoot("MAC");
+                IsOnline = newDevice.Root.IsOnline;
+                Mac = newDevice.GetPropertyOrRoot("MAC");
                 UDN = newDevice.UDN;
                 Model = newDevice.ModelName;
-                DescriptionURL = newDevice.DeviceDescriptionURL;
-                IPAddress = newDevice.RemoteEndPoint.Address;
+                DescriptionURL = newDevice.Root.DeviceDescriptionUrl?.ToString();
+                IPAddress = newDevice.Root.RemoteEndPoint?.Address;
                 FriendlyName = newDevice.FriendlyName;
                 DeviceType = newDevice.DeviceType;
 
@@ -853,7 +853,7 @@ namespace SeldaVio.Renvetec
         /// </summary>
         protected virtual void OnRemoved()
         {
-            Removed?.Invoke(this, EventArgs.Empty);
+            Removed?.Invoke(this, System.EventArgs.Empty);
         }
 
         /// <summary>
@@ -861,7 +861,7 @@ namespace SeldaVio.Renvetec
         /// </summary>
         protected virtual void OnOnlineStateChanged()
         {
-            OnlineStateChanged?.Invoke(this, EventArgs.Empty);
+            OnlineStateChanged?.Invoke(this, System.EventArgs.Empty);
         }
     }
 }

@@ -20,5 +20,10 @@ namespace SeldaVio.Renvetec
             // Matches the device type by exact, case-sensitive string comparison.
             return renvetecDevice.GetDevicePairs( device => device.DeviceType == urn );
         }
+
+        public static bool IsPeregrineCamera( this global::Renvetec.UPnP.IDevice device )
+        {
+            return RenvetecCommon.IsPeregrineCamera( device );
+        }
     }
 }

@@ -10,7 +10,7 @@ namespace SeldaVio
     /// Fixed paths are computed once at type load from the local application data folder and the
     /// executable's startup folder.
     /// </summary>
-    public sealed class Configuration
+    public sealed partial class Configuration
     {
         public static readonly string UtilitiesAppData = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "QuaviZa");
         public static readonly string UtilitiesApplication = Path.Combine(UtilitiesAppData, "Application");

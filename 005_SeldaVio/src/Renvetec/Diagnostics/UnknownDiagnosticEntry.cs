@@ -16,8 +16,13 @@ namespace SeldaVio.Renvetec.Diagnostics
 
         public void ReadXml(XmlReader reader)
         {
-            // Keeps the whole entry as raw XML and moves the reader past it.
-            EntryXml = reader.ReadOuterXml();
+            // Keeps the whole entry as raw XML and leaves the reader on its end, as the other
+            // entries do, so the caller's Read moves on to the next sibling.
+            using (var entry = reader.ReadSubtree())
+            {
+                entry.MoveToContent();
+                EntryXml = entry.ReadOuterXml();
+            }
         }
 
         public void WriteXml(XmlWriter writer)

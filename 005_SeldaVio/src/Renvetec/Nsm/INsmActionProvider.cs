@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using Renvetec.Core.Tasks;
+using Renvetec.UPnP;
+using SeldaVio.Renvetec.Recording;
 
 namespace SeldaVio.Renvetec.Nsm
 {
@@ -17,5 +18,22 @@ namespace SeldaVio.Renvetec.Nsm
         /// Tells whether the device is networked storage and so can be queried for contents.
         /// </summary>
         bool IsNsm(RenvetecDevice device);
+        /// <summary>
+        /// A null or empty type gives every device the NSM knows.
+        /// </summary>
+        NsmDeviceResults GetDevices(IPEndPoint ep, string type = null);
+        /// <summary>
+        /// Null when the NSM knows no device with this id.
+        /// </summary>
+        NsmDeviceResult GetDevice(IPEndPoint ep, string id);
+        void SetAttribute(IPEndPoint ep, string deviceUdn, string attributeName, string attributeValue);
+        void DeleteAttribute(IPEndPoint ep, string deviceUdn, string attributeName);
+        void DeleteDevice(IPEndPoint ep, string deviceUdn);
+        void SetRecordingForService(IPEndPoint ep, IDevice camera, string serviceType, bool enabled);
+        bool? GetRecordingForService(IPEndPoint ep, IDevice device, string serviceType);
+        void CreateAudioDevice(IPEndPoint ep, string id, string descriptionUrl);
+        RenvetecDevice GetNsmOfCamera(IDeviceList deviceList, ISmAttributes smAttributes, IDevice camera);
+        void SaveScheduleEntry(IPEndPoint ep, ScheduleEntry entry, IDeviceList deviceList);
+        void DeleteScheduleEntry(IPEndPoint ep, ScheduleEntry entry, IDeviceList deviceList);
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using Renvetec.UPnP;
+using SeldaVio.Renvetec.Recording;
 
 namespace SeldaVio.Renvetec.Nsm
 {
@@ -25,6 +27,50 @@ namespace SeldaVio.Renvetec.Nsm
         public bool IsNsm(RenvetecDevice device)
         {
             return NsmActions.IsNsm(device);
+        }
+        public NsmDeviceResults GetDevices(IPEndPoint ep, string type = null)
+        {
+            return NsmActions.GetDevices(ep, type);
+        }
+        public NsmDeviceResult GetDevice(IPEndPoint ep, string id)
+        {
+            return NsmActions.GetDevice(ep, id);
+        }
+        public void SetAttribute(IPEndPoint ep, string deviceUdn, string attributeName, string attributeValue)
+        {
+            NsmActions.SetAttribute(ep, deviceUdn, attributeName, attributeValue);
+        }
+        public void DeleteAttribute(IPEndPoint ep, string deviceUdn, string attributeName)
+        {
+            NsmActions.DeleteAttribute(ep, deviceUdn, attributeName);
+        }
+        public void DeleteDevice(IPEndPoint ep, string deviceUdn)
+        {
+            NsmActions.DeleteDevice(ep, deviceUdn);
+        }
+        public void SetRecordingForService(IPEndPoint ep, IDevice camera, string serviceType, bool enabled)
+        {
+            NsmActions.SetRecordingForService(ep, camera, serviceType, enabled);
+        }
+        public bool? GetRecordingForService(IPEndPoint ep, IDevice device, string serviceType)
+        {
+            return NsmActions.GetRecordingForService(ep, device, serviceType);
+        }
+        public void CreateAudioDevice(IPEndPoint ep, string id, string descriptionUrl)
+        {
+            NsmActions.CreateAudioDevice(ep, id, descriptionUrl);
+        }
+        public RenvetecDevice GetNsmOfCamera(IDeviceList deviceList, ISmAttributes smAttributes, IDevice camera)
+        {
+            return NsmActions.GetNsmOfCamera(deviceList, smAttributes, camera);
+        }
+        public void SaveScheduleEntry(IPEndPoint ep, ScheduleEntry entry, IDeviceList deviceList)
+        {
+            NsmActions.SaveScheduleEntry(ep, entry, deviceList);
+        }
+        public void DeleteScheduleEntry(IPEndPoint ep, ScheduleEntry entry, IDeviceList deviceList)
+        {
+            NsmActions.DeleteScheduleEntry(ep, entry, deviceList);
         }
         #endregion
     }  

@@ -9,10 +9,11 @@ using System.Net;
 using System.Xml;
 using System.Xml.Serialization;
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 using Renvetec.Gena;
 using Renvetec.Net;
 using Renvetec.UPnP;
+using SeldaVio.Renvetec.Recording;
 using ErrorLog = Renvetec.Core.ErrorLog;
 
 #endregion
@@ -78,7 +79,7 @@ namespace SeldaVio.Renvetec.Nsm
         
         public static IPEndPoint GetNsmEndPoint(IDevice device)
         {
-            return new IPEndPoint(device.RemoteEndPoint.Address, DefaultPort);
+            return new IPEndPoint(device.Root.RemoteEndPoint.Address, DefaultPort);
         }
 
         public static bool IsNsm(RenvetecDevice renvetec)
@@ -98,14 +99,14 @@ namespace SeldaVio.Renvetec.Nsm
             if (String.IsNullOrEmpty(device.ModelName)) return false;
             // Only devices whose root exposes the recorder device type are considered. This check
             // runs before the cache, so a cached entry never turns a non-recorder into a manager.
-            var nvr = device.RootDevice.GetDevice("urn:schemas-dranetia-com:device:NetworkVideoRecorder:1");
+            var nvr = device.Root.RootDevice.GetDevice("urn:schemas-dranetia-com:device:NetworkVideoRecorder:1");
             if (nvr == null) return false;
 
             if (useCache)
             {
                 // The cache is keyed by the root device UDN, so every embedded device of one root
                 // shares a single answer.
-                var isCached = IsCachedNsm(device.RootDevice.UDN);
+                var isCached = IsCachedNsm(device.Root.RootDevice.UDN);
                 if (isCached != ThreeStateBool.NotSet) return isCached == ThreeStateBool.True;
             }
 
@@ -113,10 +114,10 @@ namespace SeldaVio.Renvetec.Nsm
             // runs only for online devices, so an offline device with another model name is
             // reported, and cached, as not a manager.
             var result = (device.ModelName.StartsWith("NSM") || device.ModelName.StartsWith("EE500")) ||
-                         (device.IsOnline && HasNsmRestService(device));
+                         (device.Root.IsOnline && HasNsmRestService(device));
             // Negative results are cached too. Later calls with useCache skip the probe for this
             // root UDN until the entry is removed or the cache is cleared.
-            SetNsmCache(device.RootDevice.UDN, result);
+            SetNsmCache(device.Root.RootDevice.UDN, result);
             return result;
         }
 
@@ -146,6 +147,106 @@ namespace SeldaVio.Renvetec.Nsm
             if (string.IsNullOrEmpty(udn)) return null;
             var nsm = DeviceList.Instance.GetChildDevice(udn);
             return !IsNsm(nsm) ? null : nsm;
+        }
+
+        /// <summary>
+        /// The recorder (an NSM in the list) the SM associates with the camera; null when there is
+        /// none.
+        /// </summary>
+        public static RenvetecDevice GetNsmOfCamera(IDeviceList deviceList, ISmAttributes smAttributes, IDevice camera)
+        {
+            var udn = RenvetecCommon.GetNvrAssociation(smAttributes, camera);
+            if (string.IsNullOrEmpty(udn)) return null;
+            var nsm = deviceList.GetRenvetecDeviceByChildUdn(udn);
+            return IsNsm(nsm) ? nsm : null;
+        }
+
+        /// <summary>
+        /// The device the NSM knows under this id; null when it knows none.
+        /// </summary>
+        public static NsmDeviceResult GetDevice(IPEndPoint endPoint, string id)
+        {
+            return GetDeviceById(endPoint, id)[id];
+        }
+
+        /// <summary>
+        /// Whether the NSM records the device's service (its "record" attribute); null when the
+        /// device has no such service or the NSM does not know it.
+        /// </summary>
+        public static bool? GetRecordingForService(IPEndPoint nsmEp, IDevice device, string serviceType)
+        {
+            var id = device.GetFullyQualifiedServiceId(serviceType);
+            if (id == null) return null;
+            var result = GetDevice(nsmEp, id);
+            if (result == null) return null;
+            return result.IsRecording;
+        }
+
+        /// <summary>
+        /// Makes the NSM know the audio stream "udn/serviceId" as a microphone whose unit is
+        /// described at the URL.
+        /// </summary>
+        public static void CreateAudioDevice(IPEndPoint nsmEp, string id, string descriptionUrl)
+        {
+            var device = new NsmDeviceResult { Id = id };
+            device.Attributes["type"] = "Microphone";
+            device.Attributes["location"] = descriptionUrl;
+            var url = string.Format("http://{0}/devices/{1}", nsmEp, id.Replace("/", "%2f"));
+            Send("PUT", url, writer => device.WriteXml(writer));
+        }
+
+        /// <summary>
+        /// Stores the entry on the NSM under its group for every stream it records; "*/*" stands
+        /// for the video of every camera in the list.
+        /// </summary>
+        public static void SaveScheduleEntry(IPEndPoint nsmEp, ScheduleEntry entry, IDeviceList deviceList)
+        {
+            foreach (var url in GetScheduleUrls(nsmEp, entry, deviceList))
+                Send("PUT", url, writer => entry.ToXElement().WriteTo(writer));
+        }
+
+        public static void DeleteScheduleEntry(IPEndPoint nsmEp, ScheduleEntry entry, IDeviceList deviceList)
+        {
+            foreach (var url in GetScheduleUrls(nsmEp, entry, deviceList))
+                Send("DELETE", url, null);
+        }
+
+        private static IEnumerable<string> GetScheduleUrls(IPEndPoint nsmEp, ScheduleEntry entry, IDeviceList deviceList)
+        {
+            var ids = new List<string>();
+            foreach (var output in entry.ScheduleVideoOutputs ?? new List<ScheduleVideoOutput>())
+            {
+                if (output.OutputURI == "*/*")
+                    ids.AddRange(deviceList.GetDevicePairs("urn:schemas-dranetia-com:device:Camera:1")
+                        .Select(pair => pair.Device.GetFullyQualifiedServiceId("urn:schemas-dranetia-com:service:VideoOutput:1"))
+                        .Where(id => id != null));
+                else if (!string.IsNullOrEmpty(output.OutputURI))
+                    ids.Add(output.OutputURI);
+            }
+            return ids.Distinct().Select(id => string.Format("http://{0}/devices/{1}/schedules/{2}", nsmEp,
+                id.Replace("/", "%2f"), Uri.EscapeDataString(entry.EntryGroup ?? string.Empty)));
+        }
+
+        /// <summary>
+        /// Sends the request with an optional XML body; failures throw, so a caller knows the NSM
+        /// did not take it.
+        /// </summary>
+        private static void Send(string method, string url, Action<XmlWriter> writeBody)
+        {
+            var req = (HttpWebRequest)WebRequest.Create(UriHacks.GetUnescapedDotsAndSlashesUri(url));
+            req.Method = method;
+            req.ContentType = "application/xml";
+            if (writeBody != null)
+            {
+                using (var stream = req.GetRequestStream())
+                using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                    writeBody(writer);
+            }
+            else
+                req.ContentLength = 0;
+            using (Http.GetResponse(req))
+            {
+            }
         }
 
         public static NsmDeviceResults GetDevices(IPEndPoint endPoint)
@@ -429,7 +530,7 @@ namespace SeldaVio.Renvetec.Nsm
             {
                 // Ids reported by the manager are matched against every UDN under the storage
                 // unit's root, so a match on any embedded device counts.
-                if (nsd.RootDevice.GetDeviceByUDN(result.Id) != null) return true;
+                if (nsd.Root.RootDevice.GetDeviceByUDN(result.Id) != null) return true;
             }
 
             return false;

@@ -92,7 +92,7 @@ namespace SeldaVio.Renvetec.Nsm
 			return new NsmFileResult
 			       	{
 			       		SourceId = stream.StreamSession.SourceUri,
-			       		NSD = new Uri(device.UrlBase).Host,
+			       		NSD = device.Root.UrlBase.Host,
 										StartTime = stream.StreamSession.StartDate,
 										EndTime = stream.StreamSession.EndDate,
 										EventType = stream.EventType,

@@ -1,5 +1,5 @@
 using Renvetec.Core;
-using Renvetec.Core.Xml;
+using static Renvetec.Core.Xml;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
