@@ -14,16 +14,6 @@ using Renvetec.Core;
 
 namespace Renvetec.Controls
 {
-    public enum PersistLocation
-    {
-        UserRegistry
-        , LocalMachineRegistry
-        , File
-        , ApplicationPath
-        , ApplicationData
-        , CommonApplicationData
-    }
-
     /// <summary>
     /// Keeps control settings as string values under keys "&lt;form type full name&gt;.&lt;control
     /// path&gt;.&lt;setting&gt;", and stores them in the registry or in an XML file.

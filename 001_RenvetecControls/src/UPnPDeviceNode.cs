@@ -12,7 +12,6 @@ using System.Collections.Specialized;
 using SeldaVio;
 using SeldaVio.Renvetec;
 
-using SystemIcons = Renvetec.Core.SystemIcons;
 
 namespace Renvetec.Controls
 {

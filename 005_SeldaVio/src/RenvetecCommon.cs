@@ -394,6 +394,16 @@ namespace SeldaVio
             return NsmActions.GetNsmEndPoint(device);
         }
 
+        public static bool IsNsm(this IDevice device)
+        {
+            return NsmActions.IsNsm(device);
+        }
+
+        public static IPEndPoint GetNsmEndPoint(this IDevice device)
+        {
+            return NsmActions.GetNsmEndPoint(device);
+        }
+
         #endregion
 
         #region Device trees

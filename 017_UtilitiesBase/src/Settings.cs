@@ -52,7 +52,7 @@ namespace UtilitiesBase
 
       Persister = new ControlPersister(
         Path.Combine(Configuration.UtilitiesAppData, "Layout.xml"),
-        PersistLocation.FileCommon);
+        PersistLocation.File);
 
       DefaultFilterMethod = FilterMethod.Contains;
       _scp.SearchThreads = DefaultSearchThreads;

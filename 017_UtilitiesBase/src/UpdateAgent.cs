@@ -138,7 +138,7 @@ using Tamir.SharpSsh;
 				value.AssertLessThan("MaximumUpdates", 51);
 
 				_maxUpdatesPerSecond = value;
-				_config.Set("update_agent.maximum_updates", (long) value);
+				_config.Set("UpdateAgent.MaximumUpdates", (long) value);
 			}
 		}
 
@@ -148,7 +148,7 @@ using Tamir.SharpSsh;
 			set
 			{
 				_updateRealFriendlyNames = value;
-				_config.Set("update_agent.update_threads", value);
+				_config.Set("UpdateAgent.UpdateRealFriendlyNames", value);
 			}
 		}
 
@@ -195,17 +195,18 @@ using Tamir.SharpSsh;
 
 				IsUpdating = false;
 
+				// Only the run is cancelled: once interrupted it cancels its jobs itself, after
+				// the last is queued. Cancelling them here too would interrupt a job twice.
 				if(_updateThread != null)
 					_updateThread.CancelAll();
-				if(_updateThreads != null)
-					_updateThreads.CancelAll();
 
 				// SSH sessions are killed so jobs blocked on a remote command return and the
 				// cancellation can finish.
 				_ssh.KillSessions();
-
-				_updateThread.WaitForJobs();
 			}
+
+			// Waited for outside the lock: the cancelled run and its finishing jobs take it.
+			_updateThread.WaitForJobs();
 		}
 
 		public void StartUpdate(ICollection devices, UpdateMethod method)
@@ -897,6 +898,8 @@ using Tamir.SharpSsh;
 
 		private void RunUpdateThread()
 		{
+			var cancelled = false;
+
 			try
 			{
 				var delay = 0;
@@ -933,15 +936,12 @@ using Tamir.SharpSsh;
 				}
 
 				_updateThreads.WaitForJobs();
-
-				OnUpdateCompleted();
 			}
 			catch(ThreadInterruptedException)
 			{
 				_updateThreads.CancelAll();
 				_updateThreads.WaitForJobs();
-				OnUpdateCancelled();
-				throw;
+				cancelled = true;
 			}
 			finally
 			{
@@ -954,6 +954,12 @@ using Tamir.SharpSsh;
 					_updateMethod = null;
 				}
 			}
+
+			// Raised once the run is cleared away, so a handler may start the next update.
+			if(cancelled)
+				OnUpdateCancelled();
+			else
+				OnUpdateCompleted();
 		}
 
 		public SshShell CreateShell(RenvetecDevice device)

@@ -9,8 +9,11 @@ namespace Envelop
 	/// </summary>
 	public sealed class Binding
 	{
-		internal Binding(Type service, Type implementation)
+		private readonly Kernel _kernel;
+
+		internal Binding(Kernel kernel, Type service, Type implementation)
 		{
+			_kernel = kernel;
 			Service = service;
 			Implementation = implementation;
 		}
@@ -31,6 +34,16 @@ namespace Envelop
 			Kernel.CheckImplementation(Service, implementation);
 			Implementation = implementation;
 			return this;
+		}
+
+		/// <summary>
+		/// Binds to an instance made elsewhere: it is the singleton of its type.
+		/// </summary>
+		public Binding ToConstant(object instance)
+		{
+			To(instance.GetType());
+			_kernel.AddSingleton(instance);
+			return AsSingleton();
 		}
 
 		/// <summary>

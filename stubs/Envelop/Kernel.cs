@@ -30,10 +30,16 @@ namespace Envelop
 			if (service == null)
 				throw new ArgumentNullException(nameof(service));
 			CheckImplementation(service, implementation);
-			var binding = new Binding(service, implementation);
+			var binding = new Binding(this, service, implementation);
 			lock (_sync)
 				_bindings.Add(binding);
 			return binding;
+		}
+
+		internal void AddSingleton(object instance)
+		{
+			lock (_sync)
+				_singletons[instance.GetType()] = instance;
 		}
 
 		public void Load(params Module[] modules)

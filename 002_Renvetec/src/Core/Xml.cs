@@ -479,7 +479,7 @@ namespace Renvetec.Core {
             return string.Empty;
         }
         
-        public static List<string> GetXmlCollection(string xmlData, string collectionElement, string itemElement)
+        public static List<string> GetXmlCollection(this string xmlData, string collectionElement, string itemElement)
         {
             return GetXmlCollection(xmlData, collectionElement, itemElement, reader => reader.ReadString());
         }

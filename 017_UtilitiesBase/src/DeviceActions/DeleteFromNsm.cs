@@ -73,7 +73,7 @@ namespace UtilitiesBase.DeviceActions
                 }
             }
 
-            MainWindow.StartUpdate(DevicePair.GetRenvetecDevices(devices), DeleteDeviceFromNsm);
+            MainWindow.StartUpdate(DeleteDeviceFromNsm);
         }
 
         private void DeleteDeviceFromNsm(UpdateArgs args)

@@ -1,7 +1,6 @@
 using SeldaVio;
 using SeldaVio.Renvetec;
 using System.Collections.Generic;
-using System.Windows.Controls;
 
 namespace UtilitiesBase.DeviceActions
 {

@@ -2,9 +2,6 @@ using System.Net.Sockets;
 using System.Windows.Forms;
 using SeldaVio;
 using SeldaVio.Renvetec;
-using SeldaVio.Renvetec.Core;
-using SeldaVio.Properties;
-using Renvetec.Controls.MessageBox;
 using Renvetec.Core;
 
 namespace UtilitiesBase.DeviceActions

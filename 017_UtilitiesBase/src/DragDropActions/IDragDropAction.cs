@@ -1,4 +1,3 @@
-using Renvetec.Logging;
 using SeldaVio.Renvetec;
 using System.Windows.Forms;
 

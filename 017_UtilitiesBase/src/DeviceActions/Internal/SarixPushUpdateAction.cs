@@ -1,5 +1,4 @@
 using System.Linq;
-using UtilitiesBase.Properties;
 
 namespace UtilitiesBase.DeviceActions.Internal
 {
