@@ -65,6 +65,8 @@ namespace QuaviZa
 			}
 
 			_kernel.Get<ISettings>().LoadSettings();
+			// The SM registers this program as the device that the update agent hosts.
+			DeviceRegistration.Instance.RemoteUI = _kernel.Get<IUpdateAgent>().UpdateDevice;
 			foreach (var task in _kernel.GetAll<IUtilitiesStartupTask>())
 				task.Initialize();
 		}
@@ -78,6 +80,7 @@ namespace QuaviZa
 
 		public void Dispose()
 		{
+			_kernel.Get<IConfig>().Save();
 			_kernel.Get<IUpdateAgent>().Dispose();
 			DeviceList.Instance.Dispose();
 		}

@@ -4,9 +4,13 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
 using System.Threading;
 using ICSharpCode.SharpZipLib.Zip;
 using Renvetec.Net;
+using Renvetec.Onvif;
 using Renvetec.UPnP;
 using SeldaVio;
 using SeldaVio.Archives;
@@ -230,6 +234,89 @@ namespace UtilitiesBase.Tests
                 {
                     agent.Dispose();
                 }
+            }
+        }
+
+        [Fact]
+        public void DeviceMonitor_TellsWhenTheDeviceIsBack_OrTheTimeIsUp()
+        {
+            using (var services = new Services())
+            {
+                var monitor = new DeviceMonitor(services.DeviceList);
+                var device = new RenvetecDevice { UDN = "uuid:rebooting" };
+                var back = monitor.WaitToComeOnline(device, TimeSpan.FromSeconds(10));
+                Assert.False(back.IsCompleted);
+                device.IsOnline = true;
+                Assert.True(back.Wait(5000) && back.Result);
+                Assert.True(monitor.WaitToComeOnline(device, TimeSpan.Zero).Result);
+                device.IsOnline = false;
+                Assert.False(monitor.WaitToComeOnline(device, TimeSpan.FromMilliseconds(50)).Result);
+            }
+        }
+
+        [Fact]
+        public void Camera_LogsInForCookies_AndOnvifSetsTheAddress()
+        {
+            var camera = IPAddress.Parse("127.0.0.71");
+            var actions = new ConcurrentQueue<string>();
+            var rebootNeeded = "true";
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.71:80/");
+                listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var context = listener.GetContext();
+                            string body;
+                            using (var reader = new StreamReader(context.Request.InputStream)) body = reader.ReadToEnd();
+                            var reply = context.Response;
+                            if (context.Request.Url.AbsolutePath == "/login")
+                            {
+                                var basic = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("admin:secret"));
+                                reply.StatusCode = body == "username=admin&password=secret" && context.Request.Headers["Authorization"] == basic ? 302 : 401;
+                                if (reply.StatusCode == 302) reply.Headers.Add("Set-Cookie", "session=abc; Path=/");
+                            }
+                            else
+                            {
+                                var xml = new XmlDocument();
+                                xml.LoadXml(body);
+                                Func<string, string> text = name => xml.GetElementsByTagName(name, "*")[0].InnerText;
+                                var digest = Convert.ToBase64String(SHA1.Create().ComputeHash(Convert.FromBase64String(text("Nonce"))
+                                    .Concat(Encoding.UTF8.GetBytes(text("Created") + "secret")).ToArray()));
+                                var action = xml.GetElementsByTagName("Body", "*")[0].FirstChild;
+                                actions.Enqueue(action.LocalName + " " + action.InnerText);
+                                reply.StatusCode = text("Password") == digest && text("Username") == "admin" ? 200 : 400;
+                                var answer = action.LocalName == "GetNetworkInterfaces" ? "<tds:NetworkInterfaces token=\"eth0\"/>"
+                                    : action.LocalName == "SetNetworkInterfaces" ? "<tds:RebootNeeded>" + rebootNeeded + "</tds:RebootNeeded>" : "";
+                                var bytes = Encoding.UTF8.GetBytes("<s:Envelope xmlns:s=\"http://www.w3.org/2003/05/soap-envelope\" xmlns:tds=\"http://www.onvif.org/ver10/device/wsdl\"><s:Body><tds:"
+                                    + action.LocalName + "Response>" + answer + "</tds:" + action.LocalName + "Response></s:Body></s:Envelope>");
+                                reply.OutputStream.Write(bytes, 0, bytes.Length);
+                            }
+                            reply.Close();
+                        }
+                    }
+                    catch (HttpListenerException) { }
+                    catch (ObjectDisposedException) { }
+                }) { IsBackground = true }.Start();
+
+                var token = new CameraAuthenticator(camera).Authenticate("admin", "secret");
+                Assert.Equal("abc", ((CookieCollection)token.Token)["session"].Value);
+                Assert.Null(new CameraAuthenticator(camera).Authenticate("admin", "wrong"));
+
+                OnvifHelper.GetDeviceClient(camera, "admin", "secret").ChangeAddress(IPAddress.Parse("127.0.0.72"), IPAddress.Parse("255.0.0.0"), IPAddress.Parse("127.0.0.1"));
+                Assert.Equal(new[] { "GetNetworkInterfaces ", "SetNetworkDefaultGateway 127.0.0.1", "SetNetworkInterfaces eth0truetrue127.0.0.728false", "SystemReboot " }, actions);
+
+                rebootNeeded = "false";
+                OnvifHelper.GetDeviceClient(camera, "admin", "secret").MakeDhcp(false);
+                Assert.Equal(new[] { "GetNetworkInterfaces ", "SetNetworkInterfaces eth0truetruetrue" }, actions.Skip(4));
+
+                var refused = Assert.Throws<WebException>(() => OnvifHelper.GetDeviceClient(camera, "admin", "wrong").MakeDhcp(true));
+                Assert.Equal(HttpStatusCode.BadRequest, ((HttpWebResponse)refused.Response).StatusCode);
+                listener.Stop();
             }
         }
 

@@ -64,7 +64,9 @@ namespace Renvetec.Threading
 				if (IsComplete) return;
 				if (State == JobState.InProgress && _thread != null && _thread != Thread.CurrentThread)
 				{
+					// Interrupted once; the thread is then no longer this job's.
 					_thread.Interrupt();
+					_thread = null;
 					return;
 				}
 				if (State != JobState.InProgress) Finish(JobState.Cancelled);
@@ -119,10 +121,23 @@ namespace Renvetec.Threading
 				Exception = ex;
 				state = JobState.Failed;
 			}
-			lock (_done)
+			while (true)
 			{
-				_thread = null;
-				Finish(state);
+				try
+				{
+					// A cancel that came as the delegate returned still interrupts this wait.
+					lock (_done)
+					{
+						_thread = null;
+						Finish(state);
+					}
+					Thread.Sleep(0);
+					return;
+				}
+				catch (ThreadInterruptedException)
+				{
+					if (IsComplete) return;
+				}
 			}
 		}
 

@@ -198,7 +198,8 @@ namespace UtilitiesBase.DeviceActions
         }
 
         /// <summary>
-        /// Prepended to every script.
+        /// Prepended to every script. The last three are using aliases, so scripts can write
+        /// Attributes.X rather than the full constant path.
         /// </summary>
         private static IEnumerable<string> DefaultImports
         {
@@ -219,6 +220,9 @@ namespace UtilitiesBase.DeviceActions
                 yield return "SeldaVio.Renvetec";
                 yield return "UtilitiesBase";
                 yield return "UtilitiesBase.DeviceActions";
+                yield return "Attributes = SeldaVio.Renvetec.Constants.Attributes";
+                yield return "DeviceTypes = SeldaVio.Renvetec.Constants.DeviceTypes";
+                yield return "ServiceTypes = SeldaVio.Renvetec.Constants.ServiceTypes";
             }
         }
     }
