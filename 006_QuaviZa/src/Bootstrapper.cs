@@ -93,7 +93,7 @@ namespace QuaviZa
 		{
 			if (!Directory.Exists(_modulePath))
 				yield break;
-			foreach (var file in Directory.GetFiles(_modulePath, "*.dll").OrderBy(f => f))
+			foreach (var file in Directory.GetFiles(_modulePath, "QuaviZa.*.dll").OrderBy(f => f))
 			{
 				Assembly assembly = null;
 				try

@@ -319,7 +319,7 @@ namespace QuaviZa
 		}
 
 		/// <summary>
-		/// The device list as the filter lets it through.
+		/// The device list as the filter lets it through, one row per device.
 		/// </summary>
 		private class WindowDeviceList : FilteredDeviceList
 		{
@@ -334,6 +334,12 @@ namespace QuaviZa
 			protected override bool FilterRenvetecDevice(RenvetecDevice device)
 			{
 				return _window.DeviceFilter.IsMatch(device);
+			}
+
+			// One row per device: its main device.
+			protected override bool FilterDevicePair(DevicePair pair)
+			{
+				return pair.Device == pair.RenvetecDevice.MainDevice && base.FilterDevicePair(pair);
 			}
 		}
 
