@@ -24,8 +24,8 @@ namespace SeldaVio
         }
 
         /// <summary>
-        /// The description is loaded in the background. A device whose description cannot be
-        /// loaded is dropped from the list.
+        /// The description is loaded in the background; the device joins the list once it has
+        /// one, so every listed device has its Device.
         /// </summary>
         public void Load()
         {
@@ -35,8 +35,8 @@ namespace SeldaVio
                 if (dev != null)
                 {
                     Device = dev;
+                    _list.AddDevice(this);
                 }
-                else _list.RemoveDevice(this);
             });
         }
     }

@@ -1398,8 +1398,8 @@ namespace SeldaVio
         private bool _cacheEnabled;
 
         /// <summary>
-        /// Turning the cache on lists the devices saved at the last Dispose, each offline until its
-        /// description loads; while on, Dispose saves the list.
+        /// Turning the cache on lists the devices saved at the last Dispose as their descriptions
+        /// load; while on, Dispose saves the list.
         /// </summary>
         public bool Enabled
         {
@@ -1471,10 +1471,11 @@ namespace SeldaVio
             {
                 if (HasDevice(device.UDN))
                     continue;
-                AddDevice(device);
                 var cached = device as CachedRenvetecDevice;
                 if (cached != null)
                     cached.Load();
+                else
+                    AddDevice(device);
             }
         }
 

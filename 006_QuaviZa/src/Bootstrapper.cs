@@ -49,14 +49,17 @@ namespace QuaviZa
 			BindConstant(DeviceList.Instance);
 			BindConstant(SmAttributes.Instance);
 			BindConstant(DeviceRegistration.Instance);
-			BindConstant(new RenvetecDeviceDisplayInfo());
 			foreach (var type in new[] { typeof(SSH), typeof(SmRegistrationInfo), typeof(NsmActionProvider), typeof(RecorderList), typeof(DeviceFilterFactory) })
 				BindSingleton(type);
 			_kernel.Bind(typeof(MainWindowBase), typeof(MainWindow)).AsSingleton();
 
 			var assemblies = new List<Assembly> { typeof(UpdateAgent).Assembly, typeof(Bootstrapper).Assembly };
 			assemblies.AddRange(LoadModules());
-			foreach (var type in assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition))
+			var types = assemblies.SelectMany(a => a.GetTypes()).Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition).ToList();
+			// How devices are shown comes from a module's settings where one offers it.
+			if (!types.Any(typeof(IRenvetecDeviceDisplayInfo).IsAssignableFrom))
+				BindConstant(new RenvetecDeviceDisplayInfo());
+			foreach (var type in types)
 			{
 				if (typeof(Envelop.Module).IsAssignableFrom(type))
 					_kernel.Load((Envelop.Module)Activator.CreateInstance(type));
