@@ -371,7 +371,7 @@ namespace SeldaVio
         /// <summary>
         /// The UDN of the recorder the SM associates with the camera; null when there is none.
         /// </summary>
-        public static string GetNvrAssociation(ISmAttributes smAttributes, IDevice camera)
+        public static string GetNvrAssociation(this ISmAttributes smAttributes, IDevice camera)
         {
             if (smAttributes == null || camera == null)
                 return null;

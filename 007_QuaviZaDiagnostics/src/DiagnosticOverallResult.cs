@@ -8,6 +8,7 @@ namespace QuaviZa.Diagnostics
         None,
         Pass,
         Fail,
-        Indeterminate
+        Indeterminate,
+        Warn
     }
 }

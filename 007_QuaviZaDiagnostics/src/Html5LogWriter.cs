@@ -4,7 +4,7 @@ using UtilitiesBase.Reporting;
 
 namespace QuaviZa.Diagnostics
 {
-	internal class Html5LogWriter : Html5ReportWriter
+	public class Html5LogWriter : Html5ReportWriter
 	{
 		public Html5LogWriter(Stream stream)
 			: base(stream)
@@ -21,6 +21,14 @@ namespace QuaviZa.Diagnostics
 			base.VisitTitle(page);
 			// The first footer column, when present, is shown as a subtitle under the title.
 			if (page.Footer != null && page.Footer.Columns.Count > 0) WriteTag("h2", page.Footer.Columns[0].Text);
+		}
+
+		/// <summary>
+		/// The footer's first column is already shown under the title, so the footer is not drawn
+		/// again as a table row.
+		/// </summary>
+		public override void Visit(ReportPageFooter footer)
+		{
 		}
 
 		public override void Visit(ReportPageRow row)

@@ -52,7 +52,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                 modified = modified.Substring(0, modified.Length - 1);
                 int amt = 0;
 
-                if (Utilities.TryParse(modified, out amt))
+                if (Utilities.TryParse(modified, ref amt))
                 {
                     // case 85890
                     if (amt > 98 && !mps[i].Contains("/data"))
@@ -62,7 +62,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                     }
                     else
                     {
-                        log.Log(String.Format("Info: {1} is at {0}% usage.", amt, mps[i]), Level.Information);
+                        log.Log(String.Format("Info: {1} is at {0}% usage.", amt, mps[i]), Level.Info);
                     }
                 }
                 else

@@ -1,4 +1,5 @@
 using System;
+using Humanizer;
 using Renvetec.Core;
 using Renvetec.Reporting;
 using SeldaVio;

@@ -73,6 +73,9 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
 
         private static TimeZoneSettings GetSMTimeZoneSettings()
         {
+            // No System Manager found, so it has no settings to compare with.
+            if (SystemManager.Device == null)
+                return null;
             var setValue = string.Empty;
             SeldaVio.Renvetec.SysCfg.GetValue(SystemManager.Device, "SYS_CFG_TzInfo", ref setValue);
             // The value is a comma list in the order DstChangeTime, DstOffset, GmtOffset, for

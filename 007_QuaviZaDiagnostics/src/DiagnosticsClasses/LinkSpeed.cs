@@ -43,12 +43,12 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
             Level level;
             if (link < expected)
             {
-                level = Level.Warning;
+                level = Level.Warn;
                 overallResult = DiagnosticOverallResult.Fail;
             }
             else
             {
-                level = Level.Information;
+                level = Level.Info;
                 overallResult = DiagnosticOverallResult.Pass;
             }
 
@@ -127,7 +127,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
 
             int value = 0;
             // If parsing fails, value stays 0, which the caller also reports as Indeterminate.
-            Utilities.TryParse(speed, out value);
+            Utilities.TryParse(speed, ref value);
             return value;
         }
     }

@@ -41,8 +41,8 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                 return res;
 
             // Sourcing the rc file loads the environment the device services use; echo -n leaves
-            // no trailing newline in the value.
-            var output = SSH.SendCommand(shell, "source /etc/pelcorc; echo -n $DRANETIA_SM_NET_CONFIG");
+            // no trailing newline in the value. A unit without the file has no such variable.
+            var output = SSH.SendCommand(shell, "source /etc/pelcorc 2>/dev/null; echo -n $DRANETIA_SM_NET_CONFIG");
 
             // An unset or blank variable counts as not in use and passes.
             if (string.IsNullOrWhiteSpace(output))

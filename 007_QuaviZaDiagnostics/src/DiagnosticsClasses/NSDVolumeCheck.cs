@@ -67,7 +67,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                 // found one
                 if (!String.IsNullOrEmpty(mount))
                 {
-                    log.Log(String.Format("{0} is active", mount), Level.Information);
+                    log.Log(String.Format("{0} is active", mount), Level.Info);
                     continue;
                 }
 

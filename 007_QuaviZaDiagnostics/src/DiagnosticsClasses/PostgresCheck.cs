@@ -52,7 +52,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                 return DiagnosticOverallResult.Fail;
             }
 
-            log.Log("No errors were detected.", Level.Information);
+            log.Log("No errors were detected.", Level.Info);
 
             return DiagnosticOverallResult.Pass;
         }

@@ -42,7 +42,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                 var fileCount = HasFiles(shell);
                 if (fileCount > 0)
                 {
-                    log.Log(String.Format("Found {0} entries in the database. ", fileCount), Level.Information);
+                    log.Log(String.Format("Found {0} entries in the database. ", fileCount), Level.Info);
                     return DiagnosticOverallResult.Pass;
                 }
                 log.LogWarn("We could not find any entries in the database. ");

@@ -47,7 +47,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                 logger.LogError("No schedule entries found.");
                 return DiagnosticOverallResult.Fail;
             }
-            logger.Log(string.Format("{0} schedule entries found.", count), Level.Information);
+            logger.Log(string.Format("{0} schedule entries found.", count), Level.Info);
             return DiagnosticOverallResult.Pass;
         }
 

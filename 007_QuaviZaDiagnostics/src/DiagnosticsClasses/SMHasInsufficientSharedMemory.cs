@@ -37,7 +37,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
 
             if (currShmMax >= MinimumSharedMemory)
             {
-                log.Log(message, Level.Information);
+                log.Log(message, Level.Info);
                 return DiagnosticOverallResult.Pass;
             }
 
@@ -54,12 +54,13 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
         }
 
         /// <summary>
-        /// Reads the value from the third space-separated field of "kernel.shmmax = N". Int64.Parse
-        /// throws if the output is anything other than a number.
+        /// Reads the value from the third space-separated field of "kernel.shmmax = N". The kernel
+        /// gives it unsigned (newer kernels default to more than Int64 holds); UInt64.Parse throws
+        /// if the output is anything other than a number.
         /// </summary>
-        private static Int64 GetShmmax(SshShell shell)
+        private static UInt64 GetShmmax(SshShell shell)
         {
-            return Int64.Parse(SSH.SendCommand(shell, "sysctl -e kernel.shmmax | cut -f3 -d' '"));
+            return UInt64.Parse(SSH.SendCommand(shell, "sysctl -e kernel.shmmax | cut -f3 -d' '"));
         }
     }
 }

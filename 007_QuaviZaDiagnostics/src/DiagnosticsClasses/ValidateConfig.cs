@@ -34,7 +34,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
             {
                 if (ValidateXmlFile(shell, file))
                 {
-                    log.Log(string.Format("Success: {0}", file), Level.Information);
+                    log.Log(string.Format("Success: {0}", file), Level.Info);
                 }
                 else
                 {
@@ -76,18 +76,17 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
         
         protected virtual string[] GetConfigFiles(SshShell shell, string pattern)
         {
-            // The mixed-case directory is tried first; if find reports it missing, the lowercase
-            // one is tried instead.
+            // The mixed-case directory is tried first; if find reports it missing (newer finds
+            // quote the path), the lowercase one is tried instead.
             var output = SshManager.SendCommand(shell, "find /usr/local/Dranetia -name '" + pattern + "' -type f -print");
-            if(output.Contains("/usr/local/Dranetia: No such file or directory")) {
+            if(output.Replace("'", "").Contains("/usr/local/Dranetia: No such file or directory")) {
                 output = SshManager.SendCommand(shell, "find /usr/local/dranetia -name '" + pattern + "' -type f -print");
-                if (output.Contains("/usr/local/dranetia: No such file or directory"))
+                if (output.Replace("'", "").Contains("/usr/local/dranetia: No such file or directory"))
                     output = "";
             }
 
-            // A trailing newline leaves an empty last entry, and that entry is still passed to
-            // validation.
-            var files = output.Replace("\r", "").Split(new[] { '\n' });
+            // No output means no files.
+            var files = output.Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             return files;
         }
 }

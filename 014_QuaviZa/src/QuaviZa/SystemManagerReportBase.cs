@@ -6,6 +6,7 @@ namespace QuaviZa
     using Renvetec.Reporting;
     using UtilitiesBase;
 
+    using SeldaVio;
     using SeldaVio.Renvetec;
 
     /// <summary>

@@ -1,5 +1,6 @@
 using Renvetec.Core;
 using Renvetec.Reporting;
+using SeldaVio;
 using SeldaVio.Renvetec;
 using UtilitiesBase;
 using SeldaVio.Reporting;
