@@ -6,7 +6,6 @@ using System.Text;
 using SeldaVio;
 using SeldaVio.Renvetec;
 using SeldaVio.Renvetec.Nsm;
-using QuaviZa.RecordingMonitor.QueryStrategies;
 using UtilitiesBase;
 using UtilitiesBase.DeviceActions;
 using UtilitiesBase.DeviceActions.Internal;

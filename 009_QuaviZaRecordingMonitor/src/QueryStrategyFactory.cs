@@ -1,5 +1,4 @@
 using SeldaVio.Renvetec.Nsm;
-using QuaviZa.RecordingMonitor.QueryStrategies;
 using System;
 
 namespace QuaviZa.RecordingMonitor

@@ -8,6 +8,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using Renvetec.Controls;
 using Renvetec.Core;
 using Renvetec.Threading;
 using Renvetec.UPnP;

@@ -244,7 +244,7 @@ namespace QuaviZa.Scripts
 
         private void UpdateScriptOutput()
         {
-            using (ListViewHelper.Update((Control)this.lvScriptOutput, true, true))
+            using (ListViewHelper.Update(this.lvScriptOutput, true, true))
             {
                 foreach (ScriptOutput scriptOutput in this.CurrentOutput)
                 {

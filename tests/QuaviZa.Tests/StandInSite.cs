@@ -27,7 +27,8 @@ namespace QuaviZa.Tests
             {
                 if (_site != null) return _site;
                 _site = new StandInSite();
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => _site.Dispose();
+                // The test host may end without ProcessExit: the site stops with the window.
+                program.Run(() => program.Window.FormClosed += (s, e) => _site.Dispose());
                 _site.Join(program.Bootstrapper.Kernel);
                 return _site;
             }
@@ -108,6 +109,14 @@ namespace QuaviZa.Tests
         }
 
         /// <summary>
+        /// The private /root of the SSH stand-in at an address, as seen from outside it.
+        /// </summary>
+        public string RootOf(string address)
+        {
+            return Path.Combine(_dir, "ssh-" + address, "root");
+        }
+
+        /// <summary>
         /// Lines the device stand-in logged (requests it served) since the given count.
         /// </summary>
         public string[] LogSince(int count)
@@ -173,7 +182,8 @@ namespace QuaviZa.Tests
             {
                 if (!form.GetType().Name.Contains("MessageBox")) return false;
                 if (texts != null) texts.Add(string.Join(" ", form.Controls.Cast<Control>().Select(c => c.Text)));
-                var yes = form.Controls.OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK);
+                // Mono's message box buttons carry no DialogResult: its Yes is found by its text.
+                var yes = form.Controls.OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK || b.Text == "Yes" || b.Text == "OK");
                 if (yes != null) yes.PerformClick();
                 else form.Close();
                 return true;

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -75,6 +77,25 @@ namespace Renvetec.Threading
                 {
                         return Factory.StartNew(action, _source.Token);
 
+                }
+
+                /// <summary>
+                /// Runs func for each item on this queue and waits for all of them; the results come
+                /// back joined, in the items' order. A failure surfaces as an AggregateException.
+                /// </summary>
+                public IEnumerable<TResult> StartParallelTask<T, TResult>(IEnumerable<T> items, Func<T, IEnumerable<TResult>> func)
+                {
+                        var tasks = items.Select(item => Factory.StartNew(() => func(item).ToArray())).ToArray();
+                        Task.WaitAll(tasks);
+                        return tasks.SelectMany(task => task.Result).ToArray();
+                }
+
+                /// <summary>
+                /// Runs action for each item on this queue and returns once all of them are done.
+                /// </summary>
+                public void StartParallelTask<T>(IEnumerable<T> items, Action<T> action)
+                {
+                        Task.WaitAll(items.Select(item => Factory.StartNew(() => action(item))).ToArray());
                 }
 
                 public int MaximumConcurrencyLevel

@@ -49,7 +49,7 @@ namespace UtilitiesBase.DeviceActions
                 // The two psql updates are joined with &&, so the type 2 row is changed only if
                 // the type 1 update succeeds. Both rows belong to user 1.
                 const string script =
-@"/usr/local/pgsql/bin/psql -Upelco DeviceManager -c ""update userpswd set data = 'PASSWORD_PLACEHOLDER_1' where userdbid = 1 and type = 1;"" && /usr/local/pgsql/bin/psql -Upelco DeviceManager -c ""update userpswd set data = 'PASSWORD_PLACEHOLDER_2' where userdbid = 1 and type = 2;""";
+@"/usr/local/pgsql/bin/psql -Udranetia DeviceManager -c ""update userpswd set data = 'PASSWORD_PLACEHOLDER_1' where userdbid = 1 and type = 1;"" && /usr/local/pgsql/bin/psql -Udranetia DeviceManager -c ""update userpswd set data = 'PASSWORD_PLACEHOLDER_2' where userdbid = 1 and type = 2;""";
 
                 var myScript = new Script { Name = "Reseting admin password...", Contents = script, MakeDeviceOffline = false };
                 // The runner is chosen from the script's properties and is null if no runner

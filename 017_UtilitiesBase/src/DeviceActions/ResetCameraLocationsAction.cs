@@ -37,7 +37,10 @@ namespace UtilitiesBase.DeviceActions
             var renvetecDevices = _deviceList.GetRenvetecDevices().ToArray();
 
             if (devices.Length == 0)
+            {
                 ShowNoDevicesMessage();
+                return;
+            }
 
             MainWindow.UpdateDialog.Message = "Obtaining information from the System Manager...";
             // A one-element array holding null makes the lookup run once. Any log entry from it

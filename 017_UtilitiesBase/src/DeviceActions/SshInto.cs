@@ -82,8 +82,8 @@ namespace UtilitiesBase.DeviceActions
 		}
 
 		/// <summary>
-		/// Blocks until the started process exits. Returns true when Process.Start gives back no
-		/// process.
+		/// Runs a command line (through the shell where not on Windows) and blocks until it exits.
+		/// Returns true when no process is given back.
 		/// </summary>
 		protected bool RunProcess(string procStartInfo)
 		{
@@ -91,7 +91,7 @@ namespace UtilitiesBase.DeviceActions
 
 			try
 			{
-				p = Process.Start(procStartInfo);
+				p = Utilities.StartProcess(procStartInfo);
 
 				if (p != null)
 				{

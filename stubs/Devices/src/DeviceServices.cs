@@ -79,7 +79,12 @@ namespace Devices
 					new SoapAction("GetPresets", "", "result", c => c.Out["result"] = "<presets>" + Preset("Current", Locked(c.Unit, () => c.Unit.StreamSettings)) +
 						Preset("High Quality", "<stream><resolution>1920x1080</resolution><framerate>30</framerate><bitrate>6000</bitrate></stream>") +
 						Preset("Low Bandwidth", "<stream><resolution>640x360</resolution><framerate>15</framerate><bitrate>512</bitrate></stream>") + "</presets>"),
-					new SoapAction("SaveAllSettings", "streamType streamSettingsList", "", c => { var xml = Checked("<s>" + c["streamSettingsList"] + "</s>"); Locked(c.Unit, () => c.Unit.StreamSettings = c["streamSettingsList"]); })
+					new SoapAction("SaveAllSettings", "streamType streamSettingsList", "", c => { var xml = Checked("<s>" + c["streamSettingsList"] + "</s>"); Locked(c.Unit, () => c.Unit.StreamSettings = c["streamSettingsList"]); }),
+					// One stream at a time: the id is its place in the settings list, from 0.
+					new SoapAction("GetStreams", "streamType", "streamList", c => c.Out["streamList"] = string.Concat(StreamList(c.Unit).Select(StreamXml))),
+					new SoapAction("GetStream", "streamId", "stream", c => { var list = StreamList(c.Unit); c.Out["stream"] = StreamXml(list[Number(c["streamId"], 0, list.Count - 1)]); }),
+					new SoapAction("SetStream", "stream", "", c => SetStream(c.Unit, XElement.Parse(c["stream"]))),
+					new SoapAction("DeleteStream", "streamId", "", c => SetStream(c.Unit, new XElement("stream", new XElement("id", c["streamId"]), new XElement("encoding"))))
 				}
 			},
 			{
@@ -127,6 +132,47 @@ namespace Devices
 		private static void SetConfig(Unit unit, string name, string value)
 		{
 			Locked(unit, () => unit.DranetiaConfig.Descendants("configuration").First().SetElementValue(name, value));
+		}
+
+		/// <summary>
+		/// The unit's stream settings (bitrate in kbit/s, as VideoOutput tells it), each as an element
+		/// that knows its place.
+		/// </summary>
+		private static List<XElement> StreamList(Unit unit)
+		{
+			return Locked(unit, () => XElement.Parse("<s>" + unit.StreamSettings + "</s>").Elements().ToList());
+		}
+
+		/// <summary>
+		/// A stream as StreamConfiguration gives it: id, settings (bitrate in bit/s; a stream set
+		/// without an encoding sends H264, as VideoOutput says; a deleted one has an empty encoding)
+		/// and the options the camera offers.
+		/// </summary>
+		private static string StreamXml(XElement stored)
+		{
+			var bitrate = (int?)stored.Element("bitrate");
+			return new XElement("stream", new XElement("id", stored.ElementsBeforeSelf().Count()),
+				new XElement("encoding", (string)stored.Element("encoding") ?? "H264"),
+				stored.Elements().Where(e => e.Name != "encoding" && e.Name != "bitrate"),
+				bitrate == null ? null : new XElement("bitrate", bitrate * 1000),
+				XElement.Parse("<options><encoding>H264</encoding><encoding>MJPEG</encoding><resolution>1920x1080</resolution><resolution>1280x720</resolution>" +
+				               "<resolution>640x360</resolution><framerate>30</framerate><framerate>15</framerate><framerate>7.5</framerate>" +
+				               "<bitrate><min>256000</min><max>8000000</max></bitrate></options>")).ToString(SaveOptions.DisableFormatting);
+		}
+
+		/// <summary>
+		/// Stores one stream's settings in its place; the bitrate goes back to kbit/s.
+		/// </summary>
+		private static void SetStream(Unit unit, XElement stream)
+		{
+			lock (unit.Lock)
+			{
+				var list = StreamList(unit);
+				var id = Number((string)stream.Element("id") ?? string.Empty, 0, list.Count - 1);
+				list[id] = new XElement("stream", stream.Elements().Where(e => e.Name != "id" && e.Name != "options")
+					.Select(e => e.Name == "bitrate" ? new XElement("bitrate", Number(e.Value, 1, int.MaxValue) / 1000) : e));
+				unit.StreamSettings = string.Concat(list.Select(e => e.ToString(SaveOptions.DisableFormatting)));
+			}
 		}
 
 		private static string Checked(string xml)
@@ -181,6 +227,10 @@ namespace Devices
 			Uri manifest, package;
 			if (!Uri.TryCreate(c["manifestURL"], UriKind.Absolute, out manifest) || !Uri.TryCreate(c["packageURL"], UriKind.Absolute, out package))
 				throw new SoapFault(402, "Invalid Args");
+			Program.Log(c.Unit, "update: manifest " + manifest + ", package " + package);
+			// A unit on a loopback address reaches only loopback hosts.
+			if (IPAddress.IsLoopback(IPAddress.Parse(c.Unit.Address)) && !(manifest.IsLoopback && package.IsLoopback))
+				throw new SoapFault(501, "Action Failed: cannot reach " + manifest.Host);
 			Program.Restart(c.Unit, () =>
 			{
 				var catalog = Fetch(manifest);

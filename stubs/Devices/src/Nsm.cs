@@ -133,6 +133,14 @@ namespace Devices
 				if (unit.RestDevices.ContainsKey("webconfig") && sm != null && sm.Sm != null)
 					unit.RestDevices["webconfig"]["sequence"] = sm.Sm.Sequence.ToString();
 
+				// A device goes with its streams ("udn/serviceId"): the program deletes a camera by its UDN.
+				if (parts.Length == 2 && method == "DELETE")
+				{
+					var ids = unit.RestDevices.Keys.Where(id => id == parts[1] || id.StartsWith(parts[1] + "/")).ToList();
+					ids.ForEach(id => unit.RestDevices.Remove(id));
+					status = ids.Count == 0 ? 404 : 200;
+					return ids.Count == 0 ? "<error>no such device</error>" : string.Empty;
+				}
 				Dictionary<string, string> attributes = null;
 				if (parts.Length > 1 && !unit.RestDevices.TryGetValue(parts[1], out attributes) && method != "PUT")
 				{
@@ -147,9 +155,7 @@ namespace Devices
 				}
 				if (parts.Length == 2)
 				{
-					if (method == "DELETE")
-						unit.RestDevices.Remove(parts[1]);
-					else if (method == "PUT")
+					if (method == "PUT")
 						unit.RestDevices[parts[1]] = XDocument.Parse(body).Descendants("attribute")
 							.GroupBy(a => (string)a.Attribute("name")).ToDictionary(g => g.Key, g => g.First().Value);
 					else

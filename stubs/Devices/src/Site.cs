@@ -145,7 +145,9 @@ namespace Devices
 		public void Build()
 		{
 			Root = new Node { Unit = this, Key = "root", Type = "urn:schemas-upnp-org:device:Basic:1", Udn = Udn, Name = Name };
-			var unit = Root.Add("dranetia", "Dranetia", Name + " Unit", "DranetiaConfiguration", "SoftwareUpdate");
+			// Updates go to the root: the program looks for the service on the unit's root device.
+			Root.Services.Add("SoftwareUpdate");
+			var unit = Root.Add("dranetia", "Dranetia", Name + " Unit", "DranetiaConfiguration");
 			switch (Kind)
 			{
 				case "camera":
@@ -153,7 +155,8 @@ namespace Devices
 					var camera = unit.Add("camera", "Camera", Name, "VideoOutput", "AudioOutput", "CameraConfiguration", "MotionDetection");
 					if (Kind == "sarix")
 						camera.Services.Add("StreamConfiguration");
-					unit.Add("encoder", "Encoder", Name + " Encoder", "EncoderConfiguration");
+					// The encoder is the camera's: the program looks for it under the unit's main device.
+					camera.Add("encoder", "Encoder", Name + " Encoder", "EncoderConfiguration");
 					AudioSessions.Add("audio-" + Address);
 					break;
 				case "nvr":

@@ -53,40 +53,44 @@ namespace Devices
 			var state = new SmState();
 			state.SysCfg["SYS_CFG_TzInfo"] = "0,60,0";
 			state.SysCfg["SYS_CFG_SiteName"] = "Test LAN";
-			var cameraNumber = 0;
 			foreach (var unit in sm.Site.Units)
-			{
-				state.Keys[unit.Udn] = true;
-				var recorder = unit.IsCamera ? sm.Site.Find(unit.Recorder) : null;
-				if (unit.IsCamera)
-					cameraNumber++;
-				foreach (var node in unit.Root.All())
-				{
-					var entry = new Entry { Udn = node.Udn, Type = node.Type };
-					entry.Attrs["SYS_UpnpDevDescUrl"] = unit.DescriptionUrl;
-					entry.Attrs["SYS_UpnpDeviceType"] = node.Type;
-					entry.Attrs["SYS_UpnpFriendlyName"] = node.Name;
-					entry.Attrs["friendlyName"] = node.Name;
-					entry.Attrs["SYS_UpnpModelName"] = unit.Model;
-					entry.Attrs["SYS_UpnpModelNumber"] = unit.Model;
-					entry.Attrs["SYS_UpnpModelDesc"] = unit.Model + " (" + unit.Kind + ")";
-					entry.Attrs["SYS_UpnpDranetiaDeviceUdn"] = unit.Node("dranetia").Udn;
-					if (node.Parent != null)
-						entry.Attrs["SYS_UpnpParentDeviceUdn"] = node.Parent.Udn;
-					if (unit.Location.Length > 0)
-						entry.Attrs["SYS_PERM_Location"] = unit.Location;
-					if (unit.Group.Length > 0)
-						entry.Attrs["SYS_PERM_Group"] = unit.Group;
-					if (node.Key == "camera")
-					{
-						entry.Attrs["CameraNumber"] = cameraNumber.ToString();
-						if (recorder != null)
-							entry.Attrs["SYS_NvrAssoc"] = recorder.Node("nvr").Udn;
-					}
-					state.Entries.Add(entry);
-				}
-			}
+				state.Enter(unit);
 			return state;
+		}
+
+		/// <summary>
+		/// Registers a unit's devices with the attributes the SM keeps of each.
+		/// </summary>
+		public void Enter(Unit unit)
+		{
+			Keys[unit.Udn] = true;
+			var recorder = unit.IsCamera ? unit.Site.Find(unit.Recorder) : null;
+			var cameraNumber = unit.Site.Units.Where(u => u.IsCamera).ToList().IndexOf(unit) + 1;
+			foreach (var node in unit.Root.All())
+			{
+				var entry = new Entry { Udn = node.Udn, Type = node.Type };
+				entry.Attrs["SYS_UpnpDevDescUrl"] = unit.DescriptionUrl;
+				entry.Attrs["SYS_UpnpDeviceType"] = node.Type;
+				entry.Attrs["SYS_UpnpFriendlyName"] = node.Name;
+				entry.Attrs["friendlyName"] = node.Name;
+				entry.Attrs["SYS_UpnpModelName"] = unit.Model;
+				entry.Attrs["SYS_UpnpModelNumber"] = unit.Model;
+				entry.Attrs["SYS_UpnpModelDesc"] = unit.Model + " (" + unit.Kind + ")";
+				entry.Attrs["SYS_UpnpDranetiaDeviceUdn"] = unit.Node("dranetia").Udn;
+				if (node.Parent != null)
+					entry.Attrs["SYS_UpnpParentDeviceUdn"] = node.Parent.Udn;
+				if (unit.Location.Length > 0)
+					entry.Attrs["SYS_PERM_Location"] = unit.Location;
+				if (unit.Group.Length > 0)
+					entry.Attrs["SYS_PERM_Group"] = unit.Group;
+				if (node.Key == "camera")
+				{
+					entry.Attrs["CameraNumber"] = cameraNumber.ToString();
+					if (recorder != null)
+						entry.Attrs["SYS_NvrAssoc"] = recorder.Node("nvr").Udn;
+				}
+				Entries.Add(entry);
+			}
 		}
 
 		public Entry Find(string udn)
@@ -131,6 +135,10 @@ namespace Devices
 					new SoapAction("DeleteDevice", "deviceUdn", "", c => Change(c, sm => { sm.Entries.Remove(sm.Find(c["deviceUdn"])); sm.Keys.Remove(c["deviceUdn"]); })),
 					new SoapAction("DeviceAlive", "deviceUdn deviceDescUrl timeout recurse synch sync sysCfgQuery pageReq", "", c => Change(c, sm =>
 					{
+						// A unit of the site that was deleted registers again when it comes alive.
+						var unit = c.Unit.Site.Find(c["deviceUdn"]);
+						if (unit != null && sm.Entries.All(e => e.Udn != unit.Udn))
+							sm.Enter(unit);
 						var entry = sm.Find(c["deviceUdn"]);
 						foreach (var e in sm.Tree(entry, c["recurse"] == "1"))
 						{
