@@ -65,7 +65,9 @@ namespace Renvetec.Controls
             if (Dispatcher.IsDisposed)
                 return;
 
-            if (Dispatcher.InvokeRequired)
+            // A control whose handle is gone (a closed dialog under Mono) can't be invoked on; its
+            // items are refreshed here, as .NET does for a control without a handle.
+            if (Dispatcher.InvokeRequired && Dispatcher.IsHandleCreated)
             {
                 Dispatcher.BeginInvoke(new System.Action(() => Invoke(handler)));
             }

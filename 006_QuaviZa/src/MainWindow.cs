@@ -208,7 +208,8 @@ namespace QuaviZa
 
 		public override T GetAction<T>()
 		{
-			return AllActions(_actions).OfType<T>().FirstOrDefault();
+			// The action of that very type before one derived from it (UpdateAction before Push Update).
+			return AllActions(_actions).OfType<T>().OrderBy(a => a.GetType() != typeof(T)).FirstOrDefault();
 		}
 
 		/// <summary>

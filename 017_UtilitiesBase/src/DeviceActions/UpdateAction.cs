@@ -178,7 +178,7 @@ namespace UtilitiesBase.DeviceActions
             MainWindow.UpdateDialog.CompletionMessage = "Update has been received by the device(s). The device may take up to 15 minutes to complete the update process. "
                 + "Please verify that the selected devices were updated successfully when they come back online.";
             MainWindow.UpdateDialog.Message = "Updating selected devices...";
-            MainWindow.StartUpdate(DevicePair.GetRenvetecDevices(devices), Update, new[] { SelectedPackage.ManifestPath, SelectedPackage.PpmPath });
+            MainWindow.StartUpdate(DevicePair.GetRenvetecDevices(devices), Update, new[] { SelectedPackage.PpmPath, SelectedPackage.ManifestPath });
         }
 
         protected override bool ConfirmAction()

@@ -308,9 +308,10 @@ namespace Devices
 			var session = c["sessionId"];
 			if (!Locked(c.Unit, () => c.Unit.AudioSessions.Contains(session)))
 				NoSession();
-			var octet = c.Unit.Address.Split('.').Last();
+			// A unit on a loopback address streams to itself, so no multicast group is joined.
+			var group = c.Unit.Address.StartsWith("127.") ? c.Unit.Address : "239.77.0." + c.Unit.Address.Split('.').Last();
 			c.Out["streamParameters"] = "<streamParameters><eventType>Live</eventType><streamSession><sessionId>" + SecurityElement.Escape(session) +
-			                            "</sessionId><transportURL>rtp://239.77.0." + octet + ":5004</transportURL><sourceURI>" +
+			                            "</sessionId><transportURL>rtp://" + group + ":5004</transportURL><sourceURI>" +
 			                            SecurityElement.Escape(c.Unit.Node("camera").Udn + "/" + Node.ServiceId("AudioOutput")) +
 			                            "</sourceURI><clients>1</clients></streamSession></streamParameters>";
 		}
