@@ -354,6 +354,17 @@ namespace QuaviZa.StreamSettings
         }
 
         /// <summary>
+        /// For the settings a stream has several of (groups, locations): with no enabled filter in
+        /// the category every stream passes; otherwise one of the stream's values must be enabled.
+        /// </summary>
+        private bool MatchesFilterList<T>(IList<Filter<T>> list, IEnumerable<T> values)
+        {
+            var enabledFilters = GetEnabledFilters(list);
+            if (enabledFilters == null) return true;
+            return values.Any(enabledFilters.Contains);
+        }
+
+        /// <summary>
         /// A stream with no current framerate is never excluded by framerate filters. -1 is passed
         /// as the default value.
         /// </summary>
@@ -473,7 +484,7 @@ namespace QuaviZa.StreamSettings
                             .Select(a => GetCameraStreamsFromCamera(renvetecDevice, a.child, a.camera)
                                 .ContinueWith(x =>
                                 {
-                                    if (x.IsCompleted) observer.OnNext(x.Result);
+                                    if (x.Status == TaskStatus.RanToCompletion) observer.OnNext(x.Result);
                                 })
                             );
 
