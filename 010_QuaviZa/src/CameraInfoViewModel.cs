@@ -11,13 +11,7 @@ using System.Xml.Linq;
 using SeldaVio;
 using SeldaVio.Renvetec;
 using SeldaVio.Renvetec.Recording;
-using SeldaVio.Renvetec.Validation;
-using UtilitiesApplication;
-using UtilitiesApplication.PropertyInstancing;
-using UtilitiesFoundation.Exceptions;
 
-using Renvetec.Logging;
-using Renvetec.Reactive.Extensions;
 using Renvetec.UPnP;
 using ReactiveUI;
 
@@ -276,11 +270,11 @@ namespace QuaviZa
         {
             // A continuous entry is kept as long as continuous recording is on, whatever its
             // timing.
-            if (se.GetScheduleMode() == ScheduleMode.Continuous) return IsContinuousRecording ? ModelState.Saved : ModelState.Delete;
+            if (se.GetScheduleMode() == ScheduleMode.Continuous) return IsContinuousRecording ? ModelState.Saved : ModelState.Deleted;
 
             // Any difference in mode, source, pre-alarm or post-alarm marks the entry for
             // deletion, so that changed settings replace it instead of patching it.
-            return (se.GetEventMode() != eventMode || !Object.Equals(se.GetEventSource(smAttributes), eventSource) || se.ScheduleVideoOutputs.Any(x => x.PreAlarm != preAlarm || x.Duration != postAlarm)) ? ModelState.Delete : ModelState.Saved;
+            return (se.GetEventMode() != eventMode || !Object.Equals(se.GetEventSource(smAttributes), eventSource) || se.ScheduleVideoOutputs.Any(x => x.PreAlarm != preAlarm || x.Duration != postAlarm)) ? ModelState.Deleted : ModelState.Saved;
         }
 
         private string GetCameraNumber(ISmAttributes smAttributes)
@@ -389,7 +383,7 @@ namespace QuaviZa
                     // Only the first continuous entry is kept, and only while continuous recording
                     // is on; any further continuous entries are duplicates and are marked for
                     // deletion.
-                    var state = (this.IsContinuousRecording) ? (i == 0 ? ModelState.Saved : ModelState.Delete) : ModelState.Delete;
+                    var state = (this.IsContinuousRecording) ? (i == 0 ? ModelState.Saved : ModelState.Deleted) : ModelState.Deleted;
                     // First throws if the entry has no output for this camera's UDN, so every
                     // entry in Models must carry an output matching OutputUri.
                     var svo = entry.ScheduleVideoOutputs.First(x => x.OutputURI == this.OutputUri);
@@ -421,7 +415,7 @@ namespace QuaviZa
             {
                 // No per-camera continuous entry is created when all cameras already record
                 // continuously, because that case is covered elsewhere.
-                if (this.IsContinuousRecording && !this.AllCamerasContinuous) yield return model.Select(m => EditableModel.Model(ModelState.New, new ScheduleEntry()
+                if (this.IsContinuousRecording && !this.AllCamerasContinuous) yield return model.Select(m => EditableModel.Model(ModelState.Added, new ScheduleEntry()
                     {
                         DailyStartTime = m.DailyStartTime,
                         DailyEndTime = m.DailyEndTime,
@@ -450,7 +444,7 @@ namespace QuaviZa
                     // Only the first event entry can be saved, and only if its mode, source and
                     // alarm times still match the current settings; the rest are deleted, and all
                     // are deleted when no event is configured.
-                    var state = (this.HasScheduleEvent) ? (i == 0 ? this.GetModelState(this._smAttributes, entry, this.EventMode, this.Event, this.PreAlarmTimeSpan, this.PostAlarmTimeSpan) : ModelState.Delete) : ModelState.Delete;
+                    var state = (this.HasScheduleEvent) ? (i == 0 ? this.GetModelState(this._smAttributes, entry, this.EventMode, this.Event, this.PreAlarmTimeSpan, this.PostAlarmTimeSpan) : ModelState.Deleted) : ModelState.Deleted;
                     var svo = entry.ScheduleVideoOutputs.First(x => x.OutputURI == this.OutputUri);
 
                     yield return model.Select(m => EditableModel.Model(state, new ScheduleEntry()
@@ -477,7 +471,7 @@ namespace QuaviZa
             {
                 // Same condition as HasScheduleEvent, so an event entry is only created when both
                 // a mode and a source are set.
-                if (this.EventMode != EventMode.None && this.Event != null) yield return model.Select(m => EditableModel.Model(ModelState.New, new ScheduleEntry()
+                if (this.EventMode != EventMode.None && this.Event != null) yield return model.Select(m => EditableModel.Model(ModelState.Added, new ScheduleEntry()
                 {
                         DailyStartTime = m.DailyStartTime,
                         DailyEndTime = m.DailyEndTime,

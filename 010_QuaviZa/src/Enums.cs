@@ -14,29 +14,6 @@ namespace QuaviZa
    }
 
    /// <summary>
-   /// Defines the operation mode for the model state
-   /// </summary>
-   public enum ModelState
-   {
-      /// <summary>
-      /// Object is the same as the database
-      /// </summary>
-      Saved,
-      /// <summary>
-      /// object has been modified since last saved 
-      /// </summary>
-      Modified,
-      /// <summary>
-      /// the object is slated to be deleted
-      /// </summary>
-      Delete,
-      /// <summary>
-      /// this is a new object it has not been saved yet
-      /// </summary>
-      New
-   }
-
-   /// <summary>
    /// default panel state
    /// </summary>
    public enum PanelState
@@ -49,17 +26,6 @@ namespace QuaviZa
       CameraConfig
    }
 
-
-   /// <summary>
-   /// How often a schedule repeats.
-   /// </summary>
-   public enum RecurrencePatternMode
-   {
-      Daily,
-      Weekly,
-      Monthly,
-      Yearly
-   }
 
    /// <summary>
    /// Continuous records all the time, Motion on motion detection, Event on selected trigger

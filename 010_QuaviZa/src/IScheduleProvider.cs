@@ -1,5 +1,4 @@
 using SeldaVio;
-using SeldaVio.Core;
 using System.Collections.Generic;
 using System.Reactive;
 using System.Reactive.Concurrency;

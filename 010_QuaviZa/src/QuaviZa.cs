@@ -25,10 +25,10 @@ namespace QuaviZa
                 case ModelState.Modified:
                     return EditableModel<T>.Dirty(value);
 
-                case ModelState.Delete:
+                case ModelState.Deleted:
                     return EditableModel<T>.Delete(value);
 
-                case ModelState.New:
+                case ModelState.Added:
                     return EditableModel<T>.New(value);
 
                 default:
@@ -96,17 +96,17 @@ namespace QuaviZa
 
         public static EditableModel<T> Delete(T value)
         {
-            return new EditableModel<T>(value, ModelState.Delete);
+            return new EditableModel<T>(value, ModelState.Deleted);
         }
 
         public static EditableModel<T> New(T value)
         {
-            return new EditableModel<T>(value, ModelState.New);
+            return new EditableModel<T>(value, ModelState.Added);
         }
 
         public EditableModel<T> MarkForDeletion(Action<T> action)
         {
-            return Update (action, ModelState.Delete);
+            return Update (action, ModelState.Deleted);
         }
 
         public EditableModel<T> MarkDirty(Action<T> action)
@@ -138,11 +138,11 @@ namespace QuaviZa
         public EditableModel<R> Select<R>(Func<T, EditableModel<R>> bind)
         {
             var item = bind.Invoke(Value);
-            if(State == ModelState.Delete  || item.State == ModelState.Delete)
+            if(State == ModelState.Deleted  || item.State == ModelState.Deleted)
                 return EditableModel.Delete(item.Value);
             if(State == ModelState.Modified  || item.State == ModelState.Modified)
                 return EditableModel.Dirty(item.Value);
-            if(State == ModelState.New  || item.State == ModelState.New)
+            if(State == ModelState.Added  || item.State == ModelState.Added)
                 return EditableModel.New(item.Value);
             return EditableModel.Clean(item.Value);
         }

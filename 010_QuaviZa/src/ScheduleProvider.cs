@@ -376,7 +376,7 @@ namespace QuaviZa
 
         switch (scheduleEntry.State)
         {
-          case ModelState.New:
+          case ModelState.Added:
             {
               var action = service.AddAction("AddScheduleEntry");
               action.AddArgument("scheduleEntry", xml);
@@ -403,7 +403,7 @@ namespace QuaviZa
             }
           case ModelState.Saved:
             break;
-          case ModelState.Delete:
+          case ModelState.Deleted:
             // Delete addresses the entry only by its number, so the XML built above goes unused in
             // this case.
             var entryNumber = schedule.EntryNumber.ToString();
@@ -636,10 +636,10 @@ namespace QuaviZa
           case ModelState.Modified:
           // New and modified entries go through the same NSM save call. The NSM returns no entry
           // number, so EntryNumber is left unchanged.
-          case ModelState.New:
+          case ModelState.Added:
             _nsmActionProvider.SaveScheduleEntry(nsmEp, schedule, _deviceList);
             break;
-          case ModelState.Delete:
+          case ModelState.Deleted:
             _nsmActionProvider.DeleteScheduleEntry(nsmEp, schedule, _deviceList);
             break;
           case ModelState.Saved:

@@ -126,7 +126,7 @@ namespace QuaviZa
             Model = model;
 
             // Change tracking is what makes item property changes, such as IsSelected, reach the
-            // Changed stream used below to find the selected time setting.
+            // ItemChanged stream used below to find the selected time setting.
             TimeConfigViewModels = new ReactiveList<TimeConfigViewModel>(TimeConfigsFromSchedule()){ChangeTrackingEnabled = true};
 
             var nameChanges = this.WhenAnyValue(x => x.Model)
@@ -146,12 +146,12 @@ namespace QuaviZa
             var timeConfigListChanged = this.WhenAnyValue(x => x.TimeConfigViewModels)
                .Where(x => x != null);
 
-            // Switch moves to the Changed stream of whichever list is current, so replacing
-            // TimeConfigViewModels stops item notifications from the old list. Each notification
-            // is mapped back to the current list, so both branches of the merge emit the list
-            // itself.
+            // Switch moves to the Changed and ItemChanged streams of whichever list is current, so
+            // replacing TimeConfigViewModels stops item notifications from the old list. Each
+            // notification is mapped back to the current list, so both branches of the merge emit
+            // the list itself.
             var timeConfigItemChanged = timeConfigListChanged
-               .Select(x => x.Changed)
+               .Select(x => x.Changed.MergeUnit(x.ItemChanged))
                .Switch()
                .Select(x => TimeConfigViewModels);
 
@@ -242,7 +242,7 @@ namespace QuaviZa
         /// </summary>
         private ModelState GetModelState(Schedule schedule, string name)
         {
-            var state = string.Equals(schedule.Name, name) ? ModelState.Unchanged : ModelState.Modified;
+            var state = string.Equals(schedule.Name, name) ? ModelState.Saved : ModelState.Modified;
 
             return state;
         }

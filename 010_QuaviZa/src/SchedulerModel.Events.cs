@@ -36,7 +36,7 @@ namespace QuaviZa
                                           });
         }
 
-        private void OnNextForDevice(DeviceListNotificationEvent x, EventSourceAction eventSourceAction)
+        private void OnNextForDevice(DeviceListNotificationEventArgs x, EventSourceAction eventSourceAction)
         {
             var renvetecDevice = x.RenvetecDevice;
             var eventSourcesFromDevice = GetEventSourcesFromDevice(renvetecDevice);

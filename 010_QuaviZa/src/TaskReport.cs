@@ -94,7 +94,7 @@ namespace QuaviZa
             return log.Length == 0 ? errorReport : log.ToErrorReport<Unit>();
         }
 
-        class Success<T> : ITaskReport<T>
+        class Success<T> : ITaskReport<T>, IEnumerable<T>
         {
             public Success(T result)
             {
@@ -109,7 +109,7 @@ namespace QuaviZa
             IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
         }
 
-        class Error<T> : ITaskReport<T>
+        class Error<T> : ITaskReport<T>, IEnumerable<T>
         {
             public Error(IEnumerable<string> errorMessages)
             {
