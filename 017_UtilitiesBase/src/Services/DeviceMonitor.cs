@@ -49,10 +49,11 @@ namespace UtilitiesBase
 				.Where(e => e.RenvetecDevice != null && e.RenvetecDevice.IsOnline && Equals(e.RenvetecDevice.IPAddress, address))
 				.Subscribe(e => finish(true)));
 
-			cleanup.Add(new Timer(state => finish(false), null, timeout, Timeout.InfiniteTimeSpan));
-
+			// Checked before the timer starts, so a zero timeout can't win over a device already online.
 			if (device.IsOnline)
 				finish(true);
+			else
+				cleanup.Add(new Timer(state => finish(false), null, timeout, Timeout.InfiniteTimeSpan));
 
 			return done.Task;
 		}
