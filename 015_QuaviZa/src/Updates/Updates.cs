@@ -94,6 +94,8 @@ namespace QuaviZa.Updates
         {
             Renvetec.Controls.ListViewColumnSorter.PerformSort(lvPackages, 0);
             Renvetec.Controls.ListViewColumnSorter.PerformSort(lvModules, 0);
+            // The login state in force at start decides the buttons before any login event.
+            OnLoginInfoChanged(this, EventArgs.Empty);
         }
 
         /// <summary>
