@@ -66,8 +66,9 @@ namespace Renvetec.Controls
                 return;
 
             // A control whose handle is gone (a closed dialog under Mono) can't be invoked on; its
-            // items are refreshed here, as .NET does for a control without a handle.
-            if (Dispatcher.InvokeRequired && Dispatcher.IsHandleCreated)
+            // items are refreshed here, as .NET does for a control without a handle. One not shown
+            // yet (a module on a hidden tab) is invoked on through its window's handle, as in .NET.
+            if (Dispatcher.IsHandleCreated ? Dispatcher.InvokeRequired : Dispatcher.TopLevelControl != null && Dispatcher.TopLevelControl.IsHandleCreated && Dispatcher.TopLevelControl.InvokeRequired)
             {
                 Dispatcher.BeginInvoke(new System.Action(() => Invoke(handler)));
             }

@@ -62,7 +62,7 @@ namespace QuaviZa
 			_deviceView = _devices.Controls.OfType<ListView>().First();
 			RegisterContextMenu(_deviceView.ContextMenu = new ContextMenu());
 
-			var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 260 };
+			var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
 			split.Panel1.Controls.Add(_devices);
 			split.Panel2.Controls.Add(_tabs);
 			var tools = new ToolStrip();
@@ -70,6 +70,8 @@ namespace QuaviZa
 			tools.Items.Add(_filterText);
 			Controls.Add(split);
 			Controls.Add(tools);
+			// Once the split has the window's size, so the distance is not scaled from its default size.
+			split.SplitterDistance = 260;
 
 			_filterText.TextChanged += (sender, e) => { if (_settings.AutoApplyFilter) ApplyFilter(); };
 			_filterText.KeyDown += (sender, e) => { if (e.KeyCode == Keys.Enter) ApplyFilter(); };

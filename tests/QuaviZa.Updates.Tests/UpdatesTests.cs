@@ -79,13 +79,15 @@ namespace QuaviZa.Tests.UpdatesModule
 		public void Dispose()
 		{
 			_http.Close();
+			if (Directory.Exists(UpdatesTests.Files))
+				Directory.Delete(UpdatesTests.Files, true);
 		}
 	}
 
 	[Collection("Program")]
 	public class UpdatesTests : IClassFixture<Unit>
 	{
-		private static readonly string Files = Path.Combine(Path.GetTempPath(), "updates-tests-" + Guid.NewGuid().ToString("N"));
+		internal static readonly string Files = Path.Combine(Path.GetTempPath(), "updates-tests-" + Guid.NewGuid().ToString("N"));
 		private readonly ProgramFixture _program;
 		private readonly Unit _unit;
 		private readonly Updates.Updates _module;

@@ -111,7 +111,7 @@ namespace Renvetec.Core
 
 		public static string Join(string separator, IEnumerable values)
 		{
-			return string.Join(separator, values.Cast<object>());
+			return string.Join(separator, Enumerable.Cast<object>(values));
 		}
 
 		public static IPAddress GetNetworkAddress(IPAddress address, IPAddress subnetMask)
