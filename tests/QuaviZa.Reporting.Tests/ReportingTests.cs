@@ -218,7 +218,7 @@ namespace QuaviZa.Reporting.Tests
 		[Fact]
 		public void UserAndRoleReport_QueriesTheSmDatabase()
 		{
-			var report = _site.Generator("User And Role Report").Generate(DeviceList.Instance);
+			var report = _site.Generator("User and Role Report").Generate(DeviceList.Instance);
 
 			var users = report.Pages.First();
 			Assert.Equal("User Roles", users.Title);
@@ -236,9 +236,9 @@ namespace QuaviZa.Reporting.Tests
 		[Fact]
 		public void CameraAndRolesReport_GivesEachTokenSetsRolesPerCamera()
 		{
-			var report = _site.Generator("Camera And Roles Report").Generate(DeviceList.Instance);
+			var report = _site.Generator("Camera and Roles Report").Generate(DeviceList.Instance);
 
-			Assert.Equal(new[] { "Monitor Live Video", "Monitor Live Audio", "Configure Cameras", "PTZ Control", "Search And Playback" }, report.Pages.Select(p => p.Title));
+			Assert.Equal(new[] { "Monitor Live Video", "Monitor Live Audio", "Configure Cameras", "PTZ Control", "Search and Playback" }, report.Pages.Select(p => p.Title));
 			var live = report.Pages.First();
 			// Admin has no terms; Operator has the Entrances group less camera B.
 			Assert.Equal("Admin, Operator", live.Rows["uuid:rpt-a-camera"]["Roles"].Text);
@@ -280,7 +280,7 @@ namespace QuaviZa.Reporting.Tests
 		public void Errors_NoSm_NoShell_AndPsqlFailing_StopTheDatabaseReports()
 		{
 			var netInfo = RenvetecCommon.NetworkInfo;
-			var users = _site.Generator("User And Role Report");
+			var users = _site.Generator("User and Role Report");
 			using (var list = new DeviceList(new SmartControlPoint(new UpnpFactory(), new SsdpProvider(netInfo)), new UpnpFactory(), netInfo))
 			{
 				var alone = (IReportGenerator)Activator.CreateInstance(users.GetType(), _site.Bootstrapper.Kernel.Get<IUpdateAgent>(), list);
