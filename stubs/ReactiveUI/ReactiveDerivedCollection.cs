@@ -124,12 +124,8 @@ namespace ReactiveUI
 
             if (_orderer != null)
             {
-                // A stable sort, so equal items keep their source order.
-                entries = entries.Select((entry, position) => new { entry, position })
-                    .OrderBy(x => x.entry.Value, Comparer<TValue>.Create((a, b) => _orderer(a, b)))
-                    .ThenBy(x => x.position)
-                    .Select(x => x.entry)
-                    .ToList();
+                // OrderBy is a stable sort, so equal items keep their source order.
+                entries = entries.OrderBy(x => x.Value, Comparer<TValue>.Create((a, b) => _orderer(a, b))).ToList();
             }
 
             _sourceIndexes.Clear();

@@ -100,7 +100,7 @@ namespace Tamir.SharpSsh
 		{
 			try
 			{
-				if (!Connected) Connect(Session.isConnected() ? Session.Client.ConnectionInfo.Port : 22);
+				if (!Connected) Connect();
 				copy();
 			}
 			catch (SshTransferException)

@@ -123,8 +123,7 @@ namespace Tamir.SharpSsh
 
 		public string Expect(string pattern)
 		{
-			int end;
-			return ReadUntil(new Regex(pattern), Timeout.Infinite, out end);
+			return ReadUntil(new Regex(pattern), Timeout.Infinite);
 		}
 
 		/// <summary>

@@ -79,7 +79,7 @@ namespace Devices
 					new SoapAction("GetPresets", "", "result", c => c.Out["result"] = "<presets>" + Preset("Current", Locked(c.Unit, () => c.Unit.StreamSettings)) +
 						Preset("High Quality", "<stream><resolution>1920x1080</resolution><framerate>30</framerate><bitrate>6000</bitrate></stream>") +
 						Preset("Low Bandwidth", "<stream><resolution>640x360</resolution><framerate>15</framerate><bitrate>512</bitrate></stream>") + "</presets>"),
-					new SoapAction("SaveAllSettings", "streamType streamSettingsList", "", c => { var xml = Checked("<s>" + c["streamSettingsList"] + "</s>"); Locked(c.Unit, () => c.Unit.StreamSettings = c["streamSettingsList"]); }),
+					new SoapAction("SaveAllSettings", "streamType streamSettingsList", "", c => { Checked("<s>" + c["streamSettingsList"] + "</s>"); Locked(c.Unit, () => c.Unit.StreamSettings = c["streamSettingsList"]); }),
 					// One stream at a time: the id is its place in the settings list, from 0.
 					new SoapAction("GetStreams", "streamType", "streamList", c => c.Out["streamList"] = string.Concat(StreamList(c.Unit).Select(StreamXml))),
 					new SoapAction("GetStream", "streamId", "stream", c => { var list = StreamList(c.Unit); c.Out["stream"] = StreamXml(list[Number(c["streamId"], 0, list.Count - 1)]); }),
@@ -312,7 +312,7 @@ namespace Devices
 			var group = c.Unit.Address.StartsWith("127.") ? c.Unit.Address : "239.77.0." + c.Unit.Address.Split('.').Last();
 			c.Out["streamParameters"] = "<streamParameters><eventType>Live</eventType><streamSession><sessionId>" + SecurityElement.Escape(session) +
 			                            "</sessionId><transportURL>rtp://" + group + ":5004</transportURL><sourceURI>" +
-			                            SecurityElement.Escape(c.Unit.Node("camera").Udn + "/" + Node.ServiceId("AudioOutput")) +
+			                            SecurityElement.Escape(Recordings.AudioId(c.Unit)) +
 			                            "</sourceURI><clients>1</clients></streamSession></streamParameters>";
 		}
 	}

@@ -112,8 +112,7 @@ namespace Devices
 		}
 
 		/// <summary>
-		/// GET/PUT/DELETE /devices[/{id}[/attributes/{name}]] and GET /contents; null when the
-		/// path is not part of the REST interface.
+		/// GET/PUT/DELETE /devices[/{id}[/attributes/{name}]] and GET /contents.
 		/// </summary>
 		public static string Answer(Unit unit, HttpListenerRequest request, string body, ref int status)
 		{
@@ -124,8 +123,6 @@ namespace Devices
 			var method = request.HttpMethod;
 			if (parts[0] == "contents")
 				return Contents(unit, Parse(query));
-			if (parts[0] != "devices")
-				return null;
 
 			lock (unit.Lock)
 			{

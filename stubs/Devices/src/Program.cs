@@ -35,7 +35,7 @@ namespace Devices
 				_ssdp = new Ssdp(site);
 			}
 			catch (Exception ex) when (ex is IOException || ex is HttpListenerException || ex is SocketException ||
-			                           ex is System.Xml.XmlException || ex is FormatException)
+			                           ex is System.Xml.XmlException || ex is FormatException || ex is InvalidDataException)
 			{
 				Console.Error.WriteLine("devices: cannot start from " + path + ": " + ex.Message);
 				return 1;

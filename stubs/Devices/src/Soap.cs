@@ -15,8 +15,8 @@ namespace Devices
 	public class SoapAction
 	{
 		public string Name;
-		public string[] In = new string[0];
-		public string[] Out = new string[0];
+		public string[] In;
+		public string[] Out;
 		public Action<Call> Run;
 
 		public SoapAction(string name, string inputs, string outputs, Action<Call> run)
@@ -40,7 +40,6 @@ namespace Devices
 	{
 		public Unit Unit;
 		public Node Node;
-		public string Action;
 		public Dictionary<string, string> In;
 		public readonly Dictionary<string, string> Out = new Dictionary<string, string>();
 
@@ -98,7 +97,7 @@ namespace Devices
 
 				var invocation = new Call
 				{
-					Unit = unit, Node = node, Action = action.Name,
+					Unit = unit, Node = node,
 					In = call.ChildNodes.OfType<XmlElement>().GroupBy(e => e.LocalName).ToDictionary(g => g.Key, g => g.First().InnerText)
 				};
 				action.Run(invocation);

@@ -21,7 +21,6 @@ namespace Devices
 
 		private readonly Site _site;
 		private readonly Dictionary<Unit, UdpClient> _senders = new Dictionary<Unit, UdpClient>();
-		private readonly List<UdpClient> _listeners = new List<UdpClient>();
 
 		public Ssdp(Site site)
 		{
@@ -48,7 +47,6 @@ namespace Devices
 					catch (SocketException)
 					{
 					}
-				_listeners.Add(listener);
 				new Thread(() => Receive(listener)) { IsBackground = true, Name = "ssdp " + port }.Start();
 			}
 			new Thread(Announce) { IsBackground = true, Name = "ssdp alive" }.Start();
