@@ -68,7 +68,8 @@ namespace Renvetec.Controls
             // A control whose handle is gone (a closed dialog under Mono) can't be invoked on; its
             // items are refreshed here, as .NET does for a control without a handle. One not shown
             // yet (a module on a hidden tab) is invoked on through its window's handle, as in .NET.
-            if (Dispatcher.IsHandleCreated ? Dispatcher.InvokeRequired : Dispatcher.TopLevelControl != null && Dispatcher.TopLevelControl.IsHandleCreated && Dispatcher.TopLevelControl.InvokeRequired)
+            var marshal = Dispatcher.IsHandleCreated ? Dispatcher : Dispatcher.TopLevelControl;
+            if (marshal != null && marshal.IsHandleCreated && marshal.InvokeRequired)
             {
                 Dispatcher.BeginInvoke(new System.Action(() => Invoke(handler)));
             }
