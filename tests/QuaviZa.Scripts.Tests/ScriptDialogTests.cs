@@ -35,6 +35,7 @@ namespace QuaviZa.Scripts.Tests
                 }
             });
             ui.SetApartmentState(ApartmentState.STA);
+            ui.IsBackground = true;
             ui.Start();
             Assert.True(ui.Join(60000), "the dialog did not finish");
             if (error != null) throw new Exception("On the UI thread", error);

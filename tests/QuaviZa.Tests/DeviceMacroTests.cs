@@ -76,7 +76,7 @@ namespace QuaviZa.Tests
 		{
 			var log = _run.Perform<DeleteFromSmAction>(StandInSite.Nsd, a => a.Confirm());
 			Assert.Contains("DeviceRegistry DeleteDevice -> 200", log);
-			Assert.Null(_run.SmEntry("uuid:t-nsd"));
+			Assert.Null(ActionRun.SmEntry("uuid:t-nsd"));
 			Assert.DoesNotContain(_run.DeviceList.GetRenvetecDevices(), d => d.UDN == "uuid:t-nsd");
 			_run.DeviceList.AddDevice(RenvetecCommon.Factory.FromDescription(new Uri("http://127.0.8.12/description.xml")).RootDevice);
 		}
@@ -94,7 +94,7 @@ namespace QuaviZa.Tests
 		[Fact]
 		public void GetLogFilesCopiesTheLogArchive()
 		{
-			var folder = ActionRun.NewFolder();
+			var folder = Desk.TempFolder();
 			var log = _run.Perform<GetLogFilesAction>(StandInSite.Nvr, null, folder);
 			Assert.DoesNotContain("Error:", log);
 			var archive = Path.Combine(folder, StandInSite.Nvr, "Logs.tgz");
@@ -114,12 +114,12 @@ namespace QuaviZa.Tests
 		{
 			var log = _run.Perform<MarkOfflineAction>(StandInSite.Camera2, a => a.Confirm());
 			Assert.Contains("DeviceRegistry DeviceByeBye -> 200", log);
-			Assert.Equal(DeviceState.Offline, _run.SmEntry("uuid:t-cam22-camera").DeviceState);
+			Assert.Equal(DeviceState.Offline, ActionRun.SmEntry("uuid:t-cam22-camera").DeviceState);
 			Assert.False(_run.Pair(StandInSite.Camera2).RenvetecDevice.IsOnline);
 
 			log = _run.Perform<MarkOnlineAction>(StandInSite.Camera2, a => a.Confirm());
 			Assert.Contains("DeviceRegistry DeviceAlive -> 200", log);
-			Assert.Equal(DeviceState.Synced, _run.SmEntry("uuid:t-cam22-camera").DeviceState);
+			Assert.Equal(DeviceState.Synced, ActionRun.SmEntry("uuid:t-cam22-camera").DeviceState);
 			Assert.True(_run.Pair(StandInSite.Camera2).RenvetecDevice.IsOnline);
 		}
 
@@ -136,10 +136,10 @@ namespace QuaviZa.Tests
 				var log = _run.Perform(merge, _run.Pair(StandInSite.Camera), a => a.Confirm().Fill<UtilitiesBase.Dialogs.DeviceSelectionDialog>(d =>
 					((ListView)d.Controls.Find("lvDevices", true).Single()).Items[0].Selected = true).Confirm(), (string)null);
 				Assert.Contains("DeviceRegistry DeviceAlive -> 200", log);
-				Assert.Equal("uuid:t-cam21-camera", _run.SmEntry("uuid:t-cam20-camera").DeviceAttributes["SYS_ReplacedCamUdn"]);
-				Assert.Equal("Parking", _run.SmEntry("uuid:t-cam20-camera").DeviceAttributes["friendlyName"]);
-				Assert.Equal("Replaced Parking", _run.SmEntry("uuid:t-cam21-camera").DeviceAttributes["friendlyName"]);
-				Assert.Equal("Failed Camera Group", _run.SmEntry("uuid:t-cam21-camera").DeviceAttributes["SYS_PERM_Group"]);
+				Assert.Equal("uuid:t-cam21-camera", ActionRun.SmEntry("uuid:t-cam20-camera").DeviceAttributes["SYS_ReplacedCamUdn"]);
+				Assert.Equal("Parking", ActionRun.SmEntry("uuid:t-cam20-camera").DeviceAttributes["friendlyName"]);
+				Assert.Equal("Replaced Parking", ActionRun.SmEntry("uuid:t-cam21-camera").DeviceAttributes["friendlyName"]);
+				Assert.Equal("Failed Camera Group", ActionRun.SmEntry("uuid:t-cam21-camera").DeviceAttributes["SYS_PERM_Group"]);
 			}
 			finally
 			{
@@ -222,7 +222,7 @@ namespace QuaviZa.Tests
 				var log = _run.Perform(_run.Action(ActionRun.Hidden(parts[0])), _run.Pair(StandInSite.Camera),
 					a => a.Confirm().Fill<InputDialog>(d => d.Value = parts[2]), null);
 				Assert.Contains("Successfully set", log);
-				Assert.Equal(parts[2], _run.SmEntry("uuid:t-cam20-encoder").DeviceAttributes[parts[1]]);
+				Assert.Equal(parts[2], ActionRun.SmEntry("uuid:t-cam20-encoder").DeviceAttributes[parts[1]]);
 			}
 		}
 
@@ -236,7 +236,7 @@ namespace QuaviZa.Tests
 		[Fact]
 		public void UnifiedBackupFindsNothingToBackUpOnTheStandIn()
 		{
-			var folder = ActionRun.NewFolder();
+			var folder = Desk.TempFolder();
 			var log = _run.Perform<UnifiedBackup>(StandInSite.Nvr, null, folder);
 			Assert.Contains("Nothing to back up: no configuration files or databases were found.", log);
 			Assert.False(Directory.Exists(Path.Combine(folder, StandInSite.Nvr)));
@@ -245,7 +245,7 @@ namespace QuaviZa.Tests
 		[Fact]
 		public void UnifiedRestoreRunsTheRestoreOnTheBackup()
 		{
-			var folder = ActionRun.NewFolder();
+			var folder = Desk.TempFolder();
 			Directory.CreateDirectory(Path.Combine(folder, "UtilitiesBackup"));
 			File.WriteAllText(Path.Combine(folder, "UtilitiesBackup", "info.txt"), "MODEL_NAME=NVR-100\n");
 			Tar.ArchiveFolder(folder, Tar.CompressionType.GZip, false, folder + ".tgz", 33279);
@@ -290,7 +290,7 @@ namespace QuaviZa.Tests
 		[Fact]
 		public void BugReportSavesTheReport()
 		{
-			var folder = ActionRun.NewFolder();
+			var folder = Desk.TempFolder();
 			var log = _run.Perform<BugReport>(StandInSite.Sarix, a => a.Fill<UserPassDialog>(d => { d.User = "admin"; d.Password = _run.Site.Password; }), folder);
 			Assert.Contains("The bug report was downloaded successfully.", log);
 			Assert.True(File.Exists(Path.Combine(folder, "bug_report_127.0.8.21.txt.gz")), log);
@@ -353,11 +353,13 @@ namespace QuaviZa.Tests
 			return Perform(Action(typeof(T)), Pair(address), answers, picks);
 		}
 
+		private int _served;
+
 		public string Perform(IDeviceAction action, DevicePair pair, Func<Answers, Answers> answers, params string[] picks)
 		{
 			var agent = Program.Bootstrapper.Kernel.Get<IUpdateAgent>();
 			var log = new List<string>();
-			var served = Site.Log.Count;
+			var served = _served = Site.Log.Count;
 			EventHandler<EventArgs<LogEntry>> info = (s, e) => { lock (log) log.Add(e.Value.LogEntryType + ": " + e.Value.Description); };
 			EventHandler<UpdateAgent.UpdateExceptionArgs> error = (s, e) => { lock (log) log.Add("Exception: " + e.Exception); };
 			agent.UpdateInfo += info;
@@ -396,14 +398,12 @@ namespace QuaviZa.Tests
 		}
 
 		/// <summary>
-		/// Waits (up to 20 s) for a line of the device stand-in's log, for what a device does after
-		/// answering.
+		/// Waits (up to 20 s) for a line of the device stand-in's log since the last action, for
+		/// what a device does after answering.
 		/// </summary>
 		public bool StandInSays(string text)
 		{
-			for (var i = 0; i < 100 && !Site.LogSince(0).Any(l => l.Contains(text)); i++)
-				Thread.Sleep(200);
-			return Site.LogSince(0).Any(l => l.Contains(text));
+			return Desk.Until(() => Site.LogSince(_served).Any(l => l.Contains(text)), 20);
 		}
 
 		// Reads back what a device holds: one output of a SOAP action on the unit's service.
@@ -416,7 +416,7 @@ namespace QuaviZa.Tests
 		}
 
 		// The SM's entry of a device, with its state and attributes; null when it has none.
-		public DeviceResult SmEntry(string udn)
+		public static DeviceResult SmEntry(string udn)
 		{
 			return SystemManager.SmGetDevices(DeviceQuery.CreateUDNSearch(udn)).Cast<DeviceResult>().FirstOrDefault();
 		}
@@ -430,7 +430,7 @@ namespace QuaviZa.Tests
 			var packages = Program.Bootstrapper.Kernel.Get<Packages>();
 			var package = packages.GetPackages(model).FirstOrDefault();
 			if (package != null) return package;
-			var folder = NewFolder();
+			var folder = Desk.TempFolder();
 			File.WriteAllText(Path.Combine(folder, "Manifest.xml"), "<moduleCatalog><packageName>TestFirmware</packageName><modelName>" + model +
 				"</modelName><packageVersion>2.8.0.13</packageVersion><modules></modules></moduleCatalog>");
 			File.WriteAllText(Path.Combine(folder, "install.sh"), "echo Installed the test package\n");
@@ -447,13 +447,6 @@ namespace QuaviZa.Tests
 		{
 			var endPoints = Program.Bootstrapper.Kernel.Get<IUpdateAgent>().UpdateDevice.LocalIPEndPoints;
 			return IPAddress.IsLoopback(RenvetecCommon.GetPreferredOrder(new IPEndPoint(IPAddress.Parse(address), 80), endPoints).First().Address);
-		}
-
-		public static string NewFolder()
-		{
-			var folder = Path.Combine(Path.GetTempPath(), "macro-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(folder);
-			return folder;
 		}
 	}
 
@@ -477,17 +470,9 @@ namespace QuaviZa.Tests
 		{
 			var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Modal && f.GetType().Name == "DialogForm");
 			if (form == null || _paths.Count == 0) return;
-			Func<Type, object, string, object> field = (type, o, name) => type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-			var dialog = field(form.GetType(), form, "owner");
 			var path = _paths.Dequeue();
-			if (path == null || dialog is FolderBrowserDialog)
-			{
-				if (path != null) ((FolderBrowserDialog)dialog).SelectedPath = path;
-				form.DialogResult = path == null ? DialogResult.Cancel : DialogResult.OK;
-				return;
-			}
-			((ComboBox)field(typeof(FileDialog), dialog, "fileNameComboBox")).Text = path;
-			((Button)field(typeof(FileDialog), dialog, "openSaveButton")).PerformClick();
+			if (path == null) form.DialogResult = DialogResult.Cancel;
+			else Desk.Pick(path)(form);
 		}
 
 		public void Dispose()

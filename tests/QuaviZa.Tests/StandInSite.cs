@@ -161,27 +161,26 @@ namespace QuaviZa.Tests
         /// <summary>
         /// Fills a dialog of type T and accepts it.
         /// </summary>
-        public Answers Fill<T>(Action<T> fill, DialogResult result = DialogResult.OK) where T : Form
+        public Answers Fill<T>(Action<T> fill) where T : Form
         {
             _answers.Add(form =>
             {
                 if (!(form is T)) return false;
                 fill((T)form);
-                form.DialogResult = result;
+                form.DialogResult = DialogResult.OK;
                 return true;
             });
             return this;
         }
 
         /// <summary>
-        /// Answers the next message box (Yes for a question, OK otherwise) and keeps its text.
+        /// Answers the next message box (Yes for a question, OK otherwise).
         /// </summary>
-        public Answers Confirm(List<string> texts = null)
+        public Answers Confirm()
         {
             _answers.Add(form =>
             {
                 if (!form.GetType().Name.Contains("MessageBox")) return false;
-                if (texts != null) texts.Add(string.Join(" ", form.Controls.Cast<Control>().Select(c => c.Text)));
                 // Mono's message box buttons carry no DialogResult: its Yes is found by its text.
                 var yes = form.Controls.OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK || b.Text == "Yes" || b.Text == "OK");
                 if (yes != null) yes.PerformClick();

@@ -36,7 +36,7 @@ namespace QuaviZa.Tests
 
         private static string Attribute(string udn, string name)
         {
-            var entry = SystemManager.SmGetDevices(DeviceQuery.CreateUDNSearch(udn)).Cast<DeviceResult>().FirstOrDefault();
+            var entry = ActionRun.SmEntry(udn);
             return entry == null ? null : entry.DeviceAttributes[name];
         }
 

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Xml;
 using Renvetec.Net;
 using Renvetec.UPnP;
+using Renvetec.UPnP.Tests;
 using SeldaVio;
 using SeldaVio.Renvetec;
 using SeldaVio.Renvetec.Nsm;
@@ -25,7 +26,7 @@ namespace SeldaVio.Tests
         [Fact]
         public void DeviceList_FillsFromAnSsdpAnswer_AndAsksTheUnit()
         {
-            using (var unit = new Unit("127.0.0.51", "uuid:ssdp", UnitDevices("uuid:ssdp")))
+            using (var unit = new Unit("127.0.0.51", UnitDevices("uuid:ssdp")))
             using (var responder = new SsdpResponder(unit.DescriptionUrl, "uuid:ssdp-basic"))
             using (var scp = new SmartControlPoint(new UpnpFactory(), new LoopbackSsdpProvider()))
             {
@@ -35,7 +36,7 @@ namespace SeldaVio.Tests
                     action == "IsSynced" ? Out("isSynced", "0") : null;
                 scp.EnableBroadcastSearch = false;
                 scp.SearchTimeout = 3000;
-                var list = new DeviceList(scp, new UpnpFactory(), new LoopbackNetworkInfo());
+                using var list = new DeviceList(scp, new UpnpFactory(), new LoopbackNetworkInfo());
                 var events = new BlockingCollection<DeviceListNotificationEventArgs>();
                 list.Changed.Subscribe(events.Add);
 
@@ -95,7 +96,7 @@ namespace SeldaVio.Tests
         [Fact]
         public void NvrQuery_ReadsEveryPage()
         {
-            using (var unit = new Unit("127.0.0.54", "uuid:nvr", UnitDevices("uuid:nvr")))
+            using (var unit = new Unit("127.0.0.54", UnitDevices("uuid:nvr")))
             {
                 var queries = new List<string>();
                 unit.Soap = (service, action, args) =>
@@ -127,7 +128,7 @@ namespace SeldaVio.Tests
             try
             {
                 hosted.StartDevice();
-                using (var unit = new Unit("127.0.0.55", "uuid:upd", UnitDevices("uuid:upd")))
+                using (var unit = new Unit("127.0.0.55", UnitDevices("uuid:upd")))
                 {
                     string fetched = null;
                     unit.Soap = (service, action, args) =>
@@ -159,10 +160,10 @@ namespace SeldaVio.Tests
         {
             var devices = Dev("Basic", "uuid:sm-basic", "",
                 Dev("SystemManagerDevice", "uuid:sm-sm", Svc("DeviceRegistry")));
-            using (var unit = new Unit("127.0.0.56", "uuid:sm", devices))
+            using (var unit = new Unit("127.0.0.56", devices))
             using (var scp = new SmartControlPoint(new UpnpFactory(), new LoopbackSsdpProvider()))
             {
-                var list = new DeviceList(scp, new UpnpFactory(), new LoopbackNetworkInfo());
+                using var list = new DeviceList(scp, new UpnpFactory(), new LoopbackNetworkInfo());
                 var root = unit.Load();
                 RenvetecCommon.NetworkInfo = new LoopbackNetworkInfo();
                 DeviceRegistration.SetSystemManager(root);
@@ -187,7 +188,7 @@ namespace SeldaVio.Tests
                 + "<renewInterval latency=\"5\">300</renewInterval><ssdp ttl=\"2\"><port in=\"1\" out=\"1\" search=\"1\">1900</port></ssdp>"
                 + "<threadPool><minThreads>2</minThreads><threadIdleTimeout>7000</threadIdleTimeout></threadPool>"
                 + "<ntpAddress>127.0.0.1</ntpAddress><isSynced>1</isSynced><gmtOffset>-300</gmtOffset></configuration></configurations>";
-            using (var unit = new Unit("127.0.0.57", "uuid:cfg", UnitDevices("uuid:cfg")))
+            using (var unit = new Unit("127.0.0.57", UnitDevices("uuid:cfg")))
             {
                 string written = null;
                 unit.Soap = (service, action, args) =>
@@ -216,7 +217,7 @@ namespace SeldaVio.Tests
         [Fact]
         public void SoapErrors_AreReportedOrMapped()
         {
-            using (var unit = new Unit("127.0.0.58", "uuid:err", Dev("Basic", "uuid:err-basic", "",
+            using (var unit = new Unit("127.0.0.58", Dev("Basic", "uuid:err-basic", "",
                 Dev("Camera", "uuid:err-cam", Svc("DranetiaConfiguration") + Svc("VideoOutput") + Svc("SoftwareUpdate")))))
             {
                 unit.Soap = (service, action, args) => null; // every action faults
@@ -345,16 +346,7 @@ namespace SeldaVio.Tests
         private static IPEndPoint FreeEndPoint(string ip)
         {
             var address = IPAddress.Parse(ip);
-            return new IPEndPoint(address, FreeTcpPort(address));
-        }
-
-        private static int FreeTcpPort(IPAddress address)
-        {
-            var listener = new TcpListener(address, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
+            return new IPEndPoint(address, TestDevice.FreeTcpPort(address));
         }
 
         /// <summary>A small HTTP server on one loopback address; Handle answers each request.</summary>
@@ -365,7 +357,7 @@ namespace SeldaVio.Tests
             public Server(string ip, int port)
             {
                 Ip = ip;
-                Port = port == 0 ? FreeTcpPort(IPAddress.Parse(ip)) : port;
+                Port = port == 0 ? TestDevice.FreeTcpPort(IPAddress.Parse(ip)) : port;
                 _listener.Prefixes.Add("http://" + ip + ":" + Port + "/");
                 _listener.Start();
                 new Thread(Serve) { IsBackground = true }.Start();
@@ -413,7 +405,7 @@ namespace SeldaVio.Tests
             public Func<string, string, Dictionary<string, string>, Dictionary<string, string>> Soap = (s, a, args) => null;
             public int Calls;
 
-            public Unit(string ip, string udn, string devices) : base(ip, 0)
+            public Unit(string ip, string devices) : base(ip, 0)
             {
                 _description = Description(devices);
                 Handle = Answer;
@@ -579,32 +571,6 @@ namespace SeldaVio.Tests
             {
                 _group.Close();
             }
-        }
-
-        private sealed class LoopbackSsdpProvider : ISsdpProvider
-        {
-            public SSDP CreateSsdp(int receivingThreads = 5, short ttl = 4)
-            {
-                return new SSDP(new LoopbackNetworkInfo(), ttl, receivingThreads);
-            }
-
-            public IObservable<SSDPResponseEventArgs> StartListening(int receivingThreads = 5, short ttl = 4, int port = 1900)
-            {
-                throw new NotSupportedException();
-            }
-        }
-
-        /// <summary>A network with only the loopback address.</summary>
-        private sealed class LoopbackNetworkInfo : INetworkInfo
-        {
-            public event EventHandler HostNameChanged;
-            public event AddressEventHandler AddressAdded;
-            public event AddressEventHandler AddressRemoved;
-            public int AddressCount { get { return 1; } }
-            public IPAddress[] AddressList { get { return new[] { IPAddress.Loopback }; } }
-            public void ReleaseAllEvents() { }
-            public void ReleaseEvents(object target) { }
-            public void Dispose() { }
         }
 
         #endregion

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Renvetec.Controls;
 using Renvetec.Net;
 using Renvetec.UPnP;
+using Renvetec.UPnP.Tests;
 using SeldaVio;
 using SeldaVio.Renvetec;
 using Xunit;
@@ -59,19 +60,6 @@ namespace UtilitiesBase.Tests
                 + "<device><deviceType>urn:schemas-upnp-org:device:Basic:1</deviceType>" + fields + "<UDN>" + udn + "</UDN><deviceList>"
                 + "<device><deviceType>urn:schemas-dranetia-com:device:Dranetia:1</deviceType>" + fields + "<UDN>" + udn + "-dranetia</UDN></device>"
                 + "</deviceList></device></root>", new Uri("http://" + ip + ":80/d.xml")).RootDevice;
-        }
-
-        /// <summary>A network with only the loopback address.</summary>
-        private sealed class LoopbackNetworkInfo : INetworkInfo
-        {
-            public event EventHandler HostNameChanged;
-            public event AddressEventHandler AddressAdded;
-            public event AddressEventHandler AddressRemoved;
-            public int AddressCount { get { return 1; } }
-            public IPAddress[] AddressList { get { return new[] { IPAddress.Loopback }; } }
-            public void ReleaseAllEvents() { }
-            public void ReleaseEvents(object target) { }
-            public void Dispose() { }
         }
     }
 }

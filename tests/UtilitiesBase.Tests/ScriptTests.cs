@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using Renvetec.Net;
 using Renvetec.UPnP;
+using Renvetec.UPnP.Tests;
 using SeldaVio;
 using SeldaVio.Renvetec;
 using UtilitiesBase.DeviceActions;
@@ -118,18 +119,6 @@ namespace UtilitiesBase.Tests
 
             Assert.Throws<ArgumentException>(() => _csharp.Execute(new UpdateArgs(device, "not a script")));
             Assert.Null(new ScriptRunnerFactory(new IScriptRunner[] { _ssh }).GetRunner(broken));
-        }
-
-        private sealed class LoopbackNetworkInfo : INetworkInfo
-        {
-            public event EventHandler HostNameChanged { add { } remove { } }
-            public event AddressEventHandler AddressAdded { add { } remove { } }
-            public event AddressEventHandler AddressRemoved { add { } remove { } }
-            public int AddressCount { get { return 1; } }
-            public IPAddress[] AddressList { get { return new[] { IPAddress.Loopback }; } }
-            public void ReleaseAllEvents() { }
-            public void ReleaseEvents(object target) { }
-            public void Dispose() { }
         }
     }
 }

@@ -12,6 +12,7 @@ using ICSharpCode.SharpZipLib.Zip;
 using Renvetec.Net;
 using Renvetec.Onvif;
 using Renvetec.UPnP;
+using Renvetec.UPnP.Tests;
 using SeldaVio;
 using SeldaVio.Archives;
 using SeldaVio.Renvetec;
@@ -357,18 +358,6 @@ namespace UtilitiesBase.Tests
             {
                 DeviceList.Dispose();
             }
-        }
-
-        private sealed class LoopbackNetworkInfo : INetworkInfo
-        {
-            public event EventHandler HostNameChanged { add { } remove { } }
-            public event AddressEventHandler AddressAdded { add { } remove { } }
-            public event AddressEventHandler AddressRemoved { add { } remove { } }
-            public int AddressCount { get { return 1; } }
-            public IPAddress[] AddressList { get { return new[] { IPAddress.Loopback }; } }
-            public void ReleaseAllEvents() { }
-            public void ReleaseEvents(object target) { }
-            public void Dispose() { }
         }
     }
 }
