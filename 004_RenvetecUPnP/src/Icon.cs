@@ -58,9 +58,9 @@ namespace Renvetec.UPnP
             reader.ParseXml(new Dictionary<string, System.Action>
             {
                 {"mimetype", () => MimeType = reader.ReadString().Trim()},
-                {"width", () => Width = ParseInt(reader.ReadString())},
-                {"height", () => Height = ParseInt(reader.ReadString())},
-                {"depth", () => Depth = ParseInt(reader.ReadString())},
+                {"width", () => Width = Utilities.TryParse(reader.ReadString(), 0)},
+                {"height", () => Height = Utilities.TryParse(reader.ReadString(), 0)},
+                {"depth", () => Depth = Utilities.TryParse(reader.ReadString(), 0)},
                 {"url", () => RelativeUrl = reader.ReadString().Trim()}
             });
         }
@@ -74,12 +74,6 @@ namespace Renvetec.UPnP
             writer.WriteElementString("depth", Depth.ToString(CultureInfo.InvariantCulture));
             writer.WriteElementString("url", RelativeUrl);
             writer.WriteEndElement();
-        }
-
-        private static int ParseInt(string text)
-        {
-            int value;
-            return int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : 0;
         }
     }
 }

@@ -124,16 +124,15 @@ namespace Renvetec.UPnP
             if (reader.NodeType != XmlNodeType.Element || reader.LocalName != "root")
                 if (!reader.ReadToFollowing("root")) throw new XmlException("No root element in device description.");
 
-            var configId = reader.GetAttribute("configId");
-            if (configId != null) ConfigurationId = ParseInt(configId, ConfigurationId);
+            ConfigurationId = Utilities.TryParse(reader.GetAttribute("configId"), ConfigurationId);
 
             reader.ParseXml(new Dictionary<string, System.Action>
             {
                 {
                     "specVersion", () => reader.ParseXml(new Dictionary<string, System.Action>
                     {
-                        {"major", () => UpnpMajorVersion = ParseInt(reader.ReadString(), UpnpMajorVersion)},
-                        {"minor", () => UpnpMinorVersion = ParseInt(reader.ReadString(), UpnpMinorVersion)}
+                        {"major", () => UpnpMajorVersion = Utilities.TryParse(reader.ReadString(), UpnpMajorVersion)},
+                        {"minor", () => UpnpMinorVersion = Utilities.TryParse(reader.ReadString(), UpnpMinorVersion)}
                     })
                 },
                 {
@@ -169,12 +168,6 @@ namespace Renvetec.UPnP
             if (_urlBase != null) writer.WriteElementString("URLBase", _urlBase.ToString());
             if (RootDevice != null) RootDevice.WriteXml(writer);
             writer.WriteEndElement();
-        }
-
-        private static int ParseInt(string text, int fallback)
-        {
-            int value;
-            return int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : fallback;
         }
 
         public override string ToString()

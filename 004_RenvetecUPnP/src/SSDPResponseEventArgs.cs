@@ -28,7 +28,7 @@ namespace Renvetec.UPnP
 
         private static string Tag(HttpMessage message, string name)
         {
-            return (message.GetTag(name) ?? string.Empty).Trim();
+            return message.GetTag(name);
         }
 
         public HttpMessage Message { get; private set; }
