@@ -51,8 +51,8 @@ namespace QuaviZa
 
 		protected override void OnInit()
 		{
+			// Listening loads the devices.
 			_tree.ListenForEvents = true;
-			_tree.ReloadDevices();
 		}
 
 		public void SetSelectedDevice(IDevice device)

@@ -310,8 +310,11 @@ namespace QuaviZa
 
 		public override void SetFilter(string expression)
 		{
+			// A changed text applies itself where filters apply as they are typed.
+			var changed = _filterText.Text != expression;
 			_filterText.Text = expression;
-			ApplyFilter();
+			if (!changed || !_settings.AutoApplyFilter)
+				ApplyFilter();
 		}
 
 		private void ApplyFilter()
