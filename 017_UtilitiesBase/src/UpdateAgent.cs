@@ -194,18 +194,17 @@ using Tamir.SharpSsh;
 				if(!IsUpdating) return;
 
 				IsUpdating = false;
-
-				// Only the run is cancelled: once interrupted it cancels its jobs itself, after
-				// the last is queued. Cancelling them here too would interrupt a job twice.
-				if(_updateThread != null)
-					_updateThread.CancelAll();
-
-				// SSH sessions are killed so jobs blocked on a remote command return and the
-				// cancellation can finish.
-				_ssh.KillSessions();
 			}
 
-			// Waited for outside the lock: the cancelled run and its finishing jobs take it.
+			// Cancelled and waited for outside the lock: the run takes it as it finishes, and an
+			// interrupt while it waits there would skip its clean-up. Only the run is cancelled:
+			// once interrupted it cancels its jobs itself, after the last is queued. Cancelling
+			// them here too would interrupt a job twice.
+			_updateThread.CancelAll();
+
+			// SSH sessions are killed so jobs blocked on a remote command return and the
+			// cancellation can finish.
+			_ssh.KillSessions();
 			_updateThread.WaitForJobs();
 		}
 
