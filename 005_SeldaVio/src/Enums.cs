@@ -78,6 +78,6 @@ namespace SeldaVio
     {
         Information = 0,
         Error = 1,
-        Success = Information,
+        Success = 2,
     }
 }

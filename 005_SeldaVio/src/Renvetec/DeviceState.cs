@@ -2,18 +2,21 @@ namespace SeldaVio.Renvetec
 {
     public enum DeviceState
     {
+        // The System Manager's names share their values. Where names share a value, ToString
+        // gives one of them by their order here: this order gives None, Synced, Online and
+        // Offline, the names the device lists and reports show.
+        unknown = 0,
         /// <summary>
         /// Zero means no state is known; the named states start at 1.
         /// </summary>
         None = 0,
         Synced = 1,
-        Online = 2,
-        Offline = 3,
-        NotSynced = 4,
-        unknown = None,
         Sync = Synced,
+        Online = 2,
         on = Online,
-        off = Offline,
+        off = 3,
+        Offline = 3,
         Gone = Offline,
+        NotSynced = 4,
     }
 }
