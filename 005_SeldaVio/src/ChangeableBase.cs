@@ -97,8 +97,7 @@ namespace Renvetec.Threading
         {
             get
             {
-                return Observable.FromEventPattern(h => Changed += h, h => Changed -= h)
-                    .Select(e => new EventPattern<object>(e.Sender, e.EventArgs));
+                return Observable.FromEventPattern(h => Changed += h, h => Changed -= h);
             }
         }
 

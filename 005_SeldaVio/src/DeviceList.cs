@@ -1114,7 +1114,7 @@ namespace SeldaVio
                     continue;
 
                 if (device != null)
-                    new Job(new WaitCallback(RefreshDevice), device).Queue();
+                    new Job(new WaitCallback(d => RefreshDevice((RenvetecDevice)d)), device).Queue();
             }
         }
 
@@ -1143,13 +1143,8 @@ namespace SeldaVio
 
         private void OnSmEvent(object sender, GenaMessage msg)
         {
-            // The body follows the blank line that ends the headers.
-            var packet = Encoding.UTF8.GetString(msg.BuildPacket());
-            var start = packet.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-            if (start < 0)
-                return;
             var notification = new Notification { Subscription = sender as GenaSubscription };
-            notification.FromXml(packet.Substring(start + 4));
+            notification.FromXml(msg.Body);
             ((INotificationHandler)this).ProcessNotification(notification);
         }
 

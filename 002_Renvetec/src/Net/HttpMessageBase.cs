@@ -89,10 +89,10 @@ namespace Renvetec.Net
         /// <summary>
         /// Message body as text; set by parsing. Empty when there is none.
         /// </summary>
-        internal string Body
+        public string Body
         {
             get { return _body; }
-            set { _body = value ?? String.Empty; }
+            internal set { _body = value ?? String.Empty; }
         }
 
         /// <summary>

@@ -49,6 +49,7 @@ namespace SeldaVio.Archives
 					}
 					if (!IsRegularFile(entry)) continue;
 
+					Directory.CreateDirectory(Path.GetDirectoryName(target));
 					WriteEntry(tar, target);
 				}
 			}

@@ -17,10 +17,6 @@ namespace SeldaVio.Renvetec
 	/// </summary>
 	public class EventSubscriber : IDisposable
 	{
-		public EventSubscriber() : this( RenvetecCommon.NetworkInfo )
-		{
-		}
-
 		/// <summary>
 		/// The network's addresses go into the callback URLs sent with each subscription.
 		/// </summary>
