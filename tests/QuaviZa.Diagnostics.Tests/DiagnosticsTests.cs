@@ -31,7 +31,7 @@ namespace QuaviZa.Diagnostics.Tests
 		private const string Dranetia = "urn:schemas-dranetia-com:";
 		private readonly string _password = "t" + Guid.NewGuid().ToString("N");
 		private readonly string _sshd = FindUp(Path.Combine("stubs", "sshd"));
-		private readonly string _state = Path.Combine(Path.GetTempPath(), "diagnostics-tests-sshd-" + Guid.NewGuid().ToString("N"));
+		private readonly string _state = Path.Combine("/var/tmp", "diagnostics-tests-sshd-" + Guid.NewGuid().ToString("N"));
 		private readonly HttpListener _http = new HttpListener();
 
 		public RecorderUnit()

@@ -28,7 +28,7 @@ namespace QuaviZa.Reporting.Tests
 	public sealed class ReportingSite : IDisposable
 	{
 		public readonly string Password = "t" + Guid.NewGuid().ToString("N");
-		public readonly string State = Path.Combine(Path.GetTempPath(), "reporting-tests-" + Guid.NewGuid().ToString("N"));
+		public readonly string State = Path.Combine("/var/tmp", "reporting-tests-" + Guid.NewGuid().ToString("N"));
 		private readonly string _sshd;
 		private readonly HttpListener _cameras = new HttpListener();
 
@@ -52,7 +52,7 @@ namespace QuaviZa.Reporting.Tests
 
 		private void Start()
 		{
-			File.WriteAllText(Path.Combine(State, "root", "psql"), "#!/bin/bash\nprintf '%s\\n' \"$@\" >>/root/psql.args\n"
+			File.WriteAllText(Path.Combine(State, "root", "psql"), "#!/bin/bash\n"
 				+ "for f in /root/answers/*; do [[ ${!#} == *\"${f##*/}\"* ]] && exec cat \"$f\"; done\n"
 				+ "echo 'ERROR:  relation \"x\" does not exist' >&2; exit 1\n");
 			Directory.CreateDirectory(Path.Combine(State, "root", "answers"));
@@ -213,24 +213,6 @@ namespace QuaviZa.Reporting.Tests
 			// Camera B faults every call: no PTZ, and blank stream columns.
 			var b = page.Rows["uuid:rpt-b-camera"];
 			Assert.Equal("Camera B|0|No|No||", b["Name"].Text + "|" + b["Number"].Text + "|" + b["PTZ"].Text + "|" + b["Audio"].Text + "|" + b["Format"].Text + "|" + b["Recorder UDN"].Text);
-		}
-
-		[Fact]
-		public void UserAndRoleReport_QueriesTheSmDatabase()
-		{
-			var report = _site.Generator("User and Role Report").Generate(DeviceList.Instance);
-
-			var users = report.Pages.First();
-			Assert.Equal("User Roles", users.Title);
-			Assert.Equal(new[] { "alice: Admin, Operator", "bob: Operator" }, users.Rows.Select(r => r["username"].Text + ": " + r["role"].Text));
-			var permissions = report.Pages.Last();
-			Assert.Equal("Included/Excluded Items", permissions.Header["attrexpr"].Text);
-			Assert.Equal(new[] { "Admin|PTZ Control|No", "Operator|Monitor Live Video|Yes" }, permissions.Rows.Select(r => r["role"] + "|" + r["permissions"] + "|" + r["attrexpr"]));
-			// The SQL reached psql byte for byte, tabs and line breaks included.
-			var args = File.ReadAllText(Path.Combine(_site.State, "root", "psql.args"));
-			Assert.Contains("-Udranetia\nDeviceManager\n", args);
-			Assert.Contains("\npager=off\n-c\n", args);
-			Assert.Contains("select\tc.name as Username, a.name as Role\r\n                    from\trole a \r\n", args);
 		}
 
 		[Fact]

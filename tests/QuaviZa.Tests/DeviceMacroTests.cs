@@ -33,14 +33,23 @@ namespace QuaviZa.Tests
 		}
 
 		[Fact]
-		public void ChangeIpFindsNoInterfaceFileOnTheStandIn()
+		public void ChangeIpRewritesTheInterfacesFileAndMovesTheDevice()
 		{
-			// The SSH stand-in shares this machine's /etc: the action would rewrite these files.
-			Assert.False(File.Exists("/etc/network/interfaces") || File.Exists("/etc/sysconfig/network-scripts/ifcfg-eth0"));
-			var log = _run.Perform<ChangeIpAction>(StandInSite.Camera2,
-				a => a.Fill<ChangeAddress>(d => d.IPAddress = IPAddress.Parse("127.0.8.23")).Confirm());
-			Assert.Contains("Error: Unable to find interface configuration file.", log);
-			Assert.Equal(StandInSite.Camera2, _run.Pair(StandInSite.Camera2).RenvetecDevice.IPAddress.ToString());
+			var device = _run.Pair(StandInSite.Camera2).RenvetecDevice;
+			try
+			{
+				var log = _run.Perform<ChangeIpAction>(StandInSite.Camera2,
+					a => a.Fill<ChangeAddress>(d => d.IPAddress = IPAddress.Parse("127.0.8.23")).Confirm());
+				Assert.DoesNotContain("Error", log);
+				Assert.Contains("\taddress 127.0.8.23\n\tnetmask 255.255.255.0\n", _run.Site.FileOf(StandInSite.Camera2, "etc/network/interfaces"));
+				Assert.Contains("shutdown -rf now", _run.Site.FileOf(StandInSite.Camera2, "commands.log"));
+				Assert.Equal("127.0.8.23", device.IPAddress.ToString());
+			}
+			finally
+			{
+				device.IPAddress = IPAddress.Parse(StandInSite.Camera2);
+				_run.Online(StandInSite.Camera2);
+			}
 		}
 
 		[Fact]
@@ -180,11 +189,14 @@ namespace QuaviZa.Tests
 		}
 
 		[Fact]
-		public void ResetToDhcpFindsNoInterfaceFileOnTheStandIn()
+		public void ResetToDhcpRewritesTheInterfacesFile()
 		{
-			Assert.False(File.Exists("/etc/network/interfaces") || File.Exists("/etc/sysconfig/network-scripts/ifcfg-eth0"));
 			var log = _run.Perform<ResetToDhcpAction>(StandInSite.Camera2, a => a.Confirm());
-			Assert.Contains("Error: Unable to find interface configuration file.", log);
+			Assert.DoesNotContain("Error", log);
+			Assert.Contains("iface eth0 inet dhcp", _run.Site.FileOf(StandInSite.Camera2, "etc/network/interfaces"));
+			Assert.Contains("shutdown -rf now", _run.Site.FileOf(StandInSite.Camera2, "commands.log"));
+			Assert.False(_run.Pair(StandInSite.Camera2).RenvetecDevice.IsOnline);
+			_run.Online(StandInSite.Camera2);
 		}
 
 		[Fact]
@@ -227,19 +239,26 @@ namespace QuaviZa.Tests
 		}
 
 		[Fact]
-		public void SilenceStorageAlarmRunsTheNsmScript()
+		public void SilenceStorageAlarmSilencesTheNsmAndTheRecorderAdapters()
 		{
 			var log = _run.Perform<SilenceStorageAlarm>(StandInSite.Nsm);
-			Assert.Contains("Silencing alarm on adapter...", log);
+			Assert.Contains("Success: Silencing alarm on adapter...", log);
+			Assert.Contains("screen -S palRuntime -p0 -X stuff beepoff\n", _run.Site.FileOf(StandInSite.Nsm, "commands.log"));
+
+			log = _run.Perform<SilenceStorageAlarm>(StandInSite.Nvr);
+			Assert.DoesNotContain("Error", log);
+			Assert.Contains("megarc -silenceAlarm -a0\n", _run.Site.FileOf(StandInSite.Nvr, "commands.log"));
+			Assert.Contains("megarc -silenceAlarm -a1\n", _run.Site.FileOf(StandInSite.Nvr, "commands.log"));
 		}
 
 		[Fact]
-		public void UnifiedBackupFindsNothingToBackUpOnTheStandIn()
+		public void UnifiedBackupBacksUpTheRecorderConfiguration()
 		{
 			var folder = Desk.TempFolder();
 			var log = _run.Perform<UnifiedBackup>(StandInSite.Nvr, null, folder);
-			Assert.Contains("Nothing to back up: no configuration files or databases were found.", log);
-			Assert.False(Directory.Exists(Path.Combine(folder, StandInSite.Nvr)));
+			Assert.Contains("Configuration files: 1", log);
+			Tar.ExtractTo(Path.Combine(folder, StandInSite.Nvr, "UtilitiesBackup.tgz"), Tar.CompressionType.GZip, folder);
+			Assert.Contains("<ntpAddress>127.0.0.1</ntpAddress>", File.ReadAllText(Path.Combine(folder, "UtilitiesBackup", "files", "usr", "local", "Dranetia", "Config.xml")));
 		}
 
 		[Fact]

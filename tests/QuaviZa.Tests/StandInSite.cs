@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Renvetec.UPnP;
 using SeldaVio;
 using SeldaVio.Renvetec;
@@ -45,9 +46,13 @@ namespace QuaviZa.Tests
   <device kind='camera' address='127.0.8.20' udn='uuid:t-cam20' model='IPC-200' name='Lobby' mac='02:00:00:00:08:14' version='2.8.0.12' recorder='uuid:t-nsm' location='/Site/Floor 1/' group='Entrances' />
   <device kind='sarix' address='127.0.8.21' udn='uuid:t-cam21' model='IPC-300S' name='Parking' mac='02:00:00:00:08:15' version='1.6.5' recorder='uuid:t-nsm' location='/Site/Outside/' group='Outside' />
   <device kind='camera' address='127.0.8.22' udn='uuid:t-cam22' model='IPC-200' name='Back Door' mac='02:00:00:00:08:16' version='2.8.0.12' recorder='uuid:t-nvr' location='/Site/Floor 1/' group='Entrances' />
+  <role name='Administrators' permissions='MonitorLiveVideo PTZ' />
+  <role name='Guards' permissions='MonitorLiveVideo' group='Entrances' />
+  <user name='admin' roles='Administrators' />
+  <user name='guard' roles='Guards' />
 </site>";
 
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "standin-site-" + Guid.NewGuid().ToString("N"));
+        private readonly string _dir = Path.Combine("/var/tmp", "standin-site-" + Guid.NewGuid().ToString("N"));
         private readonly string _repo;
         private readonly Process _devices;
 
@@ -59,7 +64,12 @@ namespace QuaviZa.Tests
             Directory.CreateDirectory(_dir);
             File.WriteAllText(Path.Combine(_dir, "site.xml"), SiteXml);
             Password = Guid.NewGuid().ToString("N").Substring(0, 16);
-            Addresses = new[] { Sm, Nsm, Nsd, Nvr, Camera, Sarix, Camera2 };
+            var devices = XDocument.Parse(SiteXml).Root.Elements("device").ToArray();
+            Addresses = devices.Select(d => (string)d.Attribute("address")).ToArray();
+            // The devices' own files and databases first: the device stand-in fills the databases.
+            foreach (var device in devices)
+                Run("bash", string.Format("\"{0}\" {1} {2} {3} {4}", Path.Combine(_repo, "stubs", "sshd", "start"), device.Attribute("address").Value, Password,
+                    Path.Combine(_dir, "ssh-" + device.Attribute("address").Value), device.Attribute("kind").Value));
 
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(_repo, "stubs", "Devices", "bin", "Devices.exe") + "\" site.xml")
             {
@@ -72,8 +82,6 @@ namespace QuaviZa.Tests
             _devices.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (Log) Log.Add(e.Data); };
             _devices.BeginOutputReadLine();
             _devices.BeginErrorReadLine();
-            foreach (var address in Addresses)
-                Run("bash", "\"" + Path.Combine(_repo, "stubs", "sshd", "start") + "\" " + address + " " + Password + " " + Path.Combine(_dir, "ssh-" + address));
         }
 
         public string Password { get; private set; }
@@ -114,6 +122,30 @@ namespace QuaviZa.Tests
         public string RootOf(string address)
         {
             return Path.Combine(_dir, "ssh-" + address, "root");
+        }
+
+        /// <summary>
+        /// A file of the device at an address, by its path in the device's folder (its overlays'
+        /// upper folders, commands.log), as seen from outside it.
+        /// </summary>
+        public string FileOf(string address, string path)
+        {
+            return File.ReadAllText(Path.Combine(_dir, "ssh-" + address, path));
+        }
+
+        /// <summary>
+        /// What psql prints of sql on a database of the device at an address (as dranetia, the
+        /// values alone, rows on lines of their own).
+        /// </summary>
+        public string Query(string address, string database, string sql)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("psql", "-h " + address + " -U dranetia -At -c \"" + sql + "\" " + database)
+                { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output.Trim();
+            }
         }
 
         /// <summary>

@@ -84,13 +84,13 @@ namespace QuaviZa.Tests
         }
 
         [Fact]
-        public void ResetAdminPasswordRunsTheUpdateOnTheSmDatabase()
+        public void ResetAdminPasswordSetsTheAdminsPasswordsInTheSmDatabase()
         {
             var log = Perform<ResetAdminPassword>(a => a);
 
-            // The SSH stand-in has no database: its shell says so, which shows the command ran there.
-            Assert.Contains("Error 127.0.8.10: ", log);
-            Assert.Contains("/usr/local/pgsql/bin/psql: ", log);
+            Assert.DoesNotContain("Error", log);
+            Assert.Equal("PASSWORD_PLACEHOLDER_1|PASSWORD_PLACEHOLDER_2", _site.Query(StandInSite.Sm, "DeviceManager", "select string_agg(data, '|' order by type) from userpswd where userdbid = 1"));
+            Assert.DoesNotContain("PLACEHOLDER", _site.Query(StandInSite.Sm, "DeviceManager", "select string_agg(data, '|') from userpswd where userdbid = 2"));
         }
 
         [Fact]
@@ -119,29 +119,24 @@ namespace QuaviZa.Tests
         }
 
         [Fact]
-        public void SmBackupRunsTheBackupOnTheSm()
+        public void SmBackupThenRestoreBringTheSmDatabaseBack()
         {
             var folder = Desk.TempFolder();
             var log = Perform<SmBackupAction>(a => a.Fill(Desk.Pick(folder)));
 
-            // The SSH stand-in holds no configuration or database to back up.
-            Assert.StartsWith("Error 127.0.8.10: ", log);
-            Assert.Contains("Nothing to back up: no configuration files or databases were found.", log);
-            Assert.False(Directory.Exists(Path.Combine(folder, StandInSite.Sm)));
-        }
+            Assert.Contains("Database: DeviceManager", log);
+            var archive = Path.Combine(folder, StandInSite.Sm, "UtilitiesBackup.tgz");
+            Tar.ExtractTo(archive, Tar.CompressionType.GZip, folder);
+            Assert.Contains("CREATE TABLE public.sysuser", File.ReadAllText(Path.Combine(folder, "UtilitiesBackup", "DeviceManager.sql")));
 
-        [Fact]
-        public void SmRestoreRestoresTheBackupOnTheAddressGiven()
-        {
-            var folder = Desk.TempFolder();
-            Directory.CreateDirectory(Path.Combine(folder, "UtilitiesBackup"));
-            File.WriteAllText(Path.Combine(folder, "UtilitiesBackup", "info.txt"), "MODEL_NAME=SM-100\n");
-            Tar.ArchiveFolder(folder, Tar.CompressionType.GZip, false, folder + ".tgz", 33279);
+            _site.Query(StandInSite.Sm, "DeviceManager", "update sysuser set name = 'changed'");
             try
             {
-                var log = Perform<SmRestoreAction>(a => a.Fill<IPAddressDialog>(d => d.IPAddress = IPAddress.Parse(StandInSite.Sm)).Fill(Desk.Pick(folder + ".tgz")));
+                log = Perform<SmRestoreAction>(a => a.Fill<IPAddressDialog>(d => d.IPAddress = IPAddress.Parse(StandInSite.Sm)).Fill(Desk.Pick(archive)));
 
-                Assert.Contains("Info 127.0.8.10: Rebooting to apply the restored configuration.", log);
+                Assert.Contains("\nRestored the DeviceManager database\n", log);
+                Assert.Contains("\nRebooting to apply the restored configuration.", log);
+                Assert.Equal("admin|guard", _site.Query(StandInSite.Sm, "DeviceManager", "select string_agg(name, '|' order by dbid) from sysuser"));
                 Assert.False(File.Exists(Path.Combine(_site.RootOf(StandInSite.Sm), "UtilitiesBackup.tgz")));
             }
             finally

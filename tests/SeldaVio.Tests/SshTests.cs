@@ -16,7 +16,7 @@ namespace SeldaVio.Tests
 		public const string Address = "127.0.0.2";
 		public readonly string Password = "t" + Guid.NewGuid().ToString("N");
 		private readonly string _stubs;
-		private readonly string _state = Path.Combine(Path.GetTempPath(), "seldavio-tests-sshd-" + Guid.NewGuid().ToString("N"));
+		private readonly string _state = Path.Combine("/var/tmp", "seldavio-tests-sshd-" + Guid.NewGuid().ToString("N"));
 
 		public SshStandIn()
 		{

@@ -1,6 +1,7 @@
 // Device stand-in for the test LAN: the program. It reads the site (site.xml beside it, or the
 // file given), serves every unit on its own address (HTTP, SOAP, REST, SSDP, SM key
-// registration) and runs until its standard input closes or Ctrl+C, then says byebye for all.
+// registration), fills the devices' databases (on the servers stubs/sshd runs) and runs until
+// its standard input closes or Ctrl+C, then says byebye for all.
 // The camera web login takes the password in STANDIN_ROOT_PASSWORD (any when it is unset).
 // Usage: mono Devices.exe [site.xml]   (as root: it binds port 80 on each unit's address)
 using System;
@@ -27,6 +28,7 @@ namespace Devices
 				site = Site.Load(path);
 				foreach (var unit in site.Units.Where(u => u.Kind == "sm"))
 					unit.Sm = SmState.Create(unit);
+				Database.Create(site);
 				foreach (var unit in site.Units.Where(u => u.Kind == "nsm"))
 					Rest.Seed(unit);
 				webs = site.Units.Select(u => new Web(u)).ToArray();

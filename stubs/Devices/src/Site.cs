@@ -14,6 +14,8 @@ namespace Devices
 		public string ProgramAddress;
 		public int AnnounceSeconds = 20;
 		public string Password;
+		// The site element, for what only the databases read (its roles and users).
+		public XElement Element;
 		public readonly List<Unit> Units = new List<Unit>();
 
 		public static Site Load(string path)
@@ -23,7 +25,8 @@ namespace Devices
 			{
 				ProgramAddress = (string)doc.Root.Attribute("program"),
 				AnnounceSeconds = (int?)doc.Root.Attribute("announce") ?? 20,
-				Password = Environment.GetEnvironmentVariable("STANDIN_ROOT_PASSWORD")
+				Password = Environment.GetEnvironmentVariable("STANDIN_ROOT_PASSWORD"),
+				Element = doc.Root
 			};
 			foreach (var e in doc.Root.Elements("device"))
 			{

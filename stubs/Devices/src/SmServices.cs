@@ -183,6 +183,7 @@ namespace Devices
 			{
 				change(c.Unit.Sm);
 				c.Unit.Sm.Sequence++;
+				Database.Store(c.Unit);
 			}
 		}
 
