@@ -37,7 +37,7 @@ namespace QuaviZa.Diagnostics.Tests
 		public RecorderUnit()
 		{
 			Login = new SshLogin("root", new[] { _password });
-			if (Run("start", Address, _password, _state) != 0)
+			if (Run("start", Address, _password, _state, "nvr") != 0)
 				throw new InvalidOperationException("The SSH stand-in did not start; see " + _state);
 			var probe = new TcpListener(IPAddress.Parse(Address), 0);
 			probe.Start();
@@ -203,6 +203,9 @@ namespace QuaviZa.Diagnostics.Tests
 			Assert.Equal(DiagnosticOverallResult.Pass, resultOf("has correct ssdp config"));
 			Assert.Equal(DiagnosticOverallResult.Fail, resultOf("cameras have nvr associations"));
 			Assert.Equal(DiagnosticOverallResult.Fail, resultOf("all services running"));
+			// The unit's PostgreSQL runs and knows its users, but holds no recorder database.
+			Assert.Equal(DiagnosticOverallResult.Pass, resultOf("postgres check"));
+			Assert.Equal(DiagnosticOverallResult.Fail, resultOf("recorder has database entries"));
 		}
 
 		[Fact]
