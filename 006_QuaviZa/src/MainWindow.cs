@@ -32,7 +32,8 @@ namespace QuaviZa
 		private readonly DeviceListControl _devices;
 		private readonly ListView _deviceView;
 		private readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };
-		private readonly ToolStripTextBox _filterText = new ToolStripTextBox { AutoSize = false, Size = new Size(300, 23) };
+		// Its width as the text box's minimum: Mono's ToolStrip sizes the box by its text box's preferred size.
+		private readonly ToolStripTextBox _filterText = new ToolStripTextBox { TextBox = { MinimumSize = new Size(300, 23) } };
 		private readonly Subject<IDeviceFilter> _filterChanged = new Subject<IDeviceFilter>();
 		private readonly List<IDeviceAction> _actions = new List<IDeviceAction>();
 		private readonly List<IDragDropAction> _dragDropActions = new List<IDragDropAction>();
