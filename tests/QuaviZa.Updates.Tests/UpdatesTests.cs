@@ -122,7 +122,8 @@ namespace QuaviZa.Tests.UpdatesModule
 			Assert.Subset(new HashSet<string>(Rows("lvPackages")), new HashSet<string> { "T015-Add|UPD-A|2.8.1", "T015-Zip1|UPD-Z|2.8.1", "T015-Zip2|UPD-Z|2.8.1" });
 			Assert.True(File.Exists(Path.Combine(Packages.Path, "T015-Zip2_UPD-Z", "update.ppm")));
 			Select("T015-Add");
-			Assert.Equal(new[] { "kernel|0.1.2.3" }, Rows("lvModules"));
+			// A module's version is its major, minor and build, an absent part standing as 0.
+			Assert.Equal(new[] { "kernel|1.2.0" }, Rows("lvModules"));
 			Assert.Equal("UPD-A", _program.Run(() => Field<Label>("lblPackageModel").Text));
 		}
 
@@ -215,7 +216,7 @@ namespace QuaviZa.Tests.UpdatesModule
 			var folder = Path.Combine(Files, name);
 			Directory.CreateDirectory(folder);
 			File.WriteAllText(Path.Combine(folder, "Manifest.xml"), "<moduleCatalog><packageName>" + name + "</packageName><modelName>" + model + "</modelName>"
-				+ "<packageVersion>2.8.1</packageVersion><modules><module><name>kernel</name><major>1</major><minor>2</minor><build>3</build></module></modules></moduleCatalog>");
+				+ "<packageVersion>2.8.1</packageVersion><modules><module><name>kernel</name><major>1</major><minor>2</minor></module></modules></moduleCatalog>");
 			path = path ?? Path.Combine(Files, name + ".ppm");
 			Tar.ArchiveFolder(folder, Tar.CompressionType.GZip, false, path, 33279);
 			return path;

@@ -104,9 +104,12 @@ namespace Renvetec.Core
 			return (T[])ToArray(collection, typeof(T));
 		}
 
-		public static string Join(string separator, params object[] values)
+		/// <summary>
+		/// Joins the values with the separator, an empty or null value standing as the given text.
+		/// </summary>
+		public static string Join(string separator, string empty, params object[] values)
 		{
-			return string.Join(separator, values);
+			return string.Join(separator, values.Select(v => v == null || v.ToString().Length == 0 ? empty : v.ToString()));
 		}
 
 		public static string Join(string separator, IEnumerable values)
