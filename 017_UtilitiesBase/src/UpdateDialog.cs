@@ -57,7 +57,8 @@ namespace UtilitiesBase
 		public string CompletionMessage { get; set; }
 
 		/// <summary>
-		/// Clears the log, starts the run once the dialog is up and returns when it is closed.
+		/// Clears the log, starts the run once the dialog is up and returns when it is closed; the
+		/// message set for the run is cleared then, so the next run shows only its own.
 		/// </summary>
 		public DialogResult Run(IWin32Window owner, Action start)
 		{
@@ -102,6 +103,7 @@ namespace UtilitiesBase
 				_updateAgent.UpdateCancelled -= cancelled;
 				_updateAgent.UpdateInfo -= info;
 				ShowCompletionMessage = false;
+				Message = string.Empty;
 			}
 		}
 

@@ -265,6 +265,8 @@ namespace QuaviZa.Tests
 				Assert.True(_run.StandInSays("127.0.8.20 updated from http://127.0.0.1:"), log);
 			else // the stand-in does not reach the program's LAN address
 				Assert.Contains("Error: Software update failed to update the specified device.", log);
+			// Its completion text is not left for the next run, whose action may set no message.
+			Assert.Equal("", _run.Program.Run(() => _run.Program.Window.UpdateDialog.Message));
 			_run.Online(StandInSite.Camera);
 		}
 
