@@ -247,7 +247,7 @@ namespace SeldaVio.Tests
 
             using (var nsm = new NsmStandIn(closed))
             {
-                nsm.Contents = "{\"contents\": [ {\"sourceId\": \"only-this\"} ], \"broken\": ";
+                nsm.Contents = "{\"contents\": [ {\"sourceId\": \"only-this\"} ], \"broken\": }";
                 Assert.Empty(NsmActions.GetContents(closed));
                 nsm.Contents = "<contents><content><sourceId>s</sourceId></content></contents>";
                 Assert.Single(NsmActions.GetContents(closed));
