@@ -18,9 +18,9 @@ using UtilitiesBase.DragDropActions;
 namespace QuaviZa
 {
 	/// <summary>
-	/// The program's window: the filter, the device list with the device-action menu, and the
-	/// modules as tabs. Device actions and drag-drop actions work through it; StartUpdate runs
-	/// the update agent behind the modal update dialog.
+	/// The program's window: the filter and Add Virtual Devices, the device list with the
+	/// device-action menu, and the modules as tabs. Device actions and drag-drop actions work
+	/// through it; StartUpdate runs the update agent behind the modal update dialog.
 	/// </summary>
 	public class MainWindow : MainWindowBase, IDragDropController, IHasContextMenus<ContextMenu>, IDeviceFilterProvider
 	{
@@ -43,7 +43,7 @@ namespace QuaviZa
 		private Control _menuSource;
 
 		public MainWindow(IUpdateAgent updateAgent, DeviceList deviceList, Settings settings, IAuthorization authorization,
-			ISmRegistrationInfo smRegistrationInfo, IRenvetecDeviceDisplayInfo displayInfo)
+			ISmRegistrationInfo smRegistrationInfo, IRenvetecDeviceDisplayInfo displayInfo, AddVirtualDevices addVirtualDevices)
 		{
 			_updateAgent = updateAgent;
 			_deviceList = deviceList;
@@ -69,6 +69,8 @@ namespace QuaviZa
 			var tools = new ToolStrip();
 			tools.Items.Add(new ToolStripLabel("Filter:"));
 			tools.Items.Add(_filterText);
+			// Devices a search can't reach, added by their IP addresses.
+			tools.Items.Add(new ToolStripButton("Add Virtual Devices...", null, (sender, e) => addVirtualDevices.ShowDialog(this)));
 			Controls.Add(split);
 			Controls.Add(tools);
 			// Once the split has the window's size, so the distance is not scaled from its default size.

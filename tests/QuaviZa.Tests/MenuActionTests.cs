@@ -120,6 +120,26 @@ namespace QuaviZa.Tests
         }
 
         [Fact]
+        public void AddVirtualDevicesFromTheToolbarAddsTheGoodAddressOnceTheBadOneIsSkipped()
+        {
+            var button = _program.Run(() => Desk.All(_program.Window).OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Text == "Add Virtual Devices..."));
+            _program.Window.BeginInvoke((Action)(() => { using (new Answers().Confirm()) button.PerformClick(); }));
+            Assert.True(ProgramFixture.Pump(() => Application.OpenForms.OfType<AddVirtualDevices>().Any(f => f.Visible)));
+            var dialog = _program.Run(() => Application.OpenForms.OfType<AddVirtualDevices>().Single());
+            _program.Window.BeginInvoke((Action)(() =>
+            {
+                dialog.Controls.OfType<TextBox>().Single().Lines = new[] { "127.0.8.99", "no address" };
+                ((Button)dialog.AcceptButton).PerformClick();
+            }));
+            Assert.True(ProgramFixture.Pump(() => !dialog.Visible));
+
+            // The bad address was asked about (answered Yes) and skipped.
+            var added = _deviceList.GetRenvetecDevices().SingleOrDefault(d => d.UDN == "uuid:VirtualDevice_127.0.8.99-Basic");
+            Assert.NotNull(added);
+            _deviceList.RemoveDevice(added);
+        }
+
+        [Fact]
         public void ScpFilesToCopiesTheFileToTheDevice()
         {
             var file = Desk.TempFile("scp-to.txt", "to the device");
