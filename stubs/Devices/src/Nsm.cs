@@ -201,8 +201,8 @@ namespace Devices
 		}
 
 		/// <summary>
-		/// The clips held here, narrowed by sourceId and by startTime/endTime (epoch seconds, or
-		/// milliseconds when that large).
+		/// The clips held here, narrowed by sourceId and by startTime/endTime; times are epoch
+		/// milliseconds, both asked and answered.
 		/// </summary>
 		private static string Contents(Unit unit, Dictionary<string, string> filter)
 		{
@@ -211,7 +211,7 @@ namespace Devices
 				long value;
 				if (!filter.ContainsKey(name) || !long.TryParse(filter[name], out value))
 					return null;
-				return value > 100000000000L ? Epoch.AddMilliseconds(value) : Epoch.AddSeconds(value);
+				return Epoch.AddMilliseconds(value);
 			};
 			var start = time("startTime");
 			var end = time("endTime");
@@ -219,7 +219,7 @@ namespace Devices
 			                                             (start == null || c.End >= start) && (end == null || c.Start <= end));
 			return new XElement("contents", clips.Select((c, i) => new XElement("content",
 				new XElement("sourceId", c.SourceId), new XElement("type", "video"),
-				new XElement("startTime", (long)(c.Start - Epoch).TotalSeconds), new XElement("endTime", (long)(c.End - Epoch).TotalSeconds),
+				new XElement("startTime", (long)(c.Start - Epoch).TotalMilliseconds), new XElement("endTime", (long)(c.End - Epoch).TotalMilliseconds),
 				new XElement("eventType", "AllRecord"), new XElement("priority", 1), new XElement("locked", 0),
 				new XElement("location", "http://" + c.Storage.Address + ":10000/clips/" + (i + 1))))).ToString();
 		}

@@ -26,7 +26,7 @@ namespace SeldaVio.Renvetec.Nsm
 		
 		public string StartTimeString
 		{
-			// Written as Unix epoch seconds and parsed back through UnixTimestampToDateTime, so a
+			// Written as Unix epoch milliseconds and parsed back through UnixTimestampToDateTime, so a
 			// non-numeric string becomes 1970-01-01 rather than throwing.
 			get { return StartTime.ToEpoch().ToString(); }
 			set { StartTime = UnixTimestampToDateTime(value); }
