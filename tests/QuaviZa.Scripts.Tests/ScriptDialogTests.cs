@@ -101,6 +101,20 @@ namespace QuaviZa.Scripts.Tests
             });
         }
 
+        [Fact]
+        public void ACallersScript_ShowsItsVariable_OnACopy()
+        {
+            var script = new Script { Name = "collect", Contents = "tar czf /tmp/logs.tgz \"$LOGS\"" };
+            script.AddVariable(new ScriptVariable { Name = "LOGS", DefaultValue = "/var/log", Enumeration = { { "/var/log", "logs" } } });
+            using (var dialog = new AdvancedScriptDialog { Script = script })
+            {
+                var copy = Assert.Single(dialog.CurrentVariables);
+                copy.Enumeration.Clear();
+                Assert.Equal("LOGS /var/log", copy.Name + " " + copy.DefaultValue);
+                Assert.Single(script.Variables.Single().Enumeration);
+            }
+        }
+
         /// <summary>
         /// Answers the modal forms in the order given: each is filled and taken with OK (or
         /// cancelled, for a null fill); an error message box between them is counted and closed.

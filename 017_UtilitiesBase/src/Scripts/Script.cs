@@ -50,7 +50,7 @@ namespace UtilitiesBase
 			_output.Add(output);
 		}
 
-		internal void AddVariable(ScriptVariable variable)
+		public void AddVariable(ScriptVariable variable)
 		{
 			_variables.Add(variable);
 		}
