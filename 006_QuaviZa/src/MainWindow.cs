@@ -18,9 +18,9 @@ using UtilitiesBase.DragDropActions;
 namespace QuaviZa
 {
 	/// <summary>
-	/// The program's window: the filter, the device list with the device-action menu, and the
-	/// modules as tabs. Device actions and drag-drop actions work through it; StartUpdate runs
-	/// the update agent behind the modal update dialog.
+	/// The program's window: the filter and Add Virtual Devices, the device list with the
+	/// device-action menu, and the modules as tabs. Device actions and drag-drop actions work
+	/// through it; StartUpdate runs the update agent behind the modal update dialog.
 	/// </summary>
 	public class MainWindow : MainWindowBase, IDragDropController, IHasContextMenus<ContextMenu>, IDeviceFilterProvider
 	{
@@ -32,7 +32,8 @@ namespace QuaviZa
 		private readonly DeviceListControl _devices;
 		private readonly ListView _deviceView;
 		private readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };
-		private readonly ToolStripTextBox _filterText = new ToolStripTextBox { AutoSize = false, Size = new Size(300, 23) };
+		// Its width as the text box's minimum: Mono's ToolStrip sizes the box by its text box's preferred size.
+		private readonly ToolStripTextBox _filterText = new ToolStripTextBox { TextBox = { MinimumSize = new Size(300, 23) } };
 		private readonly Subject<IDeviceFilter> _filterChanged = new Subject<IDeviceFilter>();
 		private readonly List<IDeviceAction> _actions = new List<IDeviceAction>();
 		private readonly List<IDragDropAction> _dragDropActions = new List<IDragDropAction>();
@@ -42,7 +43,7 @@ namespace QuaviZa
 		private Control _menuSource;
 
 		public MainWindow(IUpdateAgent updateAgent, DeviceList deviceList, Settings settings, IAuthorization authorization,
-			ISmRegistrationInfo smRegistrationInfo, IRenvetecDeviceDisplayInfo displayInfo)
+			ISmRegistrationInfo smRegistrationInfo, IRenvetecDeviceDisplayInfo displayInfo, AddVirtualDevices addVirtualDevices)
 		{
 			_updateAgent = updateAgent;
 			_deviceList = deviceList;
@@ -68,6 +69,8 @@ namespace QuaviZa
 			var tools = new ToolStrip();
 			tools.Items.Add(new ToolStripLabel("Filter:"));
 			tools.Items.Add(_filterText);
+			// Devices a search can't reach, added by their IP addresses.
+			tools.Items.Add(new ToolStripButton("Add Virtual Devices...", null, (sender, e) => addVirtualDevices.ShowDialog(this)));
 			Controls.Add(split);
 			Controls.Add(tools);
 			// Once the split has the window's size, so the distance is not scaled from its default size.
