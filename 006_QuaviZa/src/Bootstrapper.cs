@@ -48,6 +48,10 @@ namespace QuaviZa
 			_kernel.Bind<ISmartControlPoint>().ToConstant(RenvetecCommon.ControlPoint);
 			BindConstant(DeviceList.Instance);
 			BindConstant(SmAttributes.Instance);
+			// The cameras' SM attributes that actions, reports and checks read (the WPF Stream
+			// Settings module registers most of them, where it runs); fetched with the rest.
+			foreach (var name in new[] { "SYS_NvrAssoc", "SYS_PERM_Location", "SYS_PERM_Group", "CameraNumber" })
+				SmAttributes.Instance.RegisterAttribute(name, "urn:schemas-dranetia-com:device:Camera:1");
 			BindConstant(DeviceRegistration.Instance);
 			foreach (var type in new[] { typeof(SSH), typeof(SmRegistrationInfo), typeof(NsmActionProvider), typeof(RecorderList), typeof(DeviceFilterFactory) })
 				BindSingleton(type);

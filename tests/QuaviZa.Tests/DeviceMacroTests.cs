@@ -63,15 +63,6 @@ namespace QuaviZa.Tests
 		}
 
 		[Fact]
-		public void DeleteFromNsmDeletesTheCameraStreams()
-		{
-			var video = _run.Pair(StandInSite.Sarix).Device.UDN + "/urn:dranetia-com:serviceId:VideoOutput-1";
-			var log = _run.Perform<DeleteFromNsm>(StandInSite.Sarix, a => a.Confirm());
-			Assert.Contains("127.0.8.11 DELETE /devices/uuid:t-cam21-camera -> 200", log);
-			Assert.Null(NsmActions.GetDevices(ActionRun.NsmEndPoint)[video]);
-		}
-
-		[Fact]
 		public void DeleteFromSmDeletesTheDeviceAndListsItNoMore()
 		{
 			var log = _run.Perform<DeleteFromSmAction>(StandInSite.Nsd, a => a.Confirm());

@@ -23,7 +23,8 @@ namespace QuaviZa.Tests
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "out", "Application")))
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            ModulePath = Path.Combine(Directory.GetDirectories(Path.Combine(root, "out", "Application")).Single(), "Modules");
+            // A program in an AppDomain of its own may be given its modules elsewhere.
+            ModulePath = (string)AppDomain.CurrentDomain.GetData("ModulePath") ?? Path.Combine(Directory.GetDirectories(Path.Combine(root, "out", "Application")).Single(), "Modules");
 
             Exception error = null;
             var shown = new ManualResetEvent(false);
