@@ -1124,6 +1124,8 @@ namespace SeldaVio
         /// <param name="device"></param>
         private void OnSMOnline(RenvetecDevice device)
         {
+            // The SM search needs the SM: whichever search found it, what it lists is searched now.
+            SmGetDevicesAsync();
             SmAttributes.Instance.StartGetSmAttributes();
             if (SMOnline != null)
                 SMOnline(this, new RenvetecDeviceEventArgs(device));

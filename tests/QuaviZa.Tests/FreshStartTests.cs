@@ -74,6 +74,17 @@ namespace QuaviZa.Tests
 			});
 		}
 
+		[Fact]
+		public void SystemReportCountsTheDevicesTheSmLists()
+		{
+			Fresh((program, list) =>
+			{
+				Assert.True(Desk.Until(() => !list.IsSmSearching, 30));
+				var listed = SystemManager.SmGetDevices(DeviceQuery.CreateDeviceTypeSearch("urn:schemas-upnp-org:device:Basic:1")).Count;
+				Assert.Equal(listed.ToString(), Generate(program, "System Report", list).Pages.First().Rows.Single()["SM Count"].Text);
+			});
+		}
+
 		/// <summary>
 		/// Runs the job in a program of its own, once its devices are listed and it has fetched the
 		/// SM's attributes.

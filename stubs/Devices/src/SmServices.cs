@@ -69,7 +69,8 @@ namespace Devices
 			foreach (var node in unit.Root.All())
 			{
 				var entry = new Entry { Udn = node.Udn, Type = node.Type };
-				entry.Attrs["SYS_UpnpDevDescUrl"] = unit.DescriptionUrl;
+				// As the program gives it (DeviceAlive): the URL without the default port.
+				entry.Attrs["SYS_UpnpDevDescUrl"] = new Uri(unit.DescriptionUrl).ToString();
 				entry.Attrs["SYS_UpnpDeviceType"] = node.Type;
 				entry.Attrs["SYS_UpnpFriendlyName"] = node.Name;
 				entry.Attrs["friendlyName"] = node.Name;
