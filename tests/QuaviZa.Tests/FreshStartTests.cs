@@ -100,7 +100,8 @@ namespace QuaviZa.Tests
 			domain.SetData("ModulePath", modules);
 			domain.SetData("job", job);
 			domain.DoCallBack(Start);
-			// xunit's exceptions don't cross domains: the failure comes back as text.
+			// xunit's exceptions don't cross domains: the failure comes back as text. The domain stays
+			// loaded: Mono crashes unloading domains whose programs have run.
 			var failure = (string)domain.GetData("failure");
 			Directory.Delete(modules, true);
 			Assert.True(failure == null, failure);
@@ -117,7 +118,7 @@ namespace QuaviZa.Tests
 				var list = program.Bootstrapper.Kernel.Get<DeviceList>();
 				foreach (var address in new[] { StandInSite.Sm, StandInSite.Nsm, StandInSite.Nsd, StandInSite.Nvr, StandInSite.Camera, StandInSite.Sarix, StandInSite.Camera2 })
 					list.AddDevice(RenvetecCommon.Factory.FromDescription(new Uri("http://" + address + "/description.xml")).RootDevice);
-				Assert.True(obtained.WaitOne(30000));
+				Assert.True(obtained.WaitOne(30000), "The SM's attributes did not come.");
 				((Action<ProgramFixture, DeviceList>)AppDomain.CurrentDomain.GetData("job"))(program, list);
 			}
 			catch (Exception ex)
