@@ -429,15 +429,19 @@ namespace SeldaVio
         /// <summary>
         /// Lookup, creation and insertion happen under one lock, so concurrent adds of the same UDN
         /// produce a single entry. CreateRenvetecDevice is called while that lock is held. If it
-        /// returns null, nothing is inserted and null is returned.
+        /// returns null, nothing is inserted and null is returned. A device listed as non-Renvetec
+        /// from its announcement alone (its description could not be loaded) is removed and listed
+        /// anew once a description shows it to be a Renvetec device.
         /// </summary>
         private RenvetecDevice AddDeviceInternal(IDevice device, bool isRenvetecDevice, out bool isNew)
         {
             RenvetecDevice renvetecDevice;
+            NonRenvetecDevice replaced;
             lock (_devices.SyncRoot)
             {
                 renvetecDevice = GetDeviceInternal(device.UDN);
-                isNew = renvetecDevice == null;
+                replaced = isRenvetecDevice ? renvetecDevice as NonRenvetecDevice : null;
+                isNew = renvetecDevice == null || replaced != null;
                 if (isNew)
                 {
                     if (isRenvetecDevice)
@@ -455,12 +459,16 @@ namespace SeldaVio
                     if (renvetecDevice == null)
                         return null;
                     
+                    if (replaced != null)
+                        UnregisterDeviceEvents(replaced);
                     renvetecDevice.UDN = device.UDN;
                     RegisterDeviceEvents(renvetecDevice);
                     _devices[device.UDN] = renvetecDevice;
                 }
-                return renvetecDevice;
             }
+            if (replaced != null)
+                OnDeviceRemoved(replaced);
+            return renvetecDevice;
         }
 
         /// <summary>

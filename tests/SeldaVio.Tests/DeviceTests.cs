@@ -56,6 +56,31 @@ namespace SeldaVio.Tests
         }
 
         [Fact]
+        public void DeviceList_ListsAUnitAnnouncedWhileUnreachable_AnewOnceItsDescriptionShowsIt()
+        {
+            using (var scp = new SmartControlPoint(new UpnpFactory(), new LoopbackSsdpProvider()))
+            {
+                using var list = new DeviceList(scp, new UpnpFactory(), new LoopbackNetworkInfo());
+                var events = new BlockingCollection<DeviceListNotificationEventArgs>();
+                list.Changed.Subscribe(events.Add);
+                // What the control point lists for an announcement whose description it could not load.
+                var root = new UpnpFactory().NewRoot();
+                root.RootDevice = new UpnpFactory().NewDevice();
+                root.RootDevice.UDN = "uuid:late-basic";
+                root.RootDevice.DeviceType = "urn:schemas-upnp-org:device:Basic:1";
+                list.AddDevice(root.RootDevice);
+                var first = list.GetDevice("uuid:late-basic");
+                Assert.IsType<NonRenvetecDevice>(first);
+
+                list.AddDevice(LoadXml("uuid:late", "127.0.0.52"));
+
+                Assert.IsNotType<NonRenvetecDevice>(list.GetDevice("uuid:late-basic"));
+                Assert.Equal("MODEL-uuid:late", list.GetDevice("uuid:late-basic").Model);
+                Assert.Same(first, Next(events, e => e.Action == DeviceListNotificationAction.Removed).RenvetecDevice);
+            }
+        }
+
+        [Fact]
         public void NsmRest_QueriesDevicesContentsAttributesAndRecording()
         {
             var ep = FreeEndPoint("127.0.0.52");
