@@ -316,11 +316,17 @@ namespace QuaviZa.Tests
 		}
 
 		[Fact]
-		public void SarixPushUpdateStopsWithoutTheFirmwareFiles()
+		public void SarixPushUpdatePushesTheImageAndTheCameraComesBack()
 		{
 			_run.PackageFor("IPC-300S");
+			// The program reads the camera's version once it lists it.
+			Assert.True(Desk.Until(() => _run.Pair(StandInSite.Sarix).RenvetecDevice.Version == "1.6.5", 20));
+			// 1.6.5: the downloader is set up over SSH first; Yes to Boot Logging waits for the camera to come back.
 			var log = _run.Perform<SarixPushUpdateAction>(StandInSite.Sarix, a => a.Confirm().Confirm());
-			Assert.Contains("The resource 'UtilitiesBase.Resources.libmicrohttpd-so-10' is not embedded", log);
+			Assert.Contains("127.0.8.21 push update: received rootfs.nand.jffs2 (10 bytes) on port 8888", log);
+			Assert.Contains("Success: Update completed with the following output", log);
+			Assert.Contains("Checkpoint", _run.Site.FileOf(StandInSite.Sarix, "usr/local/bin/checkpoint.sh"));
+			Assert.False(File.Exists("/usr/local/bin/checkpoint.sh"));
 		}
 	}
 

@@ -132,7 +132,8 @@ namespace Devices
 
 		public int[] HttpPorts
 		{
-			get { return HasRest ? new[] { 80, 10000 } : Kind == "sm" ? new[] { 80, 60001 } : new[] { 80 }; }
+			get { return HasRest ? new[] { 80, 10000 } : Kind == "sm" ? new[] { 80, 60001 } :
+				Kind == "sarix" ? new[] { 80 }.Concat(Push.Ports).ToArray() : new[] { 80 }; }
 		}
 
 		public string DescriptionUrl

@@ -55,13 +55,17 @@ namespace Devices
 		/// <summary>
 		/// Announces the unit's root on both ports: its device type first, then upnp:rootdevice
 		/// and its UDN. A listener takes one announcement a location in ten seconds, and the
-		/// program's listeners on 2901 want the root's type (Basic:1).
+		/// program's listeners on 2901 want the root's type (Basic:1); they read on two threads,
+		/// so the type goes a moment ahead of the rest.
 		/// </summary>
 		public void Notify(Unit unit, bool alive)
 		{
 			var location = unit.DescriptionUrl;
 			var targets = Targets(unit);
 			foreach (var target in new[] { targets[2], targets[0], targets[1] })
+			{
+				if (target.Key == targets[0].Key)
+					Thread.Sleep(100);
 				foreach (var port in Ports)
 				{
 					var message = "NOTIFY * HTTP/1.1\r\nHOST: " + Group + ":" + port + "\r\n" +
@@ -70,6 +74,7 @@ namespace Devices
 					              "\r\nUSN: " + target.Value + "\r\n\r\n";
 					Send(unit, message, new IPEndPoint(Group, port));
 				}
+			}
 		}
 
 		private void Announce()

@@ -1,7 +1,7 @@
 // Device stand-in for the test LAN: the HTTP side of one unit on its own address (port 80, plus
-// 10000 for NSM/NSD REST and 60001 for the SM's description). Description and SCPD XML, SOAP
-// control, GENA SUBSCRIBE, NSM REST, and on cameras the web calls the program makes (login,
-// focus, bug report).
+// 10000 for NSM/NSD REST, 60001 for the SM's description, 8888 and 21967 for a Sarix camera's
+// push receiver). Description and SCPD XML, SOAP control, GENA SUBSCRIBE, NSM REST, and on
+// cameras the web calls the program makes (login, focus, bug report, push update).
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -67,9 +67,11 @@ namespace Devices
 			var response = context.Response;
 			var method = request.HttpMethod;
 			var path = request.Url.AbsolutePath;
-			string body;
-			using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-				body = reader.ReadToEnd();
+			var push = Push.Takes(_unit, request);
+			var body = string.Empty;
+			if (!push)
+				using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+					body = reader.ReadToEnd();
 
 			var status = 200;
 			var note = string.Empty;
@@ -80,6 +82,11 @@ namespace Devices
 
 			if (!_unit.Online)
 				status = 503;
+			else if (push && method == "POST")
+			{
+				type = "text/plain";
+				text = Push.Receive(_unit, request, ref status);
+			}
 			else if ((method == "GET" || method == "HEAD") && (path == "/description.xml" || (path == "/SystemManagerDevice.xml" && _unit.Kind == "sm")))
 				text = _unit.Description();
 			else if (method == "GET" && parts.Length == 2 && parts[0] == "scpd" && _unit.Root.All().Any(n => n.Services.Contains(Path.GetFileNameWithoutExtension(parts[1]))))
