@@ -1087,7 +1087,7 @@ namespace SeldaVio
                         _factory.FromDescriptionAsync(location).ContinueWith(task =>
                         {
                             if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && task.Result != null)
-                                _scp.MakeOnline(task.Result.RootDevice);
+                                _scp.AddDevice(task.Result.RootDevice);
                         });
                 }
             }

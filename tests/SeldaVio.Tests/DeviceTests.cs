@@ -58,6 +58,7 @@ namespace SeldaVio.Tests
         [Fact]
         public void DeviceList_ListsAUnitAnnouncedWhileUnreachable_AnewOnceItsDescriptionShowsIt()
         {
+            using (var unit = new Unit("127.0.0.52", UnitDevices("uuid:late")))
             using (var scp = new SmartControlPoint(new UpnpFactory(), new LoopbackSsdpProvider()))
             {
                 using var list = new DeviceList(scp, new UpnpFactory(), new LoopbackNetworkInfo());
@@ -66,15 +67,22 @@ namespace SeldaVio.Tests
                 // What the control point lists for an announcement whose description it could not load.
                 var root = new UpnpFactory().NewRoot();
                 root.RootDevice = new UpnpFactory().NewDevice();
+                root.DeviceDescriptionUrl = unit.DescriptionUrl;
+                root.IsOnline = false;
                 root.RootDevice.UDN = "uuid:late-basic";
                 root.RootDevice.DeviceType = "urn:schemas-upnp-org:device:Basic:1";
-                list.AddDevice(root.RootDevice);
+                scp.AddDevice(root.RootDevice);
                 var first = list.GetDevice("uuid:late-basic");
                 Assert.IsType<NonRenvetecDevice>(first);
 
-                list.AddDevice(LoadXml("uuid:late", "127.0.0.52"));
-
-                Assert.IsNotType<NonRenvetecDevice>(list.GetDevice("uuid:late-basic"));
+                // The unit announces itself again, on the port the device list listens on.
+                var alive = "NOTIFY * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nCACHE-CONTROL: max-age=1800\r\nLOCATION: " + unit.DescriptionUrl
+                    + "\r\nNT: urn:schemas-upnp-org:device:Basic:1\r\nNTS: ssdp:alive\r\nUSN: uuid:late-basic::urn:schemas-upnp-org:device:Basic:1\r\n\r\n";
+                Assert.True(WaitUntil(() =>
+                {
+                    TestDevice.SendUdp(alive, new IPEndPoint(IPAddress.Loopback, 2901));
+                    return !(list.GetDevice("uuid:late-basic") is NonRenvetecDevice);
+                }));
                 Assert.Equal("MODEL-uuid:late", list.GetDevice("uuid:late-basic").Model);
                 Assert.Same(first, Next(events, e => e.Action == DeviceListNotificationAction.Removed).RenvetecDevice);
             }
