@@ -202,8 +202,9 @@ namespace QuaviZa.Diagnostics.Tests
 			Assert.Equal(DiagnosticOverallResult.Pass, resultOf("recorder has schedule"));
 			Assert.Equal(DiagnosticOverallResult.Pass, resultOf("has correct ssdp config"));
 			Assert.Equal(DiagnosticOverallResult.Fail, resultOf("cameras have nvr associations"));
-			Assert.Equal(DiagnosticOverallResult.Fail, resultOf("all services running"));
-			// The unit's PostgreSQL runs and knows its users, but holds no recorder database.
+			// The unit's recorder service runs, and its PostgreSQL knows its users but holds no
+			// recorder database.
+			Assert.Equal(DiagnosticOverallResult.Pass, resultOf("all services running"));
 			Assert.Equal(DiagnosticOverallResult.Pass, resultOf("postgres check"));
 			Assert.Equal(DiagnosticOverallResult.Fail, resultOf("recorder has database entries"));
 		}

@@ -89,6 +89,7 @@ namespace QuaviZa.Tests
 			var devices = NsmActions.GetDevices(ActionRun.NsmEndPoint);
 			Assert.Equal("multicast", devices["default"].Attributes["networkMode"]);
 			Assert.All(devices.Where(d => d.Type == "Camera"), d => Assert.Equal("1", d.Attributes["multicast"]));
+			Assert.Contains("nsdd restart", _run.Site.FileOf(StandInSite.Nsd, "commands.log"));
 		}
 
 		[Fact]

@@ -44,7 +44,7 @@ namespace QuaviZa.Tests
 		}
 
 		[Fact]
-		public void CameraReportGivesTheRecorderTheSmAssociates()
+		public void CameraReportGivesTheResolutionsAndTheRecorderTheSmAssociates()
 		{
 			Fresh((program, list) =>
 			{
@@ -52,6 +52,7 @@ namespace QuaviZa.Tests
 				var recorder = ActionRun.SmEntry("uuid:t-cam21-camera").DeviceAttributes["SYS_NvrAssoc"];
 				Assert.NotEmpty(recorder);
 				Assert.Equal(recorder, page.Rows["uuid:t-cam21-camera"]["Recorder UDN"].Text);
+				Assert.Equal("1920x1080", page.Rows["uuid:t-cam20-camera"]["Resolution"].Text);
 			});
 		}
 

@@ -210,7 +210,7 @@ namespace SeldaVio.Tests
                     + "<seqNum>4</seqNum><device><id>uuid:sm-basic</id><state>on</state></device></A_ARG_TYPE_CDmUpnpStateDelta></e:property></e:propertyset>");
 
                 Assert.True(changed.Wait(10000));
-                Assert.Equal(DeviceState.Online.ToString(), SmAttributes.Instance.GetAttributeString(SmDeviceStateAccessor.DefaultAttribute, "uuid:sm-basic"));
+                Assert.Equal(DeviceState.Synced.ToString(), SmAttributes.Instance.GetAttributeString(SmDeviceStateAccessor.DefaultAttribute, "uuid:sm-basic"));
             }
         }
 

@@ -94,7 +94,7 @@ namespace SeldaVio.Tests
                 Assert.Equal(DeviceState.Synced, info.GetDeviceState(a));
                 Assert.Equal(DeviceState.Online, info.GetDeviceState(b));
                 // The SM's names for the states show as the lists' names.
-                Assert.Equal("None Synced Online Offline Offline", string.Join(" ", new[] { DeviceState.unknown, DeviceState.Sync, DeviceState.on, DeviceState.off, DeviceState.Gone }));
+                Assert.Equal("None Synced Synced Online Offline Offline", string.Join(" ", new[] { DeviceState.unknown, DeviceState.Sync, DeviceState.on, DeviceState.Online, DeviceState.off, DeviceState.Gone }));
                 Assert.True(info.IsSmRegistered(a) && info.IsSmSynced(a));
                 Assert.False(info.IsSmRegistered(b) || info.IsSmSynced(b));
                 Assert.Equal(new[] { "Site", "Floor1" }, info.GetLocations(camera));

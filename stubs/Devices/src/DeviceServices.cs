@@ -285,12 +285,15 @@ namespace Devices
 		}
 
 		/// <summary>
-		/// A camera's live stream, or a recorder's recordings, as streamParameters.
+		/// A camera's live stream (its resolution, that of its first stream, also in the
+		/// compatibility section), or a recorder's recordings, as streamParameters.
 		/// </summary>
 		private static IEnumerable<string> Streams(Unit unit)
 		{
 			if (unit.IsCamera)
-				return new[] { Stream("live-1", "Live", Recordings.VideoId(unit), DateTime.UtcNow.Date, null, "<videoQuality><format>H264</format>" +
+				return new[] { Stream("live-1", "Live", Recordings.VideoId(unit), DateTime.UtcNow.Date, null, "<compatibility><resolution>" +
+				                                                                      SecurityElement.Escape((string)StreamList(unit).Select(s => s.Element("resolution")).FirstOrDefault() ?? string.Empty) +
+				                                                                      "</resolution></compatibility><videoQuality><format>H264</format>" +
 				                                                                      Locked(unit, () => unit.StreamSettings) + "</videoQuality>") };
 			return Recordings.Clips(unit).Select((clip, i) => Stream("clip-" + (i + 1), "AllRecord", clip.SourceId, clip.Start, clip.End, string.Empty));
 		}

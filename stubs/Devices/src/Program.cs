@@ -28,9 +28,9 @@ namespace Devices
 				site = Site.Load(path);
 				foreach (var unit in site.Units.Where(u => u.Kind == "sm"))
 					unit.Sm = SmState.Create(unit);
-				Database.Create(site);
 				foreach (var unit in site.Units.Where(u => u.Kind == "nsm"))
 					Rest.Seed(unit);
+				Database.Create(site);
 				webs = site.Units.Select(u => new Web(u)).ToArray();
 				foreach (var unit in site.Units.Where(u => u.Kind == "sm"))
 					SmServices.ListenForKeys(unit);
