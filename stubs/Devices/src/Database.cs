@@ -164,9 +164,10 @@ create table daysofweek (entrynumber integer references schedulemain);";
 			var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 			Execute(connection, "insert into volume values (1, '/data1')");
 			Execute(connection, "insert into device select i, (@p0::text[])[i] from generate_subscripts(@p0::text[], 1) i", (object)sources);
-			for (var i = 0; i < clips.Count; i++)
-				Execute(connection, "insert into file values (@p0, @p1, 1, @p2, @p3, false, 'video/h264'); insert into clip values (@p0, @p1, @p2, @p3, false, 'video/h264')",
-					i + 1, Array.IndexOf(sources, clips[i].SourceId) + 1, (long)(clips[i].Start - epoch).TotalMilliseconds, (long)(clips[i].End - epoch).TotalMilliseconds);
+			Execute(connection, "insert into file select row_number() over (), d, 1, s, e, false, 'video/h264' from unnest(@p0::integer[], @p1::bigint[], @p2::bigint[]) t(d, s, e)",
+				clips.Select(c => Array.IndexOf(sources, c.SourceId) + 1).ToArray(), clips.Select(c => (long)(c.Start - epoch).TotalMilliseconds).ToArray(),
+				clips.Select(c => (long)(c.End - epoch).TotalMilliseconds).ToArray());
+			Execute(connection, "insert into clip select oid, device_fk, starttime, endtime, locked, mimetype from file");
 		}
 
 		/// <summary>

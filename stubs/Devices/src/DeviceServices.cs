@@ -291,10 +291,13 @@ namespace Devices
 		private static IEnumerable<string> Streams(Unit unit)
 		{
 			if (unit.IsCamera)
+			{
+				var streams = StreamList(unit);
 				return new[] { Stream("live-1", "Live", Recordings.VideoId(unit), DateTime.UtcNow.Date, null, "<compatibility><resolution>" +
-				                                                                      SecurityElement.Escape((string)StreamList(unit).Select(s => s.Element("resolution")).FirstOrDefault() ?? string.Empty) +
+				                                                                      SecurityElement.Escape((string)streams.FirstOrDefault()?.Element("resolution") ?? string.Empty) +
 				                                                                      "</resolution></compatibility><videoQuality><format>H264</format>" +
-				                                                                      Locked(unit, () => unit.StreamSettings) + "</videoQuality>") };
+				                                                                      string.Concat(streams.Select(s => s.ToString(SaveOptions.DisableFormatting))) + "</videoQuality>") };
+			}
 			return Recordings.Clips(unit).Select((clip, i) => Stream("clip-" + (i + 1), "AllRecord", clip.SourceId, clip.Start, clip.End, string.Empty));
 		}
 
