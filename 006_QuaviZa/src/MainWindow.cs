@@ -80,8 +80,9 @@ namespace QuaviZa
 			_filterText.KeyDown += (sender, e) => { if (e.KeyCode == Keys.Enter) ApplyFilter(); };
 			_tabs.SelectedIndexChanged += (sender, e) => UpdateActiveModule();
 
-			// The list is refilled a moment after the device list changes, once per burst.
-			_deviceList.Changed.Throttle(TimeSpan.FromMilliseconds(500))
+			// The list is refilled a moment after a device is added, removed, goes offline or comes back, once per
+			// burst. A device's row keeps its own cells current, so a device's change keeps the rows and their selection.
+			_deviceList.Changed.Where(x => x.Action != DeviceListNotificationAction.Changed).Throttle(TimeSpan.FromMilliseconds(500))
 				.Subscribe(x => OnUiThread(() => _devices.DeviceList = new WindowDeviceList(_deviceList, this)));
 		}
 
