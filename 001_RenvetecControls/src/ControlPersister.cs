@@ -121,10 +121,11 @@ namespace Renvetec.Controls
 
             try
             {
-                // Fails if the file name has no directory part, because Path.GetDirectoryName then
-                // gives an empty string or null.
-                if (!Directory.Exists(Path.GetDirectoryName(file)))
-                    Directory.CreateDirectory(Path.GetDirectoryName(file));
+                // Path.GetDirectoryName gives an empty string or null when the file name has no
+                // directory part; no directory is created then.
+                string dir = Path.GetDirectoryName(file);
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                    Directory.CreateDirectory(dir);
                 
                 writer = new XmlTextWriter (file, System.Text.Encoding.Default);
                 writer.Formatting = Formatting.Indented;
