@@ -90,8 +90,8 @@ namespace Renvetec.Controls
             else
             {
                 SubItems[5].Text = GetRegisteredString(RenvetecDevice.IsRegistered.ToBoolean());
-                SubItems[6].Text = GetRegisteredString(SmRegistrationInfo.IsSmRegistered(RenvetecDevice));
-                SubItems[7].Text = GetRegisteredString(RenvetecDevice.IsSynced.ToBoolean());
+                SubItems[7].Text = GetRegisteredString(SmRegistrationInfo.IsSmRegistered(RenvetecDevice));
+                SubItems[6].Text = GetRegisteredString(RenvetecDevice.IsSynced.ToBoolean());
                 SubItems[8].Text = GetRegisteredString(SmRegistrationInfo.IsSmSynced(RenvetecDevice));
 
             }
