@@ -134,7 +134,9 @@ namespace Renvetec.Controls {
 				if ( ( Nodes.Count == 0 ) && ( _device != null ) && ( _device.DeviceCount > 0 ) ) {
 					CreateChildNodes();
 				}
-				foreach ( TreeNode child in Nodes ) {
+				var children = new TreeNode[Nodes.Count];
+				Nodes.CopyTo( children, 0 );
+				foreach ( TreeNode child in children ) {
 					if ( child is DeviceNode )
 						( (DeviceNode)child ).OnChanged( sender, e );
 				}
