@@ -44,13 +44,14 @@ namespace Renvetec.Controls
         public Control Dispatcher { get; set; }
 
         List<Event<T>> _events = new List<Event<T>>();
+        readonly object _eventsLock = new object();
 
         /// <summary>
         /// Method to call to batch up the event for the right thread
         /// </summary>
         public void Dispatch(object sender, T eventArgs, System.Action<List<Event<T>>> handler)
         {
-            lock (_events)
+            lock (_eventsLock)
             {
                 // Every event is queued; only the one that finds the list empty schedules a flush,
                 // and later events join that pending batch.
@@ -79,7 +80,7 @@ namespace Renvetec.Controls
         void Invoke(System.Action<List<Event<T>>> handler)
         {
             List<Event<T>> events = null;
-            lock (_events)
+            lock (_eventsLock)
             {
                 // An empty list means an earlier flush already took these events.
                 if (_events.Count > 0)
