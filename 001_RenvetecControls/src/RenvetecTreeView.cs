@@ -21,6 +21,7 @@ namespace Renvetec.Controls {
 		private readonly IDeviceList _deviceList;
 		private readonly ISmRegistrationInfo _smRegistrationInfo;
 		private readonly IDeviceFilterProvider _deviceFilterProvider;
+		private readonly IDisposable _filterSubscription;
 
 		public RenvetecTreeView( IDeviceList deviceList, ISmRegistrationInfo smRegistrationInfo, IDeviceFilterProvider deviceFilterProvider ) {
 			var imageList = Images.CreateImageList();
@@ -37,11 +38,17 @@ namespace Renvetec.Controls {
 
 		    // Filter changes are ignored while not listening, and a burst of changes causes one
 		    // reload 400 ms after the last one, run on the UI thread.
-		    _deviceFilterProvider.Changed
+		    _filterSubscription = _deviceFilterProvider.Changed
 		        .Where( x => ListenForEvents )
 		        .Throttle( TimeSpan.FromMilliseconds( 400 ) )
 		        .ObserveOn( this )
 		        .Subscribe( _ => ReloadDevices() );
+		}
+
+		protected override void Dispose( bool disposing ) {
+			if ( disposing && _filterSubscription != null )
+				_filterSubscription.Dispose();
+			base.Dispose( disposing );
 		}
 
 		public IDeviceFilter DeviceFilter {
