@@ -107,7 +107,7 @@ namespace System.Reactive.Concurrency
                     };
                 // Interval is whole milliseconds, and the fraction is dropped; for example 2.7 ms
                 // becomes 2.
-                timer.Interval = (int)dt.TotalMilliseconds;
+                timer.Interval = Math.Max(1, (int)dt.TotalMilliseconds);
                 timer.Start();
 
                 d.Disposable = Disposable.Create(() =>
