@@ -156,10 +156,10 @@ namespace Renvetec.Controls
 
 				// When one node is an ancestor of the other, the nodes are swapped so startNode is
 				// the ancestor, then the path from endNode up to startNode is selected.
-				var selected = IsParent(startNode, endNode);
+				var selected = IsParent(endNode, startNode);
 			    if (!selected)
 			    {
-			        selected = IsParent(endNode, startNode);
+			        selected = IsParent(startNode, endNode);
                     if (selected)
                         Swap(ref startNode, ref endNode);
                 }
