@@ -161,7 +161,7 @@ namespace Renvetec.Core {
                 if (0 == value)
                 {
                     // if there are no zero defined fields the value is invalid
-                    invalid = false == Enum.IsDefined(typeof(T), 0);
+                    invalid = false == Enum.IsDefined(typeof(T), Enum.ToObject(typeof(T), 0));
                 }
                 else
                 {
