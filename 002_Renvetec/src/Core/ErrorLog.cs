@@ -160,6 +160,11 @@ namespace Renvetec.Core
 
             Trace.WriteLine(type + ":" + message, sourceName);
 
+            if (!Enabled)
+            {
+                return;
+            }
+
             try
             {
                 EventLog.WriteEntry(sourceName, message, type, id);
