@@ -369,7 +369,7 @@ namespace Renvetec.Core
 						// Every member of an AggregateException is listed, each after a separator.
 						foreach (var innerEx in aex.InnerExceptions)
 						{
-							ex = ex.InnerException;
+							ex = ex.InnerException ?? ex;
 							builder.AppendLine("===========================================");
 							builder.AppendLine("Inner Exception: ");
 							builder.AppendLine(msgFormatter(innerEx));
