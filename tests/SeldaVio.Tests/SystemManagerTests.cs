@@ -38,6 +38,7 @@ namespace SeldaVio.Tests
                 sm.Add("uuid:a", Basic, "Synced", "SYS_UpnpDevDescUrl", "http://127.0.0.71:80/a.xml");
                 sm.Add("uuid:b", Basic, "Online", "SYS_UpnpDevDescUrl", "http://127.0.0.72:80/b.xml");
                 sm.Add("uuid:c", Basic, "Offline");
+                sm.Add("uuid:d", Basic, "Online");
                 sm.Add("uuid:cam", Camera, "Online");
                 DeviceRegistration.SetSystemManager(sm.Load("/SystemManagerDevice.xml"));
 
@@ -45,7 +46,7 @@ namespace SeldaVio.Tests
                 query.AddDeviceAttribute("SYS_UpnpDevDescUrl");
                 var results = SystemManager.SmGetDevices(query);
 
-                Assert.Equal(new[] { "uuid:a", "uuid:b", "uuid:c" }, results.Cast<DeviceResult>().Select(r => r.UDN));
+                Assert.Equal(new[] { "uuid:a", "uuid:b", "uuid:c", "uuid:d" }, results.Cast<DeviceResult>().Select(r => r.UDN));
                 Assert.Equal(IPAddress.Parse("127.0.0.72"), results.GetResultByUdn("uuid:b").IPAddress);
                 Assert.Equal(DeviceState.Offline, results[2].DeviceState);
                 Assert.Equal(7, results.SequenceNumber);
@@ -442,6 +443,8 @@ namespace SeldaVio.Tests
                     page.Append("</attrs></item>");
                 }
                 next = Math.Min(next + 2, items.Count);
+                // A device with no attributes gets an empty attrs element, as a serializer writes it.
+                page.Replace("<attrs></attrs>", "<attrs/>");
                 return page.AppendFormat("<pageResp><next>{0}</next><total>{1}</total><queryId>{2}</queryId></pageResp></list>", next, items.Count, queryId).ToString();
             }
 

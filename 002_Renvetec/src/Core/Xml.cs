@@ -243,6 +243,7 @@ namespace Renvetec.Core {
             ArgHelper.AssertEquals(reader.LocalName, collection, "reader.LocalName");
             // Starts on the container element and returns at its closing tag; pairs are read one
             // at a time by ReadXmlPair.
+            if (reader.IsEmptyElement) return;
             while (reader.Read())
             {
                 if (reader.LocalName == pair) Xml.ReadXmlPair(reader, d, pair, name, value);
@@ -321,6 +322,7 @@ namespace Renvetec.Core {
         public static void ReadXml(XmlTextReader reader, IDictionary d, Type t, String collection, String pair, String name, String value)
         {
             ArgHelper.AssertEquals(reader.LocalName, collection, "reader.LocalName");
+            if (reader.IsEmptyElement) return;
             while (reader.Read())
             {
                 if (reader.LocalName == pair) Xml.ReadXmlPair(reader, d, t, pair, name, value);
@@ -335,7 +337,7 @@ namespace Renvetec.Core {
             object value = null;
             while (reader.Read()) {
                 if (reader.LocalName == nameElement) name = reader.ReadString();
-                else if (reader.LocalName == valueElement) value = System.Convert.ChangeType(reader.ReadString(), t);
+                else if (reader.LocalName == valueElement) { string s = reader.ReadString(); value = (s.Length == 0 && t != typeof(string)) ? null : System.Convert.ChangeType(s, t); }
                 else if (reader.LocalName == pair) break;
             }
             if (!string.IsNullOrEmpty(name)) d[name] = value;
@@ -425,6 +427,7 @@ namespace Renvetec.Core {
                     // The buffer is cleared even after an exception, so the next call does not
                     // pick up stale text.
                     XmlEncoder.StringWriter.GetStringBuilder().Length = 0;
+                    if (XmlEncoder.XmlTextWriter.WriteState == WriteState.Error) XmlEncoder.XmlTextWriter = new XmlTextWriter(XmlEncoder.StringWriter);
                 }
             }
         }
@@ -497,13 +500,14 @@ namespace Renvetec.Core {
                     reader.MoveToContent();
                     // Skips forward to the first collection element anywhere in the document.
                     while (reader.LocalName != collectionElement && reader.Read()) {}
-                    if (reader.LocalName == collectionElement){
+                    if (reader.LocalName == collectionElement && !reader.IsEmptyElement){
                         while (reader.Read())
                         {
                             // Stops at the collection's closing tag, or at a nested element with
                             // the same name.
                             if (reader.LocalName == collectionElement) break;
-                            while (reader.LocalName != itemElement && reader.Read()) {}
+                            while (reader.LocalName != itemElement && reader.LocalName != collectionElement && reader.Read()) {}
+                            if (reader.LocalName == collectionElement) break;
                             // func must move the reader past the item, or the next Read may see
                             // the same item again.
                             if (reader.LocalName == itemElement) items.Add(func(reader));
