@@ -149,16 +149,17 @@ namespace Renvetec.Net {
             copy.AllowWriteStreamBuffering = request.AllowWriteStreamBuffering;
             copy.Connection = request.Connection;
             copy.ConnectionGroupName = request.ConnectionGroupName;
-            copy.ContentLength = request.ContentLength;
+            if (request.ContentLength >= 0) copy.ContentLength = request.ContentLength;
             copy.ContentType = request.ContentType;
             copy.ContinueDelegate = request.ContinueDelegate;
             copy.CookieContainer = request.CookieContainer;
             copy.Credentials = request.Credentials;
             copy.Expect = request.Expect;
             // Headers are copied after the typed properties; restricted headers such as Host are
-            // rejected by Headers.Set.
+            // rejected by Headers.Set, so they are skipped.
             foreach (string key in request.Headers.Keys)
-                copy.Headers.Set(key, request.Headers[key]);
+                if (!WebHeaderCollection.IsRestricted(key))
+                    copy.Headers.Set(key, request.Headers[key]);
             copy.IfModifiedSince = request.IfModifiedSince;
             copy.KeepAlive = request.KeepAlive;
             copy.MaximumAutomaticRedirections = request.MaximumAutomaticRedirections;
