@@ -371,6 +371,7 @@ namespace Renvetec.UPnP
             // The reader may sit on a "device" element or anywhere before one. If no device
             // element is found, this throws InvalidDataException.
             if (reader.LocalName != "device" && !reader.ReadToDescendant("device")) throw new InvalidDataException();
+            Disabled = reader.GetAttribute("disabled") == "true";
             reader.ParseXml(new Dictionary<string, System.Action>
                                 {
                                     {
