@@ -304,6 +304,8 @@ namespace Renvetec.UPnP
         protected virtual string GetRequestedFileName(string absolutePath)
         {
             absolutePath = Http.UrlPathDecode(absolutePath);
+            if (Array.IndexOf(absolutePath.Split('/', '\\'), "..") >= 0)
+                return null;
 
             // we use this hack to allow us to access files in our root folder using a fake path
             String fileName = RootFolder + "/" + absolutePath;
