@@ -269,7 +269,22 @@ namespace Renvetec.UPnP
                 _listeners.Add(localEP, udp);
             }
             udp.ReceiveCallback = OnDataReceived;
-            udp.StartListening();
+            try
+            {
+                udp.StartListening();
+            }
+            catch
+            {
+                UdpListener current;
+                lock (_listeners)
+                    if (_listeners.TryGetValue(localEP, out current) && current == udp) _listeners.Remove(localEP);
+                try
+                {
+                    udp.Dispose();
+                }
+                catch (SocketException) { }
+                throw;
+            }
             ConfigureListener(udp, Constants.UPnPAddress);
         }
 
