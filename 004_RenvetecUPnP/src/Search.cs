@@ -21,7 +21,6 @@ namespace Renvetec.UPnP {
         private UdpListener _udp;
 
         public Search(int timeout = 20, string[] searchTypes = null, IPEndPoint localEndPoint = null, params IPEndPoint[] remoteEndPoints) {
-            ArgHelper.AssertNotNull(localEndPoint, "localEndPoint");
             SearchTypes = new StringCollection();
             LocalEndPoint = localEndPoint ?? new IPEndPoint(IPAddress.Any, 0);
             SearchStartTime = DateTime.MinValue;
@@ -71,7 +70,14 @@ namespace Renvetec.UPnP {
             StartSearch();
         }
         public void StopSearch() {
+            bool listed;
+            lock(_searches.SyncRoot) {
+                listed = _searches.Contains(this);
+                _searches.Remove(this);
+            }
             CloseClient();
+            if(listed)
+                OnComplete();
         }
 
         /// <summary>
@@ -188,6 +194,7 @@ namespace Renvetec.UPnP {
                     if(!testSearch.IsComplete)
                         continue;
                     search = testSearch;
+                    _searches.Remove(testSearch);
                     break;
                 }
             }
