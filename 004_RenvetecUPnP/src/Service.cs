@@ -25,8 +25,8 @@ namespace Renvetec.UPnP
     {
         #region private members
         /// <summary>
-        /// One client serves every call. Action, Namespace and URI are reassigned before each
-        /// request, so each call depends on the values it set just before invoking.
+        /// One client serves the synchronous calls. Action, Namespace and URI are reassigned before
+        /// each request, so each call depends on the values it set just before invoking.
         /// </summary>
         private readonly GenericSoapClient _client = new GenericSoapClient();
         /// <summary>Available actions.</summary>
@@ -477,7 +477,7 @@ namespace Renvetec.UPnP
 
             _client.Action = ServiceType + "#" + methodName;
             _client.Namespace = ServiceType;
-            _client.URI = RelativeControlURL;
+            _client.URI = ControlURL.ToString();
 
             // set up default headers
             if (headerArgs == null)
@@ -520,11 +520,12 @@ namespace Renvetec.UPnP
             headers["evHeader"] = Common.DefaultHeader;
 
             // set up SOAP client
-            _client.Action = action.ActionType;
-            _client.Namespace = ServiceType;
-            _client.URI = ControlURL.ToString();
+            var client = new GenericSoapClient();
+            client.Action = action.ActionType;
+            client.Namespace = ServiceType;
+            client.URI = ControlURL.ToString();
             // invoke SOAP action
-            var result = await _client.InvokeAsync(new SoapRequest
+            var result = await client.InvokeAsync(new SoapRequest
             {
                 Name = action.Name,
                 Headers = headers,
