@@ -391,7 +391,7 @@ namespace Renvetec.UPnP
         {
             // The values are copied before searching, and the first root whose tree holds the UDN
             // wins.
-            return _devicesSync.Values.Cast<IDevice>().ToArray().Select(device => Common.GetDeviceByUDN(device, deviceUdn)).FirstOrDefault(found => found != null);
+            return Devices.Select(device => Common.GetDeviceByUDN(device, deviceUdn)).FirstOrDefault(found => found != null);
         }
 
         /// <summary>
