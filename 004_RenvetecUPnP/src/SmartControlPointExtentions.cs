@@ -17,6 +17,7 @@ namespace Renvetec.UPnP
             Task.Run(() =>
             {
                 var results = new List<IDevice>();
+                var completed = false;
                 
                 var deviceAdded = new System.EventHandler<DeviceEventArgs>(
                     (sender, e) =>
@@ -30,6 +31,7 @@ namespace Renvetec.UPnP
                 {
                     lock (results)
                     {
+                        completed = true;
                         System.Threading.Monitor.PulseAll(results);
                     }
                 });
@@ -43,9 +45,13 @@ namespace Renvetec.UPnP
                     {
                         // Wait releases the lock, so the DeviceAdded handler can keep adding
                         // results until SearchComplete pulses.
-                        System.Threading.Monitor.Wait(results);
+                        while (!completed) System.Threading.Monitor.Wait(results);
                     }
                     tcs.SetResult(results);
+                }
+                catch (System.Exception ex)
+                {
+                    tcs.TrySetException(ex);
                 }
                 finally
                 {
