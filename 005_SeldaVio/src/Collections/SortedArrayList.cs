@@ -103,7 +103,11 @@ namespace SeldaVio.Collections
         /// </summary>
         public object Clone()
         {
-            return new SortedArrayList(this);
+            var clone = new SortedArrayList(_comparer, Count);
+            Array.Copy(_values, clone._values, Count);
+            clone.Count = Count;
+            clone._allowDuplicates = _allowDuplicates;
+            return clone;
         }
 
         #endregion
@@ -130,7 +134,7 @@ namespace SeldaVio.Collections
             var i = 1;
             while (i < Count)
             {
-                if (Comparer.Compare(_values[i], _values[i - 1]) == 0)
+                if ((Comparer ?? System.Collections.Comparer.Default).Compare(_values[i], _values[i - 1]) == 0)
                 {
                     RemoveAt(i);
                     i--;
@@ -148,7 +152,7 @@ namespace SeldaVio.Collections
             // finds them. An empty or one-item list returns false.
             for (var i = 1; i < Count; i++)
             {
-                if (Comparer.Compare(_values[i], _values[i - 1]) == 0)
+                if ((Comparer ?? System.Collections.Comparer.Default).Compare(_values[i], _values[i - 1]) == 0)
                     return true;
             }
 
