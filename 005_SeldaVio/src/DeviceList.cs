@@ -964,7 +964,7 @@ namespace SeldaVio
             get
             {
                 int count = 0;
-                foreach (RenvetecDevice device in _devicesSync.Values)
+                foreach (RenvetecDevice device in Devices)
                     if (device.IsOnline)
                         count++;
                 return count;
