@@ -18,9 +18,13 @@ namespace SeldaVio {
     }
 
     /// <summary>
-    /// Never raised in this class, and not forwarded from the wrapped list.
+    /// The wrapped list's own event: a handler is attached to the wrapped list, so it is held only
+    /// until its subscriber removes it.
     /// </summary>
-    public event EventHandler<DeviceListNotificationEventArgs> CollectionChanged;
+    public event EventHandler<DeviceListNotificationEventArgs> CollectionChanged {
+      add { _deviceList.CollectionChanged += value; }
+      remove { _deviceList.CollectionChanged -= value; }
+    }
 
     public IEnumerable<DevicePair> GetDevicePairs() {
       // Copies the pairs eagerly, but the filter still runs lazily when the caller enumerates.
