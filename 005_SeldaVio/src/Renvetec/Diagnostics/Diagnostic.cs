@@ -22,10 +22,11 @@ namespace SeldaVio.Renvetec.Diagnostics
         public void ReadXml(XmlReader reader)
         {
             // A "pdDiag" element holds an XML-encoded document; it is decoded and parsed
-            // recursively, then the outer element is skipped.
+            // recursively. ReadString stops on the closing tag, so the caller's next Read reaches
+            // the following element.
             if (reader.LocalName == "pdDiag")
             {
-                string wtf = global::Renvetec.Core.Xml.XmlDecode(reader.ReadInnerXml());
+                string wtf = reader.ReadString();
                 if (!string.IsNullOrEmpty(wtf))
                 {
                     using (var diagReader = new global::Renvetec.Core.Xml.XmlStringReader(wtf))
@@ -34,7 +35,6 @@ namespace SeldaVio.Renvetec.Diagnostics
                     }
                 }
 
-                reader.ReadString();
                 return;
             }
 
