@@ -213,11 +213,18 @@ namespace SeldaVio.Renvetec
 						}
 						case "attrChange":
 						{
-							// Only the presence of attrChange is recorded; Skip discards its
-							// content so nested id or state elements are not mistaken for the
-							// device's own.
+							// Only the presence of attrChange is recorded; its content is read
+							// past up to its end tag so nested id or state elements are not
+							// mistaken for the device's own.
 							HasAttributeChanges = true;
-							reader.Skip();
+							if ( !reader.IsEmptyElement )
+							{
+								int depth = reader.Depth;
+								while ( reader.Read() &&
+									!( reader.NodeType == XmlNodeType.EndElement && reader.Depth == depth ) )
+								{
+								}
+							}
 							continue;
 						}
 						case "service":
