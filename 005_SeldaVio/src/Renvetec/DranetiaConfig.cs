@@ -52,8 +52,8 @@ namespace SeldaVio.Renvetec
 						var section = reader.GetAttribute("section");
 						// A configuration with no section attribute is treated as this section;
 						// other sections are ignored.
-						if (string.IsNullOrEmpty(section) ||
-							section == "Dranetia")
+						if (reader.NodeType == XmlNodeType.Element &&
+							(string.IsNullOrEmpty(section) || section == "Dranetia"))
 							_dranetiaConfigSection.ReadXml(reader, reader.LocalName);
 						break;
 				}
