@@ -67,9 +67,9 @@ namespace SeldaVio.Renvetec
 		public override void WriteXml(XmlWriter writer)
 		{
 			writer.WriteStartElement( PropertyName );
-			// WriteString escapes the value, so inner XML read by ReadXml comes back as escaped
-			// text, not as elements.
-			writer.WriteString( PropertyValue );
+			// WriteRaw writes the value unescaped, so inner XML read by ReadXml comes back as
+			// elements.
+			writer.WriteRaw( PropertyValue );
 			writer.WriteEndElement();
 		}
 
