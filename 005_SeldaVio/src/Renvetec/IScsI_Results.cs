@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Xml;
 using Renvetec.Core;
 using Renvetec.UPnP;
@@ -331,10 +332,10 @@ namespace SeldaVio.Renvetec
                 switch (reader.LocalName)
                 {
                     case "framerate":
-                        // The frame rate uses float.TryParse with the current culture, unlike the
+                        // The frame rate uses float.TryParse with the invariant culture, unlike the
                         // integer fields, which use Utilities.TryParse.
                         float valueFloat = 0;
-                        if (float.TryParse(reader.ReadString(), out valueFloat))
+                        if (float.TryParse(reader.ReadString(), NumberStyles.Float, CultureInfo.InvariantCulture, out valueFloat))
                             Framerate = valueFloat;
                         break;
                     case "bitrate":
