@@ -351,6 +351,7 @@ namespace SeldaVio.Renvetec.Nsm
                         }
                         catch (XmlException)
                         {
+                            return new NsmFileResults();
                         }
                     }                    
                     try
