@@ -87,7 +87,17 @@ namespace SeldaVio.Renvetec
         }
         public void ReadXml(System.Xml.XmlReader reader)
         {
+            int depth = reader.Depth;
+            if (reader.NodeType == System.Xml.XmlNodeType.Element && reader.IsEmptyElement)
+            {
+                reader.Read();
+                return;
+            }
             ReadKeyPair(reader, "publicKey");
+            while (!(reader.NodeType == System.Xml.XmlNodeType.EndElement && reader.Depth == depth) && reader.Read())
+            {
+            }
+            reader.Read();
         }
         public void WriteXml(System.Xml.XmlWriter writer)
         {
