@@ -670,7 +670,12 @@ namespace SeldaVio.Renvetec
                         // one, keeping the URL pointing at the same host. The field is written
                         // directly, so the URL change does not count as a separate change of its
                         // own.
-                        if (!string.IsNullOrEmpty(_descriptionURL))
+                        Uri descriptionUri;
+                        IPAddress descriptionHost;
+                        if (!string.IsNullOrEmpty(_descriptionURL)
+                            && Uri.TryCreate(_descriptionURL, UriKind.Absolute, out descriptionUri)
+                            && IPAddress.TryParse(descriptionUri.DnsSafeHost, out descriptionHost)
+                            && descriptionHost.Equals(_ipAddress))
                             _descriptionURL = _descriptionURL.Replace(_ipAddress.ToString(), value.ToString());
                         _ipAddress = value;
                         HasChanges = true;
