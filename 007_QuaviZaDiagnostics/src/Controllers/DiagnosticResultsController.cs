@@ -105,7 +105,13 @@ namespace QuaviZa.Diagnostics.Controllers {
             if(!UpdateStatus(cts, () => _totalJobs++))
                 return null;
             var results = diag.Run(device);
-            AddDiagnosticResult(results);
+            lock (_list) {
+                // Clear cancels under the same lock, so a result from a cancelled generation is
+                // never stored.
+                if(cts.IsCancellationRequested)
+                    return null;
+                AddDiagnosticResult(results);
+            }
             return results;
         }
 
