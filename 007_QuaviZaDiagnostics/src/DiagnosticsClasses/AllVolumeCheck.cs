@@ -136,7 +136,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                 if (endColumn == -1)
                     result.Add(lines[i].Substring(startColumn));
                 else
-                    result.Add(lines[i].Substring(startColumn, len));
+                    result.Add(lines[i].Substring(startColumn, Math.Min(len, lines[i].Length - startColumn)));
             }
 
             return result.ToArray();
