@@ -167,10 +167,10 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
             if (baseResult != DiagnosticOverallResult.Pass)
                 return baseResult;
 
-            // Unlike the index checks, these queries always target DeviceManager; output that
+            // Like the index checks, these queries target this diagnostic's database; output that
             // cannot be parsed becomes 0, which counts as no problem.
             var result = Renvetec.Core.Utilities.TryParse(
-                shell.SendCommand(SqlHelper.GetQueryCommand("select count(*) from file where endtime < starttime;", "DeviceManager", "dranetia")), 0);
+                shell.SendCommand(SqlHelper.GetQueryCommand("select count(*) from file where endtime < starttime;", Database, Username)), 0);
             if (result > 0)
             {
                 log.LogError(string.Format("Found {0:N0} invalid database entries (endtime < starttime)!", result));
@@ -180,7 +180,7 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
             }
 
             result = Renvetec.Core.Utilities.TryParse(
-                shell.SendCommand(SqlHelper.GetQueryCommand("select count(*) from file where endtime < '1990-01-01' or starttime < '1990-01-01';", "DeviceManager", "dranetia")), 0);
+                shell.SendCommand(SqlHelper.GetQueryCommand("select count(*) from file where endtime < '1990-01-01' or starttime < '1990-01-01';", Database, Username)), 0);
             if (result > 0)
             {
                 log.LogError(string.Format("Found {0:N0} database entries with invalid times!", result));
