@@ -63,9 +63,8 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
             foreach (var deviceFk in devices)
             {
                 var totalTime = TotalTimeForClips(clipsByDevice[deviceFk]);
-                // Assumes every device with clips also has files; a device missing from the file
-                // set throws KeyNotFoundException.
-                var totalTimeMerged = TotalTimeForClips(mergedClipsByDevice[deviceFk]);
+                // A device with clips but no files in the file set has no file time to compare.
+                var totalTimeMerged = mergedClipsByDevice.ContainsKey(deviceFk) ? TotalTimeForClips(mergedClipsByDevice[deviceFk]) : 0;
 
                 // Times are in milliseconds, so dividing by 1000 gives seconds; e.g. 3,600,000 ms
                 // apart gives 3600 s.
