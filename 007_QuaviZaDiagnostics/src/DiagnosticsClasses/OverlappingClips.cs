@@ -73,7 +73,11 @@ namespace QuaviZa.Diagnostics.DiagnosticsClasses
                 }
 
                 //Skip instances where the clips don't overlap
-                if (curClip.Starttime >= prevClip.Endtime) continue;
+                if (curClip.Starttime >= prevClip.Endtime)
+                {
+                    prevClip = curClip;
+                    continue;
+                }
 
                 yield return Tuple.Create(prevClip, curClip);
                 prevClip = curClip;
