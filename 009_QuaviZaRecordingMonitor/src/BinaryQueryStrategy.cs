@@ -94,10 +94,10 @@ namespace QuaviZa.RecordingMonitor
 
          Trace.WriteLine(string.Format("{0} {1}: [{2} - {3}] {4}", new string('\t', nestLevel), contents.Count, startDate, endDate, (endDate - startDate).ToString(@"ddddd\:hh\:mm\:ss")), GetType().Name);
 
-         // The lower half ends one minute before the midpoint so the two halves do not both
-         // include it; recursion has no depth limit and stops only once a range returns fewer than
+         // The lower half ends at the midpoint, where the upper half begins; recursion has no depth
+         // limit and stops only once a range returns fewer than
          // MaxNsmEntires entries.
-         return ResultsOrQuery(contents, () => QueryByDateRange(recorder, sourceId, startDate, midPoint.AddMinutes(-1), nestLevel + 1)
+         return ResultsOrQuery(contents, () => QueryByDateRange(recorder, sourceId, startDate, midPoint, nestLevel + 1)
                                                   .Concat(QueryByDateRange(recorder, sourceId, midPoint, endDate, nestLevel + 1)));
       }
    }
