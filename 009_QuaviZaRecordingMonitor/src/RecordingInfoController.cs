@@ -466,11 +466,11 @@ namespace QuaviZa.RecordingMonitor
                     recordingTime = recordingTime.Add(record.GetTimeSpan());
                     // Records come sorted, and startPoint is the furthest end seen so far. A
                     // record that starts after it leaves a gap. Example: 10:00-10:30 then
-                    // 10:45-11:00 adds 15 minutes missing and 15 minutes total.
+                    // 10:45-11:00 adds 15 minutes missing and 30 minutes total.
                     if (record.StartDate > startPoint)
                     {
                         missingTime = missingTime.Add(record.StartDate.Subtract(startPoint));
-                        totalTime = totalTime.Add(record.GetTimeSpan());
+                        totalTime = totalTime.Add(record.EndDate.Subtract(startPoint));
                     }
                     else if (record.EndDate > startPoint)
                     {

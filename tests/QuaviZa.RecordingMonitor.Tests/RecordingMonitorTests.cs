@@ -224,6 +224,8 @@ namespace QuaviZa.RecordingMonitor.Tests
 					// 10 minute gap, its member's a 30 and a 10 minute one.
 					Assert.Equal(strategy == "nvr" ? "No" : "Yes", nsmCamera.IsRecording);
 					Assert.Equal(strategy == "nvr" ? 0 : strategy == "nsm" ? 10 : 40, (int)Math.Round(nsmCamera.MissingVideo.TotalMinutes));
+					// A gap counts toward the total time, so only a camera without one is always available.
+					Assert.Equal(strategy == "nvr", nsmCamera.Availibility == 1);
 					Assert.Equal(site.Udn(0), nsmCamera.NvrAssociationUdn);
 					Assert.Equal(site.Udn(0) + " Yes", nsmCamera.Nvr.Device.GetDevice("urn:schemas-dranetia-com:device:NetworkVideoRecorder:1").UDN + " " + nsmCamera.HasVideo);
 					Assert.Equal(site.Udn(1) + " Yes 28", nvrCamera.NvrAssociationUdn + " " + nvrCamera.IsRecording + " " + (int)Math.Round(nvrCamera.TotalVideo.TotalMinutes));
