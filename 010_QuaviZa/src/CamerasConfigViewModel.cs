@@ -158,11 +158,12 @@ namespace QuaviZa
 
             // Update on change to reset alarm for any VM batch...
             var recordUntilAlarmIsResetForBatch = ViewModels.Changed
+                .Select(_ => Unit.Default)
+                .StartWith(Unit.Default)
                 .Select(x =>
                 {
                     // This is true if any camera in the batch records until reset. It listens only
-                    // to list changes, not item changes, and has no initial value, so it stays
-                    // false until the list changes.
+                    // to list changes, not item changes, and is also computed once at start.
                     if (this.ViewModels.Count == 0) return false;
                     return this.ViewModels.Any(y => y.RecordUntilAlarmIsReset);
                 });
@@ -194,7 +195,8 @@ namespace QuaviZa
 
             // Setup a stream of computing event sources based on mode...
             viewModelsCombo
-                .SelectMany(x => GetMatchingEvents(eventProvider, x.mode, x.list))
+                .Select(x => GetMatchingEvents(eventProvider, x.mode, x.list))
+                .Switch()
                 .ToProperty(this, x => x.Events, out _events);
 
             // Map Event Mode to UI...
