@@ -127,7 +127,7 @@ namespace QuaviZa
             // membership changes.
             var scheduleChanged =
                 schedules.Select(_ => Schedules.Select(item => item.Changed))
-                         .SelectMany(_ => _.Merge()).Select((a, _) => Unit.Default);
+                         .Select(_ => _.Merge()).Switch().Select((a, _) => Unit.Default);
             var scheduleChange = schedules.Merge(scheduleChanged);
 
             // ActiveSchedule is the first item with IsSelected set. It is null when the list is
