@@ -156,6 +156,8 @@ namespace QuaviZa
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
+            if (!(value is bool && (bool)value))
+                return Binding.DoNothing;
             return parameter;
         }
     }
