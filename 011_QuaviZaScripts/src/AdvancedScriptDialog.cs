@@ -64,6 +64,7 @@ namespace QuaviZa.Scripts
                 this.btnOk.Enabled = this.CanEdit;
                 this.btnAddInput.Enabled = this.CanEdit;
                 this.btnAddScriptOutput.Enabled = this.CanEdit;
+                this.chkDeviceAction.Enabled = this.CanEdit;
                 this.UpdateScriptVariables();
                 this.UpdateScriptOutput();
             }
