@@ -328,10 +328,12 @@ namespace QuaviZa.StreamSettings
         /// <summary>
         /// Picks the list entry nearest the stored bitrate so the selection is always one of the
         /// offered values. The long casts keep the subtraction from overflowing. An empty list
-        /// gives no element to choose.
+        /// keeps the stored bitrate.
         /// </summary>
         private int SelectClosestBitrate(int i, IEnumerable<int> bitrates)
         {
+            if (!bitrates.Any())
+                return i;
             return bitrates.MinBy(x => Math.Abs((long)x - (long)i));
         }
 
