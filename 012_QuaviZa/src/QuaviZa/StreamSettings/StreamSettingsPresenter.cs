@@ -114,11 +114,11 @@ namespace QuaviZa.StreamSettings
 
                         // Models is bound to the UI, so additions are marshalled onto the
                         // control's thread.
-                        allCameras
+                        _subscriptions.Add(allCameras
                             .ObserveOn(_control)
                             .Subscribe(stream => Models.Add(stream),
                                 LogException,
-                                LogCompletion);
+                                LogCompletion));
                     }
                 });
 
@@ -232,15 +232,16 @@ namespace QuaviZa.StreamSettings
             // Reading a camera's stream configuration is a blocking device call. It runs on a
             // dedicated thread per camera, and only the finished array is added to VMs on the UI
             // thread, in one AddRange.
+            var readSubscriptions = new CompositeDisposable();
             var onVMsAdded = Models.ItemsAdded
                 .ObserveOn(new NewThreadScheduler(start => new System.Threading.Thread(start) { Name = "itemsAddedThread"}))
                 .Subscribe(camera =>
                 {
-                    Observable.Start(() => GetCameraStreamPresentersFromCamera(camera).ToArray(), new NewThreadScheduler(start => new System.Threading.Thread(start) { Name = "GetCameraStreamPresentersFromCameraThread"}))
+                    readSubscriptions.Add(Observable.Start(() => GetCameraStreamPresentersFromCamera(camera).ToArray(), new NewThreadScheduler(start => new System.Threading.Thread(start) { Name = "GetCameraStreamPresentersFromCameraThread"}))
                         .ObserveOn(_control)
                         .Subscribe(stream => VMs.AddRange(stream),
                         LogException,
-                        LogCompletion);
+                        LogCompletion));
                 });
             // Removing a camera removes every stream presenter whose CameraId matches it.
             var onVMsRemoved = Models.ItemsRemoved
@@ -251,7 +252,7 @@ namespace QuaviZa.StreamSettings
                                   select vm);
                 });
 
-            return new CompositeDisposable(onVMsAdded, onVMsRemoved);
+            return new CompositeDisposable(onVMsAdded, onVMsRemoved, readSubscriptions);
         }
 
         private static void LogCompletion()
