@@ -167,6 +167,7 @@ namespace QuaviZa.StreamSettings
                     }
                     else
                     {
+                        _streamsSetup.Disposable = null;
                         Streams.Clear();
                     }
                 });
@@ -468,8 +469,8 @@ namespace QuaviZa.StreamSettings
         {
             var device = renvetecDevice.Device;
 
-            // A device with no Device object yields Never: no streams, and no completion.
-            if (device == null) return Observable.Never<CameraStream[]>();
+            // A device with no Device object yields Empty: no streams, and immediate completion.
+            if (device == null) return Observable.Empty<CameraStream[]>();
 
             return Observable.Create<CameraStream[]>
             (
