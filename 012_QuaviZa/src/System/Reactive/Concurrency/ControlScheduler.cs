@@ -113,7 +113,7 @@ namespace System.Reactive.Concurrency
                         }
                     };
                     // Truncated to whole milliseconds, so 250.7 ms becomes 250.
-                    timer.Interval = (int)dt.TotalMilliseconds;
+                    timer.Interval = Math.Max(1, (int)dt.TotalMilliseconds);
                     timer.Start();
                     // Before the tick, disposing stops the timer. After the tick, the action's own
                     // disposable has replaced this one.
