@@ -92,7 +92,19 @@ namespace QuaviZa
 		{
 			// First check if the report has been generated
 			if (!IsGenerated)
-				btnGenerate_Click(btnGenerate, EventArgs.Empty);
+			{
+				try
+				{
+					Report = ((IReportGenerator)cboReportType.SelectedItem).Generate(_deviceList);
+				}
+				catch (Exception ex)
+				{
+					Renvetec.Core.ErrorLog.WriteEntry("Error generating report:", ex);
+					MainWindow.ShowError(string.Format("Error generating report: {0}", ex.Message), "Error");
+					return;
+				}
+				ReportComplete(this, EventArgs.Empty);
+			}
 
 			// Then update the export dialog
 			UpdateExportDialog();
