@@ -81,7 +81,7 @@ namespace Renvetec.Core
 
         public static void WriteDebug(string message, Exception ex)
         {
-            WriteDebug(ex.GetFormattedException(message));
+            WriteDebug("{0}", ex.GetFormattedException(message));
         }
 
         public static void WriteEntry(string message, EventLogEntryType type)
