@@ -29,6 +29,9 @@ namespace UtilitiesBase.DeviceActions
 
             if (disposing)
             {
+                if (_stream != null && _bitIndex > 0)
+                    _stream.WriteByte((byte)_buffer);
+
                 // With leaveOpen the caller keeps ownership of the stream.
                 if (!_leaveOpen && _stream != null)
                     _stream.Close();
@@ -64,9 +67,9 @@ namespace UtilitiesBase.DeviceActions
 
         private void EnsureBuffer()
         {
-            // At each multiple of eight bits, including the first call while _bitIndex is 0, the
+            // At each multiple of eight bits, excluding the first call while _bitIndex is 0, the
             // current _buffer is written as one byte before the next bit starts.
-            if (OnByteBoundary())
+            if (_bitIndex > 0 && OnByteBoundary())
             {
                 _stream.WriteByte((byte)_buffer);
                 _bitIndex = 0;
