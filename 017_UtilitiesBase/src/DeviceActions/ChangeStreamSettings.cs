@@ -31,6 +31,11 @@ namespace UtilitiesBase.DeviceActions
         protected override void RealPerformAction(DevicePair[] devices)
         {
             var doc = GetCurrentSettings(devices);
+            if (doc == null)
+            {
+                UpdateAgent.LogError(devices[0].RenvetecDevice, "Could not obtain presets.");
+                return;
+            }
             var presets = GetPresetsFromXml(doc);
             string presetSettings;
             using (var dialog = new EnumDialog(presets))
