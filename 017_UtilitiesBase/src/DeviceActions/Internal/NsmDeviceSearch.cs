@@ -73,6 +73,9 @@ namespace UtilitiesBase.DeviceActions.Internal
 		{
 			foreach (var args in list)
 			{
+				if (args.Results == null)
+					continue;
+
 				// Each result with an IP becomes its own update, with the result as Data, so the
 				// searches run as separate updates.
 				foreach (var result in args.Results.Where(r => !string.IsNullOrEmpty(r.IP)))
