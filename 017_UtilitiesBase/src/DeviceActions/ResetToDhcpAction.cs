@@ -41,9 +41,9 @@ namespace UtilitiesBase.DeviceActions
             if (!base.ShouldPerformAction(devices))
                 return false;
 
-            // Only the first selected device decides whether credentials are requested, and the
+            // Credentials are requested when any selected device is standards-based, and the
             // entered pair is then used for every standards-based device in the selection.
-            if (RenvetecCommon.IsSarixOnvif(devices.FirstOrDefault().RenvetecDevice))
+            if (devices.Any(d => RenvetecCommon.IsSarixOnvif(d.RenvetecDevice)))
             {
                 var dlg = new UserPassDialog
                           {
