@@ -138,7 +138,7 @@ namespace UtilitiesBase.DeviceActions
                                 break;
                             }
                         }
-                        catch (SshTransferException) {}
+                        catch (SshTransferException) { returnCode = -1; }
                         finally
                         {
                             // Runs on every attempt, success or not, so no uploaded archive is
