@@ -115,7 +115,7 @@ namespace UtilitiesBase
 			set
 			{
 				// Trims the oldest entries first. A negative value empties the cache.
-				while (_cachedDevices.Count > value)
+				while (_cachedDevices.Count > 0 && _cachedDevices.Count > value)
 					_cachedDevices.RemoveAt(0);
 
 				_maxCache = value;
