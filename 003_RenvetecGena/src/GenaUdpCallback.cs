@@ -226,7 +226,7 @@ namespace Renvetec.Gena
 
                 // IPAny wild card only allowed in callback uri,
                 // use all available addresses
-                if (LocalIPEndPoint.Address != IPAddress.Any)
+                if (!LocalIPEndPoint.Address.Equals(IPAddress.Any))
                     return new IPEndPoint[] { new IPEndPoint(LocalIPEndPoint.Address, port) };
 
                 IPAddress[] addrList = _networkInfo.AddressList;
