@@ -26,10 +26,10 @@ namespace SeldaVio.Renvetec.Diagnostics
             // the following element.
             if (reader.LocalName == "pdDiag")
             {
-                string wtf = reader.ReadString();
-                if (!string.IsNullOrEmpty(wtf))
+                string diagnosticXml = reader.ReadString();
+                if (!string.IsNullOrEmpty(diagnosticXml))
                 {
-                    using (var diagReader = new global::Renvetec.Core.Xml.XmlStringReader(wtf))
+                    using (var diagReader = new global::Renvetec.Core.Xml.XmlStringReader(diagnosticXml))
                     {
                         ReadXml(diagReader);
                     }
