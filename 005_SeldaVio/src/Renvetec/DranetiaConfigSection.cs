@@ -350,8 +350,7 @@ namespace SeldaVio.Renvetec
 						return pi;
 				}
 
-				var dummy = new PortInfo();
-				return dummy;
+				return new PortInfo();
 			}
 
 			public bool HasPort(int port)
