@@ -52,9 +52,9 @@ namespace QuaviZa.Scripts
         {
             // Without a Script there is nothing to show or to write the device-action flag to, so
             // the dialog closes at once.
-            if (this.Script == (Script)null)
+            if (this.Script == null)
             {
-                MessageBox.Show((IWin32Window)this, "No script selected.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show(this, "No script selected.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 this.Close();
             }
             else
@@ -118,7 +118,7 @@ namespace QuaviZa.Scripts
         {
             get
             {
-                if (this._output == null && this.Script != (Script)null)
+                if (this._output == null && this.Script != null)
                     this.CurrentOutput = new List<ScriptOutput>((IEnumerable<ScriptOutput>)Renvetec.Core.Utilities.ToArray<ScriptOutput>((ICollection)this.Script.Output));
                 return this._output;
             }
@@ -150,7 +150,7 @@ namespace QuaviZa.Scripts
         {
             get
             {
-                if (this._variables == null && this.Script != (Script)null)
+                if (this._variables == null && this.Script != null)
                     this.CurrentVariables = new List<ScriptVariable>((IEnumerable<ScriptVariable>)this.Script.Variables);
                 return this._variables;
             }
@@ -185,7 +185,7 @@ namespace QuaviZa.Scripts
                 foreach (ListViewItem listViewItem in this.lvScriptOutput.SelectedItems) {
                     ListViewItem item = listViewItem;
                     List<ScriptOutput> currentOutput = this.CurrentOutput;
-                    Predicate<ScriptOutput> predicate = (Predicate<ScriptOutput>)(x => x.RemotePath == item.Text);
+                    Predicate<ScriptOutput> predicate = x => x.RemotePath == item.Text;
 
                     ScriptOutput scriptOutput = currentOutput.Find(predicate);
 
@@ -207,7 +207,7 @@ namespace QuaviZa.Scripts
                 if (this.lvScriptOutput.SelectedItems.Count == 0)
                     return (ScriptOutput)null;
                 string path = this.lvScriptOutput.SelectedItems[0].Text;
-                return this.CurrentOutput.Find((Predicate<ScriptOutput>)(x => x.RemotePath == path));
+                return this.CurrentOutput.Find(x => x.RemotePath == path);
             }
         }
 
@@ -223,7 +223,7 @@ namespace QuaviZa.Scripts
                 {
                     ListViewItem item = listViewItem;
                     List<ScriptVariable> currentVariables = this.CurrentVariables;
-                    Predicate<ScriptVariable> predicate = (Predicate<ScriptVariable>)(x => x.Name == item.Text);
+                    Predicate<ScriptVariable> predicate = x => x.Name == item.Text;
                     ScriptVariable scriptVariable = currentVariables.Find(predicate);
                     if (scriptVariable != null)
                         list.Add(scriptVariable);
@@ -239,7 +239,7 @@ namespace QuaviZa.Scripts
                 if (this.lvScriptVariables.SelectedItems.Count == 0)
                     return (ScriptVariable)null;
                 string name = this.lvScriptVariables.SelectedItems[0].Text;
-                return this.CurrentVariables.Find((Predicate<ScriptVariable>)(x => x.Name == name));
+                return this.CurrentVariables.Find(x => x.Name == name);
             }
         }
 
@@ -264,7 +264,7 @@ namespace QuaviZa.Scripts
             ScriptOutput selectedScriptOutput = this.SelectedScriptOutput;
             // The list view stays enabled when editing is off, so the handler checks CanEdit
             // itself.
-            if (selectedScriptOutput == (ScriptOutput)null || !this.CanEdit)
+            if (selectedScriptOutput == null || !this.CanEdit)
                 return;
             this.ShowScriptOutputDialog(selectedScriptOutput);
         }
@@ -299,18 +299,18 @@ namespace QuaviZa.Scripts
                 scriptOutputForm.DeleteFile = output.Delete;
                 // Shows the form again after each rejected entry, so the user's input is kept
                 // until it passes or is cancelled.
-                while (scriptOutputForm.ShowDialog((IWin32Window)this) == DialogResult.OK)
+                while (scriptOutputForm.ShowDialog(this) == DialogResult.OK)
                 {
                     if (string.IsNullOrEmpty(scriptOutputForm.RemotePath))
                     {
-                        int num = (int)MessageBox.Show((IWin32Window)this, "Remote path cannot be empty.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        MessageBox.Show(this, "Remote path cannot be empty.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                     else
                     {
                         // Keeping the same path always passes, so an edit that changes only the
                         // Delete flag is accepted. Renaming "/a" to "/b" is rejected if "/b" is
                         // already listed.
-                        if (!(output.RemotePath != scriptOutputForm.RemotePath) || !this.CurrentOutput.Exists((Predicate<ScriptOutput>)(x => x.RemotePath == scriptOutputForm.RemotePath)))
+                        if (!(output.RemotePath != scriptOutputForm.RemotePath) || !this.CurrentOutput.Exists(x => x.RemotePath == scriptOutputForm.RemotePath))
                         {
                             output.RemotePath = scriptOutputForm.RemotePath;
                             output.Delete = scriptOutputForm.DeleteFile;
@@ -320,8 +320,7 @@ namespace QuaviZa.Scripts
                             this.UpdateScriptOutput();
                             break;
                         }
-                        string arg_92_1 = "Error";
-                        int arg_92_2 = (int)MessageBox.Show((IWin32Window)this, string.Format("The remote path '{0}' has already been specified.", (object)scriptOutputForm.RemotePath), arg_92_1, MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        MessageBox.Show(this, string.Format("The remote path '{0}' has already been specified.", scriptOutputForm.RemotePath), "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                 }
             }
@@ -351,7 +350,7 @@ namespace QuaviZa.Scripts
         private void lvScriptVariables_DoubleClick(object sender, EventArgs e)
         {
             ScriptVariable selectedScriptVariable = this.SelectedScriptVariable;
-            if (selectedScriptVariable == (ScriptVariable)null || !this.CanEdit)
+            if (selectedScriptVariable == null || !this.CanEdit)
                 return;
             this.ShowScriptVariableDialog(selectedScriptVariable);
         }
@@ -386,23 +385,23 @@ namespace QuaviZa.Scripts
                 scriptVariableForm.Enumeration = output.Enumeration;
                 scriptVariableForm.UsesEnumeration = output.UsesEnumeration;
                 scriptVariableForm.DefaultValue = output.DefaultValue;
-                while (scriptVariableForm.ShowDialog((IWin32Window)this) == DialogResult.OK)
+                while (scriptVariableForm.ShowDialog(this) == DialogResult.OK)
                 {
                     if (string.IsNullOrEmpty(scriptVariableForm.VariableName))
                     {
-                        int num1 = (int)MessageBox.Show((IWin32Window)this, "Variable name cannot be empty.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                        MessageBox.Show(this, "Variable name cannot be empty.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
                     else
                     {
                         // An unchanged name always passes. A new name must not match any listed
                         // variable.
-                        if (!(output.Name != scriptVariableForm.VariableName) || !this.CurrentVariables.Exists((Predicate<ScriptVariable>)(x => x.Name == scriptVariableForm.VariableName)))
+                        if (!(output.Name != scriptVariableForm.VariableName) || !this.CurrentVariables.Exists(x => x.Name == scriptVariableForm.VariableName))
                         {
                             // A value list that is switched on must hold at least one entry.
                             // Otherwise the form is shown again.
                             if (scriptVariableForm.UsesEnumeration && scriptVariableForm.Enumeration.Count == 0)
                             {
-                                int num2 = (int)MessageBox.Show((IWin32Window)this, "You cannot select 'Use Value List' and not specify some values.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                                MessageBox.Show(this, "You cannot select 'Use Value List' and not specify some values.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                             }
                             else
                             {
@@ -422,7 +421,7 @@ namespace QuaviZa.Scripts
                         }
                         else
                         {
-                            int num3 = (int)MessageBox.Show((IWin32Window)this, string.Format("The variable name '{0}' has already been specified.", (object)scriptVariableForm.VariableName), "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                            MessageBox.Show(this, string.Format("The variable name '{0}' has already been specified.", scriptVariableForm.VariableName), "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                         }
                     }
                 }
@@ -433,8 +432,8 @@ namespace QuaviZa.Scripts
         {
             // The doubled braces are string.Format escapes. They render as ${VARNAME}, while {0}
             // becomes the line break.
-            string text = string.Format("A variable can be added and then used inside the script by referencing it as $VARNAME or ${{VARNAME}}.{0}The user will be prompted for the value of each variable when they run the script.{0}A global variable will only be prompted once for all selected devices.{0}A non-global variable will be prompted once per device as the script runs.{0}", (object)Environment.NewLine);
-            int num = (int)MessageBox.Show((IWin32Window)this, text, "Help", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            string text = string.Format("A variable can be added and then used inside the script by referencing it as $VARNAME or ${{VARNAME}}.{0}The user will be prompted for the value of each variable when they run the script.{0}A global variable will only be prompted once for all selected devices.{0}A non-global variable will be prompted once per device as the script runs.{0}", Environment.NewLine);
+            MessageBox.Show(this, text, "Help", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
 
         private void chkDeviceAction_CheckedChanged(object sender, EventArgs e)
