@@ -45,5 +45,18 @@ namespace QuaviZa.Tests
 
             Assert.Contains(_program.Bootstrapper.Kernel.GetAll<IUtilitiesStartupTask>(), t => t.GetType().Name == "MigrateSettingsXmlToSettingsIni");
         }
+
+        [Fact]
+        public void ASubActionWithoutParentTypeTakesItsParentsWindowUntilRemoved()
+        {
+            var parent = new SshInto(null) { MainWindow = _program.Window };
+            var sub = new TraceRoute(null);
+            parent.AddSubAction(sub);
+            Assert.Same(_program.Window, sub.MainWindow);
+            Assert.Equal("Trace Route", parent.GetMenuItem().MenuItems[0].Text);
+
+            parent.RemoveSubAction(sub);
+            Assert.Null(sub.ParentAction);
+        }
     }
 }

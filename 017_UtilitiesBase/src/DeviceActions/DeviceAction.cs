@@ -168,9 +168,9 @@ namespace UtilitiesBase.DeviceActions
                     // Throws ArgumentException when the new parent is not of ParentActionType.
                     if (!ParentActionType.IsInstanceOfType(value))
                         throw new ArgumentException("ParentAction");
-
-                    _parentAction = value;
                 }
+                // Stored for any parent when ParentActionType is null, and cleared by null.
+                _parentAction = value;
             }
         }
 
