@@ -220,9 +220,10 @@ public abstract class TreeNodeEx : TreeNode
     protected virtual void ClearChildNodes()
     {
         ChildNodesCreated = false;
-        // This clears the collection directly, so OnRemoved is not called for the dropped
-        // children.
-        Nodes.Clear();
+        // The old placeholder is let go, and the children leave through RemoveRecursive, so each
+        // runs OnRemoved and drops its handlers.
+        RemovePlaceHolderNode();
+        ClearChildNodes(this);
         // The placeholder comes back only when there is something to expand.
         if (HasChildren)
             EnsurePlaceHolderNode();

@@ -60,10 +60,14 @@ namespace Renvetec.Controls
 			base.OnAfterCollapse( e );
 
 			var tn = e.Node as TreeNodeEx;
-			// Collapse goes through the same OnExpanded hook, which lets the node react to either
-			// state change.
-			if ( tn != null )
-				tn.OnExpanded();
+			// A load-on-demand node drops its children here, so the next expand loads them fresh.
+			// A selected child hands the selection to the collapsed node first, so its removal
+			// moves nothing.
+			if ( tn != null ) {
+				if ( IsParent( SelectedNode, e.Node ) )
+					SelectedNode = e.Node;
+				tn.OnCollapsed();
+			}
 		}
 
 		[Category( "Behavior" ), DefaultValue( false )]

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Reactive.Linq;
 using System.Windows.Forms;
 using Renvetec.Controls;
 using Renvetec.Net;
@@ -49,6 +50,36 @@ namespace UtilitiesBase.Tests
                 Assert.Equal(new[] { "NET5400 2 0 2", "NVR5200 1 0 1" },
                     groups.Items.Cast<ListViewItem>().Select(i => string.Join(" ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
             }
+        }
+
+        [Fact]
+        public void DeviceTree_AGroupExpandedAgain_ShowsTheDevicesAddedWhileItWasCollapsed()
+        {
+            var factory = new UpnpFactory();
+            using (var scp = new SmartControlPoint(factory, new SsdpProvider(new LoopbackNetworkInfo())))
+            using (var list = new DeviceList(scp, factory, new LoopbackNetworkInfo()))
+            using (var tree = new RenvetecTreeView(list, new SmRegistrationInfo(), new AllDevices()))
+            {
+                list.AddDevice(Load(factory, "uuid:cam-a", "127.0.0.131", "Camera A", "NET5400"));
+                tree.CreateControl();
+                tree.ListenForEvents = true;
+                var group = (DeviceGroupNode)tree.Nodes[0];
+                group.Expand();
+                tree.SelectedNode = group.Nodes[0];
+                group.Collapse();
+                Assert.Same(group, tree.SelectedNode);
+                list.AddDevice(Load(factory, "uuid:cam-b", "127.0.0.99", "Camera B", "NET5400"));
+
+                group.Expand();
+                Assert.Equal(new[] { "Camera A", "Camera B" }, group.Nodes.Cast<TreeNode>().Select(n => n.Text));
+            }
+        }
+
+        /// <summary>The main window's filter with nothing typed: every device passes.</summary>
+        private sealed class AllDevices : IDeviceFilterProvider
+        {
+            public IDeviceFilter DeviceFilter { get; } = new DeviceFilter { FilterMethod = FilterMethod.AcceptAll };
+            public IObservable<IDeviceFilter> Changed { get; } = Observable.Never<IDeviceFilter>();
         }
 
         /// <summary>A unit as it describes itself: a Basic root holding the Dranetia device.</summary>
