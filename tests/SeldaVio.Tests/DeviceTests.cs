@@ -244,6 +244,12 @@ namespace SeldaVio.Tests
                     section.Ssdp.Ttl, section.Ssdp.Ports[0].Port, section.ThreadPool.MinThreads, section.ThreadPool.IdleTimeout, section.GmtOffset });
                 Assert.Equal("127.0.0.1", section.NtpAddress);
                 Assert.True(section.IsSynced && section.IsDefault);
+
+                // With no SSDP ports the ssdp element closes itself; what follows it is still read.
+                var noPorts = new DranetiaConfig();
+                noPorts.ReadXml(new DranetiaConfig { DranetiaConfigSection = { NtpAddress = "127.0.0.1", IsSynced = true } }.GetXml());
+                Assert.Equal("127.0.0.1", noPorts.DranetiaConfigSection.NtpAddress);
+                Assert.True(noPorts.DranetiaConfigSection.IsSynced);
             }
         }
 

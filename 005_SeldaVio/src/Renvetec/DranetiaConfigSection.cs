@@ -263,6 +263,9 @@ namespace SeldaVio.Renvetec
 				var attr = reader.GetAttribute("ttl");
 				if (!string.IsNullOrEmpty(attr)) 
 					_ttl = Int32.Parse(attr);
+				// <ssdp ttl="1" /> (no ports) has no end tag to stop at.
+				if (reader.IsEmptyElement)
+					return;
 
 				while (reader.Read())
 				{
