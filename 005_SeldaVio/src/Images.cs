@@ -234,16 +234,14 @@ namespace SeldaVio {
     }
 
     /// <summary>
-    /// The stream is disposed right after decoding. GDI+ usually needs its source stream kept open
-    /// for the image's lifetime.
+    /// The stream is left open: GDI+ reads from it for the image's lifetime (a gif's frames).
     /// </summary>
     public static Image GetEmbeddedImage(string resourceName) {
       if (ImageKey >= 3) resourceName = ImageKeyName;
-      using (Stream s = Resources.GetEmbeddedStream(resourceName)) {
-        // An absent resource gives a blank image, so the image list still builds.
-        if (s == null) return new Bitmap(16, 16);
-        return Image.FromStream(s);
-      }
+      Stream s = Resources.GetEmbeddedStream(resourceName);
+      // An absent resource gives a blank image, so the image list still builds.
+      if (s == null) return new Bitmap(16, 16);
+      return Image.FromStream(s);
     }
 
     public static Icon GetEmbeddedIcon(string resourceName) {
