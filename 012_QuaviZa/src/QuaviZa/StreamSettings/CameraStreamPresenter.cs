@@ -59,6 +59,12 @@ namespace QuaviZa.StreamSettings
             {
                 if (Equals(_stream, value)) return;
                 _stream = value;
+                // The baselines are read back from the new stream before any change is raised, so
+                // Apply's check compares against them. Every reassignment, including Refresh,
+                // therefore resets what Apply compares against.
+                OriginalEncoding = CurrentEncoding;
+                OriginalFramerate = CurrentFramerate;
+                OriginalResolution = CurrentResolution;
                 this.RaisePropertyChanged(x => x.Stream);
                 this.RaisePropertyChanged("Name");
                 this.RaisePropertyChanged(x => x.Encodings);
@@ -68,11 +74,6 @@ namespace QuaviZa.StreamSettings
                 this.RaisePropertyChanged(x => x.CurrentResolution);
                 this.RaisePropertyChanged(x => x.CurrentFramerate);
                 RaiseEnabledPropertiesChanged();
-                // The baselines are read back from the new stream after it is assigned. Every
-                // reassignment, including Refresh, therefore resets what Apply compares against.
-                OriginalEncoding = CurrentEncoding;
-                OriginalFramerate = CurrentFramerate;
-                OriginalResolution = CurrentResolution;
             }
         }
         public IEnumerable<string> Encodings
@@ -224,7 +225,8 @@ namespace QuaviZa.StreamSettings
 
             }, exception =>
             {
-                exception.ToString();
+                // A failed update or delete is shown: the settings were not saved.
+                System.Windows.MessageBox.Show(exception.Message);
             });
         }
         public void Refresh()
